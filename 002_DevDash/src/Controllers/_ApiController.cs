@@ -1,0 +1,11 @@
+using System.Web.Http;
+using DevDash.PelleVik;
+
+
+namespace DevDash.Controllers
+{
+    public abstract class _ApiController : ApiController
+    {
+
+    }
+}

@@ -1,0 +1,32 @@
+using System.Xml;
+
+namespace Knock.Tools
+{
+    public class FilteringXmlNodeReader : XmlNodeReader
+    {
+        private readonly string _filterNamespace;
+        private readonly string _filterNode;
+
+        public FilteringXmlNodeReader(string filterNamespace, string filterNode, XmlNode source)
+            : base(source)
+        {
+            _filterNamespace = filterNamespace;
+            _filterNode = filterNode;
+        }
+
+        /// <summary>
+        /// A matching element is skipped with its whole subtree, but true is still returned and the
+        /// reader sits on the node after it, which the caller sees as the current node.
+        /// </summary>
+        public override bool Read()
+        {
+            bool read = base.Read();
+
+            if (read && (LocalName == _filterNode) && (NamespaceURI == _filterNamespace))
+            {
+                Skip();
+            }
+            return read;
+        }
+    }
+}

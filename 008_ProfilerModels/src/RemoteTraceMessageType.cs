@@ -1,0 +1,20 @@
+namespace Profiler.Models
+{
+	/// <summary>
+	/// Uknown is 0 and the default. The rest are numbered implicitly 1 to 9, so inserting a member
+	/// shifts every later value.
+	/// </summary>
+	public enum RemoteTraceMessageType
+	{
+		Uknown = 0,
+		Ready,
+		Status,
+		Done,
+		TeaseTrial,
+		Tease,
+		Warning,
+		Error,
+		NoLongerCached,
+		Hide
+	}
+}
