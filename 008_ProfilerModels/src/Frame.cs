@@ -33,6 +33,14 @@ namespace Profiler.Models
             this.id = id;
         }
 
+        /// <summary>
+        /// Renames the call and keeps the frame's id.
+        /// </summary>
+        public void ChangeCall(string call)
+        {
+            this.call = call;
+        }
+
 
         /// <summary>
         /// reqBegin is the request-relative time in ms; begin is the raw counter.

@@ -593,10 +593,10 @@ namespace Profiler.UIConverters
             }
 
             //set it
-            var url = frame.GetProp("URL");
-            if (!string.IsNullOrWhiteSpace(url))
+            var urlProp = frame.GetProp("URL");
+            if (!string.IsNullOrWhiteSpace(urlProp))
             {
-                uiStats["url"] = url;
+                uiStats["url"] = urlProp;
             }
 
             //apparently we do "stuff" or generate /something/ when displayHtml is set/injected
