@@ -218,10 +218,8 @@ namespace AgentDataContracts {
             var path = withoutName.Substring(0, prevPipePos);
             var comparisonOp = withoutName.Substring(prevPipePos + 1, lastPipePos - prevPipePos - 1);
             // When the last pipe is the final character, customRegex is empty and only path and
-            // operator are returned. The second Substring argument is a length, so it only fits
-            // when lastPipePos is 0; otherwise it overruns and throws ArgumentOutOfRangeException,
-            // which the callers' catch blocks turn into the "EQ" default.
-            var customRegex = lastPipePos < withoutName.Length - 1 ? withoutName.Substring(lastPipePos + 1, withoutName.Length - 1) : "";
+            // operator are returned.
+            var customRegex = lastPipePos < withoutName.Length - 1 ? withoutName.Substring(lastPipePos + 1) : "";
             if (!String.IsNullOrWhiteSpace(customRegex))
             {
                 return new String[] { path, comparisonOp, customRegex };
