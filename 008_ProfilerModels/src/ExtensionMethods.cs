@@ -230,6 +230,7 @@ namespace Profiler.Models
                     // Times 0.3 and 0.1 give 75 and 25 percent.
                     itemSummary.Percentage = (float)Math.Round(100 * detailItem.time / totalMs, 1);
                 }
+                summary.Items.Add(itemSummary);
 
                 //pick the slowest item
                 if (summary.Slowest == null)

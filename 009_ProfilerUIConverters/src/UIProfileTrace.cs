@@ -139,7 +139,7 @@ namespace Profiler.UIConverters
             /// Not a data member, so the link back to the parent is dropped on serialization and
             /// cannot loop.
             /// </summary>
-            public UIFrame parent { get; set; }
+            public new UIFrame parent { get { return base.parent as UIFrame; } set { base.parent = value; } }
             [DataMember]
             public decimal tookMs { get; set; }
             [DataMember]
