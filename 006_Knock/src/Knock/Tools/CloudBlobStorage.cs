@@ -4,8 +4,9 @@ namespace Knock.Tools
 
     using log4net;
 
-    using Microsoft.WindowsAzure;
-    using Microsoft.WindowsAzure.StorageClient;
+    using Microsoft.WindowsAzure.Storage;
+    using Microsoft.WindowsAzure.Storage.Blob;
+    using Microsoft.WindowsAzure.Storage.Auth;
 
     using Newtonsoft.Json;
 
@@ -124,19 +125,33 @@ namespace Knock.Tools
 
         #region BLOB IO
 
+        // The storage location is an account name, for the cloud's HTTPS endpoints, or a blob
+        // endpoint URL whose path ends in the account name, for a local storage server.
+        private string AccountName
+        {
+            get { return _AzureStorageLocation.Substring(_AzureStorageLocation.LastIndexOf('/') + 1); }
+        }
+
+        private CloudStorageAccount StorageAccount(StorageCredentials credentials)
+        {
+            if (AccountName == _AzureStorageLocation)
+                return new CloudStorageAccount(credentials, true);
+            return new CloudStorageAccount(credentials, new Uri(_AzureStorageLocation), null, null, (Uri)null);
+        }
+
         public CloudBlob GetBlobStorage(string blobUri)
         {
             CloudBlobClient cloudBlobClient;
 
             var cloudStorageAccountFromClientId =
-                new StorageCredentialsAccountAndKey(_AzureStorageLocation, _AzureStorageKey);
+                new StorageCredentials(AccountName, _AzureStorageKey);
 
             // The second argument selects HTTPS endpoints.
             var cloudStorageAccount =
-                new CloudStorageAccount(cloudStorageAccountFromClientId, true);
+                StorageAccount(cloudStorageAccountFromClientId);
 
             cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
-            return cloudBlobClient.GetBlobReference(blobUri.ToString());
+            return new CloudBlob(new Uri(blobUri), cloudBlobClient.Credentials);
 
         }
 
@@ -148,7 +163,7 @@ namespace Knock.Tools
         {
             FileEx.TempFile tempFile;
 
-            using (BlobStream blobStream = blob.OpenRead())
+            using (Stream blobStream = blob.OpenRead())
             {
                 tempFile = EncryptAndCompressUtility.DecryptAndDecompress(blobStream, Key, IV);
                 blobStream.Close();
@@ -238,7 +253,7 @@ namespace Knock.Tools
             try
             {
 
-                CloudBlockBlob blob = new CloudBlockBlob(blobUrl);
+                CloudBlockBlob blob = new CloudBlockBlob(new Uri(blobUrl));
                 if (azureFileContentType != null)
                 {
                     blob.Properties.ContentType = azureFileContentType;
@@ -363,7 +378,7 @@ namespace Knock.Tools
                 if (metadata != null)
                 {
                     // Metadata goes out as a separate request after the content is committed.
-                    blob.Metadata.Add(metadata);
+                    foreach (string key in metadata) blob.Metadata.Add(key, metadata[key]);
                     blob.SetMetadata();
                 }
 
@@ -403,17 +418,17 @@ namespace Knock.Tools
                 CloudBlobClient cloudBlobClient;
 
                 var cloudStorageAccountFromClientId =
-                    new StorageCredentialsAccountAndKey(_AzureStorageLocation, _AzureStorageKey);
+                    new StorageCredentials(AccountName, _AzureStorageKey);
 
                 var cloudStorageAccount =
-                    new CloudStorageAccount(cloudStorageAccountFromClientId, true);
+                    StorageAccount(cloudStorageAccountFromClientId);
 
                 cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
 
                 CloudBlobContainer container = cloudBlobClient.GetContainerReference(_AzureContainerName);
                 // Each call creates the container if it is missing and forces it to private
                 // access.
-                container.CreateIfNotExist();
+                container.CreateIfNotExists();
 
                 var blobPermissions = container.GetPermissions();
                 blobPermissions.PublicAccess = BlobContainerPublicAccessType.Off;
@@ -515,7 +530,7 @@ namespace Knock.Tools
 
                 if (metadata != null)
                 {
-                    blob.Metadata.Add(metadata);
+                    foreach (string key in metadata) blob.Metadata.Add(key, metadata[key]);
                     blob.SetMetadata();
                 }
 
@@ -687,7 +702,7 @@ namespace Knock.Tools
             try
             {
 
-                CloudBlockBlob blob = new CloudBlockBlob(blobUrl);
+                CloudBlockBlob blob = new CloudBlockBlob(new Uri(blobUrl));
                 if (azureFileContentType != null)
                 {
                     blob.Properties.ContentType = azureFileContentType;
@@ -762,7 +777,7 @@ namespace Knock.Tools
 
                 if (metadata != null)
                 {
-                    blob.Metadata.Add(metadata);
+                    foreach (string key in metadata) blob.Metadata.Add(key, metadata[key]);
                     blob.SetMetadata();
                 }
 

@@ -54,7 +54,7 @@ namespace Knock.Tools
                 updateSource.Where(
                     mod =>
                     primaryCollection.FirstOrDefault(item => this.KeysAreEqual(item, mod)) == null).Select(
-                        mod => new CollectionItemChange<TData> { Item = mod, ChangeType = ItemDeltaType.Add });
+                        mod => new CollectionItemChange<TData> { Item = mod, ChangeType = ItemDeltaType.Added });
 
             changeSet.AddRange(newItems);
 
@@ -63,7 +63,7 @@ namespace Knock.Tools
                 primaryCollection.Where(
                     item =>
                     updateSource.FirstOrDefault(mod => this.KeysAreEqual(item, mod)) == null).Select(
-                        item => new CollectionItemChange<TData> { Item = item, ChangeType = ItemDeltaType.Remove });
+                        item => new CollectionItemChange<TData> { Item = item, ChangeType = ItemDeltaType.Deleted });
 
             changeSet.AddRange(deletedItems);
 
@@ -74,7 +74,7 @@ namespace Knock.Tools
                 TData mod = updateSource.FirstOrDefault(m => this.KeysAreEqual(item, m));
                 if (mod != null && !_dataComparer(item, mod))
                 {
-                    changeSet.Add(new CollectionItemChange<TData> { ChangeType = ItemDeltaType.Update, Item = mod });
+                    changeSet.Add(new CollectionItemChange<TData> { ChangeType = ItemDeltaType.Modified, Item = mod });
                 }
             }
 
@@ -175,7 +175,7 @@ namespace Knock.Tools
                 updateSource.Where(
                     mod =>
                         primaryCollection.FirstOrDefault(item => KeysAreEqual(item, mod)) == null)
-                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Add });
+                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Added });
 
             // This query is also deferred and reads primaryCollection when enumerated. At the
             // removal step it runs after the new items have been added. Those items still have no
@@ -184,7 +184,7 @@ namespace Knock.Tools
                 primaryCollection.Where(
                     item =>
                     updateSource.FirstOrDefault(mod => KeysAreEqual(item, mod)) == null).Select(
-                        item => new CollectionItemChange<TSource> { Item = item, ChangeType = ItemDeltaType.Remove });
+                        item => new CollectionItemChange<TSource> { Item = item, ChangeType = ItemDeltaType.Deleted });
 
             foreach (TSource item in primaryCollection)
             {
@@ -197,7 +197,7 @@ namespace Knock.Tools
                     // held elsewhere see the new values.
                     _dataMapper(item, mod);
 
-                    itemChanges.Add(new CollectionItemChange<TSource> { ChangeType = ItemDeltaType.Update, Item = item });
+                    itemChanges.Add(new CollectionItemChange<TSource> { ChangeType = ItemDeltaType.Modified, Item = item });
                 }
             }
 

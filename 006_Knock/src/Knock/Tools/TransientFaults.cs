@@ -77,7 +77,7 @@ namespace Knock.Tools
             {
                 // Read once, then cached for the life of the process. It defaults to off.
                 if (!_useFaultBlock.HasValue)
-                    _useFaultBlock = Configs.Current.GetBoolean("EnableTransientFaultHandling", defaultValue: false);
+                    _useFaultBlock = Configs.Current.GetBoolean("EnableTransientFaultHandling");
                 return _useFaultBlock.Value;
             }
         }
@@ -149,7 +149,7 @@ namespace Knock.Tools
                 {
                     // The connection string is replaced, so after a failover the connection stays
                     // pointed at the secondary.
-                    connection.ConnectionString = connectionPolicy.GetSecondaryConnection(readonlyIntent: true);
+                    connection.ConnectionString = connectionPolicy.GetSecondaryConnection(dueToConnectionFailure: true);
 
                     retryPolicy.ExecuteAction(connection.Open);
                 }
