@@ -103,7 +103,7 @@ namespace System
                 inputIndex = stackInput[stackIndex];
                 patternIndex = stackPattern[stackIndex--];
 
-                if (inputIndex == input.Length && patternIndex == pattern.Length)
+                if (inputIndex == input.Length && pattern.Substring(patternIndex).Trim(multipleWildcard).Length == 0)
                 // if all matches
                 {
                     isMatch = true; // matching

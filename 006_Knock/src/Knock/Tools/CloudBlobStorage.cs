@@ -69,7 +69,7 @@ namespace Knock.Tools
                     sw.Close();
                 }
 
-                uri = UploadDirect(azureUrl, "text/plain", tempFile, null, Key, IV,null, masks);
+                uri = UploadDirect(azureUrl, "text/plain", tempFile, null, Key, IV, progressHandler, masks);
             }
             catch (Exception ex)
             { 

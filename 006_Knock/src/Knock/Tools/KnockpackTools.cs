@@ -1053,7 +1053,7 @@ namespace Knock.Tools
                 chars[i] = buffer[index + i];
             }
 
-            WriteGeneric<char[]>(chars);
+            WriteGeneric(new string(chars));
         }
 
         public override void WriteLine(char[] buffer, int index, int count)
@@ -1067,7 +1067,7 @@ namespace Knock.Tools
                 chars[i] = buffer[index + i];
             }
 
-            WriteGeneric<char[]>(chars);
+            WriteGeneric(new string(chars));
         }
         #endregion
     }

@@ -9,7 +9,6 @@ namespace Knock.Tools {
     /// each error it inspects.
     /// </summary>
     internal class StackifyTransientStrategy : ITransientErrorDetectionStrategy {
-        private bool result;
         private static readonly ILog log = LogManager.GetLogger(typeof(StackifyTransientStrategy));
 
         /// <summary>
@@ -17,6 +16,7 @@ namespace Knock.Tools {
         /// other numbers are only logged. Non-SQL exceptions are not inspected.
         /// </summary>
         bool ITransientErrorDetectionStrategy.IsTransient(Exception ex) {
+            bool result = false;
             if (ex != null) {
                 if (ex is SqlException) {
                     foreach (SqlError err in (ex as SqlException).Errors) {
@@ -120,11 +120,11 @@ namespace Knock.Tools {
         /// Entries go out at Debug level, so they only appear when log4net is set to Debug.
         /// </summary>
         private void Log(string msg, Exception ex) {
-            log.Debug(string.Format("#Transient #SQLConnectionError: {0}", msg, ex));
+            log.Debug(string.Format("#Transient #SQLConnectionError: {0} {1}", msg, ex));
         }
 
         private void LogNonTransient(string msg, Exception ex) {
-            log.Debug(string.Format("#NonTransient #SQLConnectionError: {0}", msg, ex));
+            log.Debug(string.Format("#NonTransient #SQLConnectionError: {0} {1}", msg, ex));
         }
     }
 }
