@@ -284,18 +284,18 @@ namespace System
 
             // Normalise the query; normalize text markings into syntax markings
             var conditions = new string[]{
-                " is not ", 
-                " isn't ", 
-                " is like ", 
-                " isn't like ", 
                 " is not like ", 
+                " isn't like ", 
+                " is like ", 
+                " isn't ", 
+                " is not ", 
                 " is ", 
                 " not ", 
                 " and ",
                 " or ",
                 "+",
-                "!",
                 "!=",
+                "!",
                 "<>",
                 "=",
                 " like "
@@ -314,8 +314,8 @@ namespace System
                 ",",
                 ",",
                 "",
-                "-",
                 ":-",
+                "-",
                 ":-",
                 ":",
                 ":"

@@ -15,14 +15,14 @@ namespace Knock.Tools
         }
 
         /// <summary>
-        /// A matching element is skipped with its whole subtree, but true is still returned and the
-        /// reader sits on the node after it, which the caller sees as the current node.
+        /// A matching element is skipped with its whole subtree, and so is each matching element
+        /// right after it; true is still returned and the reader sits on the node after them.
         /// </summary>
         public override bool Read()
         {
             bool read = base.Read();
 
-            if (read && (LocalName == _filterNode) && (NamespaceURI == _filterNamespace))
+            while (read && (LocalName == _filterNode) && (NamespaceURI == _filterNamespace))
             {
                 Skip();
             }

@@ -168,16 +168,14 @@ namespace Knock.Tools
 
             List<CollectionItemChange<TSource>> itemChanges = new List<CollectionItemChange<TSource>>();
 
-            // This query is deferred. It is evaluated when itemChanges is filled and again when
-            // primaryCollection is extended, and each evaluation builds new items through the
-            // mapper.
+            // Evaluated once, so the items reported as added are the ones put into primaryCollection.
             var newItems =
                 updateSource.Where(
                     mod =>
                         primaryCollection.FirstOrDefault(item => KeysAreEqual(item, mod)) == null)
-                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Added });
+                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Added }).ToList();
 
-            // This query is also deferred and reads primaryCollection when enumerated. At the
+            // This query is deferred and reads primaryCollection when enumerated. At the
             // removal step it runs after the new items have been added. Those items still have no
             // match in the update source only if their keys are absent there.
             var deletedItems =
@@ -284,10 +282,10 @@ namespace Knock.Tools
         {
             //typical entry level snashot, snapshot entries are always 
             //less than production ready releases
-            if(version1.Contains("SNAPSHOT"))
+            if(version1.Contains("SNAPSHOT") && !version2.Contains("SNAPSHOT"))
                 return -1;
 
-            if (version2.Contains("SNAPSHOT"))
+            if (version2.Contains("SNAPSHOT") && !version1.Contains("SNAPSHOT"))
                 return 1;
 
             // check if a version has extra info like SNAPSHOT in the version, if so

@@ -28,10 +28,10 @@ namespace Knock.Tools
             }
             else if (username != null && username.Contains("@"))
             {
-                // For the "@" form the text before the sign is stored as the domain and the text
-                // after it as the user.
-                this._Domain = username.Substring(0, username.IndexOf("@")).Trim();
-                this._Username = username.Substring(username.IndexOf("@") + 1).Trim();
+                // For the "@" form the text before the sign is the user and the text after it the
+                // domain.
+                this._Username = username.Substring(0, username.IndexOf("@")).Trim();
+                this._Domain = username.Substring(username.IndexOf("@") + 1).Trim();
             }
             else
             {

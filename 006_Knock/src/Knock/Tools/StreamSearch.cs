@@ -41,6 +41,7 @@ namespace Knock.Tools
         {
             StringBuilder buffer = new StringBuilder();
             InitBuffer(buffer);
+            lastCountPosition = -1;
             Int64 iRC = 0;
             iRC += MatchBufferCount(buffer);
             // Stops when Position reaches Length. The stream must report a Length.
@@ -156,7 +157,7 @@ namespace Knock.Tools
                     patternMatched = _patterns[iLoop];
                     // Converts the match index into a stream offset: the window starts at Position
                     // minus its length.
-                    positionEnd = _stream.Position - builder.Length + m.Index + 1;
+                    positionEnd = _stream.Position - builder.Length + m.Index + m.Length;
                     break;
                 }
             }
