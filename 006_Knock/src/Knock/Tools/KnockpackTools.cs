@@ -54,7 +54,7 @@ namespace Knock.Tools
                 updateSource.Where(
                     mod =>
                     primaryCollection.FirstOrDefault(item => this.KeysAreEqual(item, mod)) == null).Select(
-                        mod => new CollectionItemChange<TData> { Item = mod, ChangeType = ItemDeltaType.Add });
+                        mod => new CollectionItemChange<TData> { Item = mod, ChangeType = ItemDeltaType.Added });
 
             changeSet.AddRange(newItems);
 
@@ -63,7 +63,7 @@ namespace Knock.Tools
                 primaryCollection.Where(
                     item =>
                     updateSource.FirstOrDefault(mod => this.KeysAreEqual(item, mod)) == null).Select(
-                        item => new CollectionItemChange<TData> { Item = item, ChangeType = ItemDeltaType.Remove });
+                        item => new CollectionItemChange<TData> { Item = item, ChangeType = ItemDeltaType.Deleted });
 
             changeSet.AddRange(deletedItems);
 
@@ -74,7 +74,7 @@ namespace Knock.Tools
                 TData mod = updateSource.FirstOrDefault(m => this.KeysAreEqual(item, m));
                 if (mod != null && !_dataComparer(item, mod))
                 {
-                    changeSet.Add(new CollectionItemChange<TData> { ChangeType = ItemDeltaType.Update, Item = mod });
+                    changeSet.Add(new CollectionItemChange<TData> { ChangeType = ItemDeltaType.Modified, Item = mod });
                 }
             }
 
@@ -168,23 +168,21 @@ namespace Knock.Tools
 
             List<CollectionItemChange<TSource>> itemChanges = new List<CollectionItemChange<TSource>>();
 
-            // This query is deferred. It is evaluated when itemChanges is filled and again when
-            // primaryCollection is extended, and each evaluation builds new items through the
-            // mapper.
+            // Evaluated once, so the items reported as added are the ones put into primaryCollection.
             var newItems =
                 updateSource.Where(
                     mod =>
                         primaryCollection.FirstOrDefault(item => KeysAreEqual(item, mod)) == null)
-                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Add });
+                    .Select(mod => new CollectionItemChange<TSource> { Item = this.NewItemMapper(mod), ChangeType = ItemDeltaType.Added }).ToList();
 
-            // This query is also deferred and reads primaryCollection when enumerated. At the
+            // This query is deferred and reads primaryCollection when enumerated. At the
             // removal step it runs after the new items have been added. Those items still have no
             // match in the update source only if their keys are absent there.
             var deletedItems =
                 primaryCollection.Where(
                     item =>
                     updateSource.FirstOrDefault(mod => KeysAreEqual(item, mod)) == null).Select(
-                        item => new CollectionItemChange<TSource> { Item = item, ChangeType = ItemDeltaType.Remove });
+                        item => new CollectionItemChange<TSource> { Item = item, ChangeType = ItemDeltaType.Deleted });
 
             foreach (TSource item in primaryCollection)
             {
@@ -197,7 +195,7 @@ namespace Knock.Tools
                     // held elsewhere see the new values.
                     _dataMapper(item, mod);
 
-                    itemChanges.Add(new CollectionItemChange<TSource> { ChangeType = ItemDeltaType.Update, Item = item });
+                    itemChanges.Add(new CollectionItemChange<TSource> { ChangeType = ItemDeltaType.Modified, Item = item });
                 }
             }
 
@@ -284,10 +282,10 @@ namespace Knock.Tools
         {
             //typical entry level snashot, snapshot entries are always 
             //less than production ready releases
-            if(version1.Contains("SNAPSHOT"))
+            if(version1.Contains("SNAPSHOT") && !version2.Contains("SNAPSHOT"))
                 return -1;
 
-            if (version2.Contains("SNAPSHOT"))
+            if (version2.Contains("SNAPSHOT") && !version1.Contains("SNAPSHOT"))
                 return 1;
 
             // check if a version has extra info like SNAPSHOT in the version, if so
@@ -1053,7 +1051,7 @@ namespace Knock.Tools
                 chars[i] = buffer[index + i];
             }
 
-            WriteGeneric<char[]>(chars);
+            WriteGeneric(new string(chars));
         }
 
         public override void WriteLine(char[] buffer, int index, int count)
@@ -1067,7 +1065,7 @@ namespace Knock.Tools
                 chars[i] = buffer[index + i];
             }
 
-            WriteGeneric<char[]>(chars);
+            WriteGeneric(new string(chars));
         }
         #endregion
     }
