@@ -98,7 +98,7 @@ namespace Microsoft.AspNet.SignalR
     {
         static readonly ConcurrentDictionary<string, Connection> all = new ConcurrentDictionary<string, Connection>();
         static readonly ConcurrentDictionary<string, Type> hubs = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-        static Timer sweeper;
+        static readonly Timer sweeper = new Timer(_ => Sweep(), null, 1000, 1000);
 
         public static TimeSpan DisconnectTimeout => GlobalHost.Configuration.DisconnectTimeout;
         public static TimeSpan KeepAlive => TimeSpan.FromTicks(DisconnectTimeout.Ticks / 3);
@@ -111,10 +111,7 @@ namespace Microsoft.AspNet.SignalR
 
         public static Connection Add(string id, IEnumerable<string> hubNames)
         {
-            var connection = all.GetOrAdd(id, _ => new Connection(id, hubNames));
-            if (sweeper == null)
-                sweeper = new Timer(_ => Sweep(), null, 1000, 1000);
-            return connection;
+            return all.GetOrAdd(id, _ => new Connection(id, hubNames));
         }
 
         /// <summary>Disconnects the connections whose transport has been gone longer than the timeout.</summary>

@@ -27,7 +27,6 @@ namespace Owin
 
     sealed class HubRequest
     {
-        static readonly TimeSpan PollTimeout = TimeSpan.FromSeconds(110);
         readonly HttpListenerContext context;
         readonly string path, pathBase;
         readonly CancellationToken stopping;
@@ -85,7 +84,7 @@ namespace Owin
                 ["ConnectionId"] = id,
                 ["KeepAliveTimeout"] = Connections.KeepAlive.TotalSeconds * 2,
                 ["DisconnectTimeout"] = Connections.DisconnectTimeout.TotalSeconds,
-                ["ConnectionTimeout"] = PollTimeout.TotalSeconds,
+                ["ConnectionTimeout"] = Connections.KeepAlive.TotalSeconds,
                 ["TryWebSockets"] = false,
                 ["ProtocolVersion"] = Query("clientProtocol") ?? "1.5",
                 ["TransportConnectTimeout"] = 5.0,
@@ -101,19 +100,19 @@ namespace Owin
         {
             var init = Batch(cursor, new JObject[0]);
             init["S"] = 1;
-            connection.Detach(null);
             await Json(init);
             Connections.Raise(connection, hub => hub.OnConnected());
         }
 
-        /// <summary>Holds the request until messages come after the cursor, the connection ends or the poll times out.</summary>
+        /// <summary>Holds the request until messages come after the cursor, the connection ends or a keep-alive
+        /// interval passes (short, so that a client that is gone is noticed within the disconnect timeout).</summary>
         async Task Poll(Connection connection, long cursor, bool reconnect)
         {
             object me = new object();
             connection.Attach(me);
             if (reconnect)
                 Connections.Raise(connection, hub => hub.OnReconnected());
-            var until = DateTime.UtcNow + PollTimeout;
+            var until = DateTime.UtcNow + Connections.KeepAlive;
             try
             {
                 while (true)
@@ -208,7 +207,7 @@ namespace Owin
                     throw new InvalidOperationException("'" + hubName + "' Hub could not be resolved.");
                 MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .FirstOrDefault(m => m.Name.Equals(methodName, StringComparison.OrdinalIgnoreCase)
-                        && m.DeclaringType != typeof(Hub) && m.DeclaringType != typeof(object) && m.GetParameters().Length == args.Count);
+                        && m.GetBaseDefinition().DeclaringType != typeof(Hub) && m.DeclaringType != typeof(object) && m.GetParameters().Length == args.Count);
                 if (method == null)
                     throw new InvalidOperationException("'" + methodName + "' method could not be resolved on hub '" + hubName + "'.");
                 object[] values = method.GetParameters().Select((p, i) => args[i].ToObject(p.ParameterType)).ToArray();
