@@ -32,7 +32,6 @@ namespace Owin
                             message.Content?.Headers.TryAddWithoutValidation(name, values);
                     }
                     message.Properties[HttpPropertyKeys.IsLocalKey] = new Lazy<bool>(() => request.IsLocal);
-                    message.Properties["MS_ClientIP"] = request.RemoteEndPoint?.Address.ToString();
 
                     var token = (CancellationToken)env[Env.CallCancelled];
                     using (HttpResponseMessage answer = await invoker.SendAsync(message, token))
