@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CLRProfiler;
+using Encryption = Knock.Tools.Encryption;
 using DevDash.Models;
 using DevDash.PelleVik;
 using Newtonsoft.Json;
@@ -46,8 +47,8 @@ namespace DevDash
           accountData.DemoMode = true;
           if (accountData.UserLicense != (short)LicenseType.Premium)
           {
-            accountData.DeviceLicense = (short)LicenseType.Basic;
-            accountData.UserLicense = (short)LicenseType.Basic;
+            accountData.DeviceLicense = (short)LicenseType.Standard;
+            accountData.UserLicense = (short)LicenseType.Standard;
           }
           accountData.FunctionType = (int) AvailableFunctionType.Dev;
         }
@@ -140,7 +141,7 @@ namespace DevDash
       // file.
       _accountSettings = data;
       SettingsManager.RefreshSettings();
-      PrefixEventManager.SignalR_Client.Invoke()
+      PrefixEventManager.SignalR_Client.Invoke(null)
         .isRegistered(
           new AccountInfo
           {
@@ -159,7 +160,7 @@ namespace DevDash
       data.UserLicense = (short)license;
       data.DeviceLicense = (short)license;
       SetAccountInfo(data);
-      PrefixEventManager.SignalR_Client.Invoke()
+      PrefixEventManager.SignalR_Client.Invoke(null)
         .isRegistered(
           data.GetLicenseType(),
           data.GetFunctionType(),
@@ -173,7 +174,7 @@ namespace DevDash
       // Only the device license changes; the user license keeps its value.
       data.DeviceLicense = (short)license;
       SetAccountInfo(data);
-      PrefixEventManager.SignalR_Client.Invoke()
+      PrefixEventManager.SignalR_Client.Invoke(null)
         .isRegistered(
           new AccountInfo
           {
@@ -216,7 +217,7 @@ namespace DevDash
               SetLicense(LicenseType.Degraded);
               DataManager.SendToastMessage("Your Premium license has expired, please upgrade", ToastLevel.Warning);
               break;
-            case LicenseType.Trial:
+            case LicenseType.PremiumTrial:
               SetLicense(LicenseType.Degraded);
               DataManager.SendToastMessage("Your Trial has lapsed, please upgrade", ToastLevel.Warning);
               break;

@@ -79,7 +79,7 @@ namespace DevDash
             // Demo and Trial are counted as premium.
             var licenseType = AccountManager.GetAccountInfo().GetLicenseType();
             return licenseType == Profiler.Models.LicenseType.Premium 
-                || licenseType == Profiler.Models.LicenseType.Trial
+                || licenseType == Profiler.Models.LicenseType.PremiumTrial
                 || licenseType == Profiler.Models.LicenseType.Demo;
         }
     }

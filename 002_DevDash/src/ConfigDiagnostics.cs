@@ -1,5 +1,4 @@
 using CLRProfiler;
-using GlobalResources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Profiler.Models;

@@ -181,7 +181,7 @@ namespace DevDash
             {
                 // Device license takes priority over user license, and a null account or license
                 // means Free. Values below Free are raised to Free.
-                return (LicenseType)(Math.Max(data?.DeviceLicense ?? data?.UserLicense ?? (short)LicenseType.Free, (short)LicenseType.Free));
+                return (LicenseType)(Math.Max(data?.DeviceLicense ?? data?.UserLicense ?? (short)LicenseType.Standard, (short)LicenseType.Standard));
             }
 
         }

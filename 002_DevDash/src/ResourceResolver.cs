@@ -11,17 +11,5 @@ namespace DevDash
 	{
 		string Resolve(UriBuilder uri);
 	}
-	/// <summary>
-	/// "bucket" of resources that can be resolved
-	/// </summary>
-	public enum ResourceType
-	{
-		/// <summary>
-		/// Numbers start at 1, so 0 means no bucket was set.
-		/// </summary>
-		Suggestions = 1,
-		TraceListBanners = 2,
-		MarketingTraceOpenedPopup = 3
-	}
 	
 }

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using DevDash.Models;
-using DevDash.Models.Configs;
-using DevDash.Profiling.Updater;
 using PrileRix.Core;
 using StackifyLib;
 using System;

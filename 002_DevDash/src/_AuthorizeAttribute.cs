@@ -42,7 +42,7 @@ namespace DevDash
         {
             Profiler.Models.LicenseType license = AccountManager.GetAccountInfo().GetLicenseType();
 
-            return license == Profiler.Models.LicenseType.Premium || license == Profiler.Models.LicenseType.Enterprise || license == Profiler.Models.LicenseType.Demonstration;
+            return license == Profiler.Models.LicenseType.Premium || license == Profiler.Models.LicenseType.Enterprise || license == Profiler.Models.LicenseType.Demo;
         }
 
         protected override void HandleUnauthorizedRequest(HttpActionContext actionContext)
@@ -62,7 +62,7 @@ namespace DevDash
         protected override bool IsAuthorized(HttpActionContext actionContext)
         {
             // Allows every licence except Demonstration.
-            return AccountManager.GetAccountInfo().GetLicenseType() != Profiler.Models.LicenseType.Demonstration;
+            return AccountManager.GetAccountInfo().GetLicenseType() != Profiler.Models.LicenseType.Demo;
         }
 
         protected override void HandleUnauthorizedRequest(HttpActionContext actionContext)

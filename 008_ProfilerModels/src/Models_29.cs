@@ -21,6 +21,7 @@ namespace Profiler.Models
 		None = 0,
 		PremiumTrialEligible = 1,
 		NeedEmailVerification = 2,
+		Dev = 4,
 	}
 	/// <summary>
 	/// Values are set explicitly, so enums serialized as numbers stay stable if members are
@@ -33,5 +34,7 @@ namespace Profiler.Models
 		Standard = 2,
 		PremiumTrial = 3,
 		Premium = 4,
+		Degraded = 5,
+		Enterprise = 6,
 	}
 }

@@ -115,6 +115,10 @@ namespace DevDash.Controllers
 			{
 				return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
 			}
+			catch (DirectoryNotFoundException)
+			{
+				return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
+			}
 			catch (Exception ex)
 			{
 				Log.Error(ex);

@@ -1,4 +1,5 @@
 using System;
+using StackifyApi = DevDash.PelleVik;
 
 namespace  DevDash.Models
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Encryption = Knock.Tools.Encryption;
 using Profiler.UIConverters;
 using Newtonsoft.Json;
 using Profiler.Models;

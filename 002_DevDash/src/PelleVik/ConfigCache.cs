@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using DevDash.Models;
-using DiskCache = StackifyLib.cache.DiskCache<System.Collections.Generic.List<DevDash.Models.ConfigMap>>;
-using DiskCacheConfig = StackifyLib.cache.DiskCacheConfig;
+using DiskCache = DevDash.DiskCache<System.Collections.Generic.List<DevDash.Models.ConfigMap>>;
 
 namespace DevDash.PelleVik
 {
