@@ -26,16 +26,17 @@ namespace DevDash
         public static DashSettings DashSettings { get; private set; } = new DashSettings();
 
         /// <summary>
-        /// Reads stackify.ini again, creating it with the defaults and a new device id when it is
-        /// missing.
+        /// Reads stackify.ini again, creating it with the default port when it is missing, and
+        /// giving it a new device id when it has none.
         /// </summary>
         public static void RefreshSettings()
         {
             var ini = new IniParser(IniFile);
             if (!File.Exists(IniFile))
-            {
                 ini.AddSetting(Section, "Port", PrefixConstants.DefaultClientPort.ToString());
-                ini.AddSetting(Section, "DeviceID", Knock.Tools.Encryption.Encrypt(Guid.NewGuid().ToString(), EncKey, EncIV));
+            if (ini.GetSetting(Section, "DeviceID") == null)
+            {
+                ini.AddSetting(Section, "DeviceID", NewDeviceId());
                 ini.SaveSettings();
             }
 
@@ -74,7 +75,7 @@ namespace DevDash
                 return;
 
             var ini = new IniParser(IniFile);
-            ini.AddSetting(Section, "DeviceID", Knock.Tools.Encryption.Encrypt(Guid.NewGuid().ToString(), EncKey, EncIV));
+            ini.AddSetting(Section, "DeviceID", NewDeviceId());
             ini.SaveSettings();
             RefreshSettings();
         }
@@ -85,6 +86,11 @@ namespace DevDash
         public static bool IsDotNetProfilerConfigured()
         {
             return DashSettings.ProfileDotnet;
+        }
+
+        private static string NewDeviceId()
+        {
+            return Knock.Tools.Encryption.Encrypt(Guid.NewGuid().ToString(), EncKey, EncIV);
         }
 
         private static int GetInt(IniParser ini, string key, int defaultValue)

@@ -1,4 +1,4 @@
-// Stand-in for the vendor's logging and tracing library (StackifyLib), which can't be used here:
+// Stand-in for the vendor's own logging and tracing library, which can't be used here:
 // only the members the dashboard calls. ProfileTracer runs the traced action; MimeMapping hands on
 // to the framework's MIME table.
 using System;
