@@ -12,7 +12,7 @@ namespace Monitors.DAL
     public class BelnoniaDBContext : DbContext
     {
         public BelnoniaDBContext()
-            : base("metadata=res://*/BelnoniaDB.csdl|res://*/BelnoniaDB.ssdl|res://*/BelnoniaDB.msl;provider=System.Data.SqlServerCe.4.0;provider connection string=\"data source=|DataDirectory|\\belnonia.sdf;Password=YOUR_DB_PASSWORD\"")
+            : base("metadata=res://*/BelnoniaDB.csdl|res://*/BelnoniaDB.ssdl|res://*/BelnoniaDB.msl;provider=System.Data.SQLite.EF6;provider connection string=\"data source=|DataDirectory|belnonia.db\"")
         {
         }
     

@@ -13,6 +13,7 @@ namespace Monitors.DAL
     /// </summary>
     public class BelnoniaVersionInfo
     {
+        public int BelnoniaVersionInfoID { get; set; }
         public string DBVersion { get; set; }
         public string MonSvcVersion { get; set; }
         public string HealthSvcVersion { get; set; }

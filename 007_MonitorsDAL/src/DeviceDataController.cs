@@ -1,8 +1,5 @@
 using AgentDataContracts;
-using DiskMonitor;
 using log4net;
-using Monitors.Entity;
-using NicMonitor;
 using PrileRix.Core;
 using PrileRix.Core.Models;
 using System;
@@ -16,7 +13,7 @@ namespace Monitors.DAL
     /// Persists and reads the agent's local snapshot of host inventory (drives, NICs, services,
     /// tasks, applications, web apps, pools, processes, sites, config files, log locations, log
     /// collectors, transaction settings) and the SQL query cache. Every method opens its own
-    /// StackifyDBContext and disposes it before returning. Services, applications, web apps and
+    /// BelnoniaDBContext and disposes it before returning. Services, applications, web apps and
     /// transaction settings are also held in static in-memory lists shared by all instances, and
     /// those lists feed ProfilerSettings.
     /// </summary>
@@ -45,7 +42,7 @@ namespace Monitors.DAL
         /// </summary>
         public static void Init()
         {
-            using(var ctx = new StackifyDBContext())
+            using(var ctx = new BelnoniaDBContext())
             {
                 var list = ctx.AgentConfig.ToList();
             }
@@ -59,7 +56,7 @@ namespace Monitors.DAL
         {
             try
             {
-                using (var ctx = new StackifyDBContext())
+                using (var ctx = new BelnoniaDBContext())
                 {
                     // The cutoff is passed as a {0} parameter rather than concatenated, so the
                     // date format never depends on the culture. UTC matches the UTC stamp written
@@ -84,7 +81,7 @@ namespace Monitors.DAL
             {
                 // The cutoff is computed outside the query so that EF sends it as a parameter.
                 var cutoff = DateTime.UtcNow.AddDays(-1);
-                using (var ctx = new StackifyDBContext())
+                using (var ctx = new BelnoniaDBContext())
                 {
                     return ctx.SqlQueryCache.Where(dev => dev.Hash == hash && dev.LastUpdated > cutoff).Select(dev => dev.Hash).Any();
                 }
@@ -106,7 +103,7 @@ namespace Monitors.DAL
         {
             try
             {
-                using (var ctx = new StackifyDBContext())
+                using (var ctx = new BelnoniaDBContext())
                 {
                     // Only the first row with a matching hash is updated. Any duplicate rows are
                     // left as they are.
@@ -148,7 +145,7 @@ namespace Monitors.DAL
         /// </summary>
         public List<DeviceDriveInfo> GetDeviceDriveInfo(int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var drives =
                     ctx.ClientDeviceDrive.Select(
@@ -171,7 +168,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceDriveInfo(List<DeviceDriveInfo> drives, int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceDrives =
               drives.Where(drive => drive.ClientDeviceID == deviceId).Select(
@@ -204,7 +201,7 @@ namespace Monitors.DAL
         /// </summary>
         public List<DeviceNICInfo> GetDeviceNicInfo(int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceNICs =
               ctx.ClientDeviceNIC.Select(
@@ -234,7 +231,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceNicInfo(List<DeviceNICInfo> NICs, int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceNICs =
               NICs.Where(NIC => NIC.ClientDeviceID == deviceId).Select(
@@ -286,7 +283,7 @@ namespace Monitors.DAL
 
             // The read happens outside the lock, so two callers can both load from the database.
             // The last one to finish sets the cache.
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceServices =
               ctx.ClientDeviceService.Select(
@@ -379,7 +376,7 @@ namespace Monitors.DAL
 
             try
             {
-                using (var ctx = new StackifyDBContext())
+                using (var ctx = new BelnoniaDBContext())
                 {
                     // Only services whose ClientDeviceID matches deviceId are stored, but the
                     // cache above keeps the full list.
@@ -428,7 +425,7 @@ namespace Monitors.DAL
         public List<DeviceTaskInfo> GetDeviceTasks(int deviceId)
         {
             DateTime zero = SqlDateTime.MinValue.Value;
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceTasks =
                     ctx.ClientDeviceTask.ToList().Select(
@@ -462,7 +459,7 @@ namespace Monitors.DAL
         {
             try
             {
-                using (var ctx = new StackifyDBContext())
+                using (var ctx = new BelnoniaDBContext())
                 {
                     var ClientDeviceTasks =
                      tasks.Where(task => task.ClientDeviceID == deviceId).Select(
@@ -513,7 +510,7 @@ namespace Monitors.DAL
                 _CachedDeviceApps = applications;
             }
 
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var oldEntries = ctx.ClientDeviceApplication;
                 ctx.ClientDeviceApplication.RemoveRange(oldEntries);
@@ -555,7 +552,7 @@ namespace Monitors.DAL
                 }
             }
 
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var list = ctx.ClientDeviceApplication.ToList();
 
@@ -584,7 +581,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceApplicationLogLocationInfo(int clientDeviceApplicationId, List<ClientDeviceApplicationLogLocation> ApplicationLogLocations)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var oldEntries = ctx.ClientDeviceApplicationLogLocation.Where(l => l.ClientDeviceApplicationID == clientDeviceApplicationId);
                 ctx.ClientDeviceApplicationLogLocation.RemoveRange(oldEntries);
@@ -595,7 +592,7 @@ namespace Monitors.DAL
 
         public List<ClientDeviceApplicationLogLocation> GetDeviceApplicationLogLocations(int clientDeviceApplicationId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 return ctx.ClientDeviceApplicationLogLocation.Where(l => l.ClientDeviceApplicationID == clientDeviceApplicationId).ToList();
             }
@@ -614,7 +611,7 @@ namespace Monitors.DAL
                     return _CachedTransactionSettings;
                 }
             }
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var records = ctx.TransactionSetting.Select(x =>  new PrileRix.Core.Models.TransactionSetting() {
                     ApdexTarget = x.ApdexTarget,
@@ -656,7 +653,7 @@ namespace Monitors.DAL
                 }
             }
 
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebApps =
                   ctx.ClientDeviceWebApp.Select(
@@ -768,7 +765,7 @@ namespace Monitors.DAL
         /// </summary>
         public List<ClientDeviceLogCollector> GetLogCollectors()
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {                
                 return ctx.ClientDeviceLogCollector.ToList();
             }
@@ -781,7 +778,7 @@ namespace Monitors.DAL
         /// </summary>
         public static void PutTransactionSettings(List<TransactionSetting> records)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var oldEntries = ctx.TransactionSetting.ToList();
                 ctx.TransactionSetting.RemoveRange(oldEntries);
@@ -815,7 +812,7 @@ namespace Monitors.DAL
         {
             var cachedids = records.Select(x => x.ClientDeviceLogCollectorID).ToList();
             bool changed = false;
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var oldEntries = ctx.ClientDeviceLogCollector.ToList();
                 List<ClientDeviceLogCollector> oldEntriesToRemove = new List<ClientDeviceLogCollector>();
@@ -897,7 +894,7 @@ namespace Monitors.DAL
 
             log.Debug("Saving PutDeviceWebAppInfo " + WebApps.Count.ToString() + " records");
 
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebApps =
                   WebApps.Where(app => app.ClientDeviceID == deviceId)
@@ -950,7 +947,7 @@ namespace Monitors.DAL
         /// </summary>
         public List<DeviceWebAppPoolInfo> GetDeviceWebAppPools(int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebAppPools =
               ctx.ClientDeviceWebAppPool.ToList().Select(
@@ -975,7 +972,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceWebAppPoolInfo(List<DeviceWebAppPoolInfo> appPools, int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebAppPools =
               appPools.Where(pool => pool.ClientDeviceID == deviceId).Select(
@@ -1009,7 +1006,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceProcessInfo(List<DeviceProcessInfo> Processes, int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceProcesss = Processes.Where(Process => Process.ClientDeviceID == deviceId).Select(
                       Process =>
@@ -1035,7 +1032,7 @@ namespace Monitors.DAL
 
         public List<DeviceProcessInfo> GetDeviceProcesses(int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceProcesss =
               ctx.ClientDeviceProcess.Where(
@@ -1062,7 +1059,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceWebsiteInfo(List<ClientDeviceWebsite> Websites, int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebsites = Websites.Where(Website => Website.ClientDeviceID == deviceId).Select(
                       Website =>
@@ -1086,7 +1083,7 @@ namespace Monitors.DAL
 
         public List<ClientDeviceWebsite> GetDeviceWebsites(int deviceId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var ClientDeviceWebsites = ctx.ClientDeviceWebsite.Where(Website => Website.ClientDeviceID == deviceId).Select(
                   Website =>
@@ -1112,7 +1109,7 @@ namespace Monitors.DAL
         /// </summary>
         public void PutDeviceApplicationConfigFile(int clientDeviceApplicationId, List<ClientDeviceApplicationConfigFile> configFiles)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 var oldEntries = ctx.ClientDeviceApplicationConfigFile.Where(cfg => cfg.ClientDeviceApplicationID == clientDeviceApplicationId);
                 ctx.ClientDeviceApplicationConfigFile.RemoveRange(oldEntries);
@@ -1123,7 +1120,7 @@ namespace Monitors.DAL
 
         public List<ClientDeviceApplicationConfigFile> GetDeviceApplicationConfigFiles(int clientDeviceApplicationId)
         {
-            using (var ctx = new StackifyDBContext())
+            using (var ctx = new BelnoniaDBContext())
             {
                 return ctx.ClientDeviceApplicationConfigFile.Where(cfg => cfg.ClientDeviceApplicationID == clientDeviceApplicationId).ToList();
             }

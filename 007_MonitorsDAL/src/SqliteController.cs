@@ -177,7 +177,7 @@ namespace Monitors.DAL
         /// Update the local DB with new information
         /// </summary>
         /// <param name="agentConfig"></param>
-        public bool UpdateAgentConfig(AgentInfo agentConfig)
+        public bool UpdateAgentConfig(Models.AgentInfo agentConfig)
         {
             bool isNew = false;
 
