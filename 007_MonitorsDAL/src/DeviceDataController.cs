@@ -120,8 +120,8 @@ namespace Monitors.DAL
                     }
                     else
                     {
-                        // A new item is added as given, so its LastUpdated must already be set by
-                        // the caller.
+                        // A new item is added as given, stamped now unless the caller set LastUpdated.
+                        item.LastUpdated ??= DateTime.UtcNow;
                         ctx.SqlQueryCache.Add(item);
                     }
 
@@ -678,7 +678,9 @@ namespace Monitors.DAL
                           Z02_DiscoveryStateID = (short?)app.DiscoveryStateID,
                           ApdexTarget = app.ApdexTarget,
                           AppName_ResourceGroupID = app.AppName_ResourceGroupID,
-                          AppEnv_ResourceGroupID = app.AppEnv_ResourceGroupID
+                          AppEnv_ResourceGroupID = app.AppEnv_ResourceGroupID,
+                          CollectFullSQLQuery = app.CollectFullSQLQuery,
+                          ReportSqlQueryOption = app.ReportSqlQueryOption
                       }).ToList();
 
                 lock (_CachedWebAppsLock)

@@ -1,10 +1,14 @@
 using System;
+using System.Data.Common;
 using System.Data.Entity;
 using System.Data.Entity.Core.Common;
+using System.Data.Entity.Infrastructure;
+using System.Data.Entity.Infrastructure.Interception;
 using System.Data.SQLite;
 using System.Data.SQLite.EF6;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Monitors.DAL
 {
@@ -22,10 +26,33 @@ namespace Monitors.DAL
             var services = (DbProviderServices)SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices));
             SetProviderServices("System.Data.SQLite", services);
             SetProviderServices("System.Data.SQLite.EF6", services);
-            // The store's SQL calls ISNULL(a, b), which SQLite lacks; every connection gets it.
-            SQLiteFunction.RegisterFunction("ISNULL", 2, FunctionType.Scalar, null,
-                (SQLiteInvokeDelegate)((name, args) => args[0] is DBNull ? args[1] : args[0]), null);
+            SetProviderFactoryResolver(new SQLiteFactoryResolver());
+            AddInterceptor(new IsNullAsIfNull());
             SetDatabaseInitializer(new CreateTablesInNewFile());
+        }
+
+        /// <summary>
+        /// The .NET Standard build of System.Data.SQLite that loads here does not report its factory
+        /// from a connection, so Entity Framework is told it.
+        /// </summary>
+        private class SQLiteFactoryResolver : IDbProviderFactoryResolver
+        {
+            public DbProviderFactory ResolveProviderFactory(DbConnection connection)
+            {
+                return connection is SQLiteConnection ? SQLiteFactory.Instance : DbProviderFactories.GetFactory(connection);
+            }
+        }
+
+        /// <summary>
+        /// The store's SQL calls ISNULL(a, b). In SQLite ISNULL is a keyword (the postfix "a ISNULL"),
+        /// so no function of that name can be called unquoted; SQLite's IFNULL(a, b) does the same.
+        /// </summary>
+        private class IsNullAsIfNull : DbCommandInterceptor
+        {
+            public override void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext<int> interceptionContext)
+            {
+                command.CommandText = Regex.Replace(command.CommandText, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
+            }
         }
 
         /// <summary>

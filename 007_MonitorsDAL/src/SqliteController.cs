@@ -546,10 +546,10 @@ namespace Monitors.DAL
                 {
                     ClientDeviceTaskID = d.ClientDeviceTaskID,
                     CreatorProcessID = d.CreatorProcessID == null ? null : (int?)d.CreatorProcessID,
-                    LastRun = d.LastRun,
+                    LastRun = DateTime.MinValue == d.LastRun ? System.Data.SqlTypes.SqlDateTime.MinValue.Value : d.LastRun,
                     LastTaskResult = d.LastTaskResult,
                     Name = d.Name,
-                    NextRun = d.NextRun,
+                    NextRun = DateTime.MinValue == d.NextRun ? System.Data.SqlTypes.SqlDateTime.MinValue.Value : d.NextRun,
                     path = d.Path,
                     State = d.State,
                     TaskIdentity = d.TaskIdentity
@@ -611,8 +611,8 @@ namespace Monitors.DAL
                     FrameworkVersion = d.FrameworkVersion,
                     IdentityAccount = d.IdentityAccount,
                     Status = d.Status,
-                    WebAppCount = (short)d.WebAppCount.Value,
-                    WorkerProcesses = (short)d.WorkerProcesses.Value
+                    WebAppCount = (short?)d.WebAppCount,
+                    WorkerProcesses = (short?)d.WorkerProcesses
                 });
                 db.ClientDeviceWebAppPool.RemoveRange(db.ClientDeviceWebAppPool);
                 db.ClientDeviceWebAppPool.AddRange(webPools);
@@ -685,6 +685,7 @@ namespace Monitors.DAL
                     result =>
                         new MonitorResultQueue
                         {
+                            MonitorResultQueueGuid = Guid.NewGuid(),
                             AlertData = result.AlertDiagnosticXml,
                             CheckFinished = result.CheckFinished.DateTime,
                             CheckStarted = result.CheckStarted.DateTime,
@@ -785,7 +786,7 @@ namespace Monitors.DAL
                 Count = 1,
                 ExceptionMessage = r.x.ExceptionText,
                 GroupMonitorID = r.y != null ? r.y.Z01_GroupMonitorID ?? 0 : 0,
-                IntervalSeconds = r.y != null ? (short?)r.y.SimpleScheduleSeconds : (short)1,
+                IntervalSeconds = r.y != null ? r.y.SimpleScheduleSeconds : (short)1,
                 MonitorConfig = r.y == null ? null : AgentDataContracts.MonitorResult2.GetMonitorConfigIfNeededForResult(r.y.MonitorConfig, r.y.MonitorTypeID),
                 MonitorTypeId = r.y == null ? null : (int?)r.y.MonitorTypeID,
                 NextCheck = new DateTime(r.x.NextCheck.Ticks, DateTimeKind.Utc),
@@ -806,7 +807,7 @@ namespace Monitors.DAL
             using (var db = new BelnoniaDBContext())
             {
                 var items =
-                    db.MonitorResultQueue.OrderBy(q => q.UploadRetryCount).OrderByDescending(x => x.CheckStarted).Where(q => q.DiscontinueUploadAttempts ==
+                    db.MonitorResultQueue.OrderBy(q => q.UploadRetryCount).ThenByDescending(x => x.CheckStarted).Where(q => q.DiscontinueUploadAttempts ==
                                                                                                    false);
                 //set the limit if present
                 if (limit.HasValue)
@@ -917,7 +918,7 @@ namespace Monitors.DAL
             using (var db = new BelnoniaDBContext())
             {
                 //remove rows that cannot be sent due to being to old or more than 3 retries that did not succeed
-                db.Database.ExecuteSqlCommand("DELETE FROM MonitorResultQueue WHERE CheckStarted < {0} OR DiscontinueUploadAttempts = 1", DateTime.UtcNow.AddMinutes(15));
+                db.Database.ExecuteSqlCommand("DELETE FROM MonitorResultQueue WHERE CheckStarted < {0} OR DiscontinueUploadAttempts = 1", DateTime.UtcNow.AddMinutes(-15));
             }
             
         }
