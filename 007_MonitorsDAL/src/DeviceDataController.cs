@@ -529,10 +529,9 @@ namespace Monitors.DAL
                 ctx.SaveChanges();
             }
 
-            // SetCachedWebApps reads _CachedWebApps without a null check, so it throws if no web
-            // app list has been loaded or stored yet.
-            SetCachedServices();
-            SetCachedWebApps();
+            // A list never loaded or stored yet has no map to rebuild; its first load builds it.
+            if (_CacheServiceApps != null) SetCachedServices();
+            if (_CachedWebApps != null) SetCachedWebApps();
         }
 
         private static object _CachedDeviceAppsLock = new object();
@@ -1087,7 +1086,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceWebsites = ctx.ClientDeviceWebsite.Where(Website => Website.ClientDeviceID == deviceId).Select(
+                var ClientDeviceWebsites = ctx.ClientDeviceWebsite.Where(Website => Website.ClientDeviceID == deviceId).AsEnumerable().Select(
                   Website =>
                   new ClientDeviceWebsite()
                   {
