@@ -11,17 +11,20 @@ using Xunit;
 namespace MonitorsDAL.Tests
 {
     /// <summary>
-    /// Points |DataDirectory| at a new temporary folder, so the first context creates the store there.
+    /// Points |DataDirectory| at an emptied temporary folder, so the first context creates the store there.
     /// </summary>
     internal static class TestStore
     {
-        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "dal-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "monitors-dal-tests");
 
         static TestStore()
         {
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
             Directory.CreateDirectory(Folder);
             AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Folder, true); } catch (IOException) { } };
         }
 
         public static void Clear(string table)
