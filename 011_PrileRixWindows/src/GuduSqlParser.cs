@@ -45,7 +45,7 @@ namespace PrileRix.Windows
         /// <summary>
         /// static version of the parser
         /// </summary>
-        public static SqlStatement ParseStatic(string sql, bool collectCleanSql, DbVendorType dbVendorType = DbVendorType.DbVendorUnknown, bool skipCache = false, Dictionary<string, SqlParam> sqlParams = null)
+        public static SqlStatement ParseStatic(string sql, bool collectCleanSql, DbVendorType dbVendorType = DbVendorType.Generic, bool skipCache = false, Dictionary<string, SqlParam> sqlParams = null)
         {
             var parser = new GuduSqlParser();
             return parser.Parse(sql, collectCleanSql, dbVendorType, skipCache, sqlParams);
@@ -54,7 +54,7 @@ namespace PrileRix.Windows
         /// <summary>
         /// The main SQL parsing logic
         /// </summary>
-        public override ParseResult ParseCore(string sql, bool collectCleanSql, DbVendorType dbVendorType = DbVendorType.DbVendorUnknown, bool skipCache = false,
+        public override ParseResult ParseCore(string sql, bool collectCleanSql, DbVendorType dbVendorType = DbVendorType.Generic, bool skipCache = false,
                 Dictionary<string, SqlParam> incomingParams = null)
         {
             if (sql?.Length > MaxSqlLengthToParse)
@@ -64,7 +64,7 @@ namespace PrileRix.Windows
 
             try
             {
-                Stopwatch stopwatch = null;
+                Stopwatch stopwatch = Stopwatch.StartNew();
                 if (string.IsNullOrEmpty(sql))
                 {
                     return null;
@@ -93,15 +93,15 @@ namespace PrileRix.Windows
                 TDbVendor parserVendor = TDbVendor.DbVendorGeneric;
                 switch (dbVendorType)
                 {
-                    case DbVendorType.DbVendorMysql:
+                    case DbVendorType.MySql:
                         parserVendor = TDbVendor.DbVendorMysql;
                         break;
 
-                    case DbVendorType.DbVendorMsSql:
+                    case DbVendorType.MicrosoftSql:
                         parserVendor = TDbVendor.DbVendorMssql;
                         break;
 
-                    case DbVendorType.DbVendorOracle:
+                    case DbVendorType.Oracle:
                         parserVendor = TDbVendor.DbVendorOracle;
                         break;
 
@@ -156,7 +156,7 @@ namespace PrileRix.Windows
                     SqlCacheItem cacheItem;
                     if (_Cache.TryGetValue(md5Key, out cacheItem))
                     {
-                        var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, md5Key, parserVendor, cacheItem, CacheHitMode.Fast1);
+                        var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, md5Key, parserVendor, cacheItem, CacheHitMode.RawSql);
                         if (parseResult != null)
                         {
                             // A hit refreshes the Cached timestamp so the entry counts as recently
@@ -178,7 +178,7 @@ namespace PrileRix.Windows
                         SqlCacheItem cacheItem;
                         if (_Cache.TryGetValue(parameterizedKey, out cacheItem))
                         {
-                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, parameterizedKey, parserVendor, cacheItem, CacheHitMode.Fast2);
+                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, parameterizedKey, parserVendor, cacheItem, CacheHitMode.RawSqlAsExec);
                             if (parseResult != null)
                             {
                                 _Cache[parameterizedKey].Cached = DateTime.UtcNow;
@@ -220,7 +220,7 @@ namespace PrileRix.Windows
                         SqlCacheItem cacheItem;
                         if (_Cache.TryGetValue(md5KeyFast, out cacheItem))
                         {
-                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, md5KeyFast, parserVendor, cacheItem, CacheHitMode.Fast3);
+                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, md5KeyFast, parserVendor, cacheItem, CacheHitMode.RawSqlWithParams);
                             if (parseResult != null)
                             {
                                 _Cache[md5KeyFast].Cached = DateTime.UtcNow;
@@ -240,7 +240,7 @@ namespace PrileRix.Windows
                                 SqlCacheItem cacheItem;
                                 if (_Cache.TryGetValue(item.Value, out cacheItem))
                                 {
-                                    var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, item.Value, parserVendor, cacheItem, CacheHitMode.Fast5);
+                                    var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, item.Value, parserVendor, cacheItem, CacheHitMode.RawSqlInsertBatch);
                                     if (parseResult != null)
                                     {
                                         _Cache[item.Value].Cached = DateTime.UtcNow;
@@ -259,7 +259,7 @@ namespace PrileRix.Windows
                         SqlCacheItem cacheItem;
                         if (_Cache.TryGetValue(outObject.ToString(), out cacheItem))
                         {
-                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, outObject.ToString(), parserVendor, cacheItem, CacheHitMode.Fast4);
+                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, outObject.ToString(), parserVendor, cacheItem, CacheHitMode.CrossReference);
                             if (parseResult != null)
                             {
                                 _Cache[outObject.ToString()].Cached = DateTime.UtcNow;
@@ -299,7 +299,7 @@ namespace PrileRix.Windows
                 }
 
                 TGSqlParser sqlparser = _Parsers[parserVendor];
-                string originalSqlCommand = null;
+                string originalSqlCommand = Regex.Match(sql, @"^INSERT\s.*?\sVALUES\b", RegexOptions.IgnoreCase | RegexOptions.Singleline).Value;
 
                 if (parserVendor == TDbVendor.DbVendorMysql)
                 {
@@ -411,8 +411,8 @@ namespace PrileRix.Windows
                         SqlCacheItem cacheItem;
                         if (_Cache.TryGetValue(sqlStatementWork.Statement.hash, out cacheItem))
                         {
-                            // originalSqlCommand is never assigned in this method, so this branch
-                            // never runs and _BatchInsertCommandCache is not filled here.
+                            // An INSERT's text up to VALUES maps to this hash, so later batches of
+                            // other row counts hit the batch-insert lookup above.
                             if (!String.IsNullOrEmpty(originalSqlCommand))
                             {
                                 if (originalSqlCommand.StartsWith("INSERT"))
@@ -421,7 +421,7 @@ namespace PrileRix.Windows
                                 }
                             }
 
-                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, sqlStatementWork.Statement.hash, parserVendor, cacheItem, CacheHitMode.Slow6);
+                            var parseResult = CreateParseResultFromCache(stopwatch, sqlStatementWork, collectCleanSql, sqlStatementWork.Statement.hash, parserVendor, cacheItem, CacheHitMode.AfterParsedCacheHit);
                             if (parseResult != null)
                             {
                                 _Cache[sqlStatementWork.Statement.hash].Cached = DateTime.UtcNow;
@@ -491,7 +491,8 @@ namespace PrileRix.Windows
                                 Hash = sqlStatementWork.Statement.hash,
                                 IsMsSqlSproc = sqlStatementWork.IsMsSqlSproc,
                                 ParsedOutParams = (short)sqlStatementWork.ParsedOutParams.Count,
-                                StrippedSql = sqlStatementWork.Statement.strippedSql
+                                StrippedSql = sqlStatementWork.Statement.strippedSql,
+                                LastUpdated = DateTime.UtcNow
                             });
 
                             //queue up the upload
@@ -553,9 +554,9 @@ namespace PrileRix.Windows
             {
                 //if its a raw direct cache hit we already know the clean sql
                 //that works for something like a reindex uspindex_Foo which gets called several times per minute
-                if (cacheHitMode == CacheHitMode.Slow6)
+                if (cacheHitMode == CacheHitMode.AfterParsedCacheHit)
                 {
-                    // On a Slow6 hit the statement has just been fully parsed, so its cleanSql
+                    // On an AfterParsedCacheHit the statement has just been fully parsed, so its cleanSql
                     // already exists.
                     result.SqlStatement.cleanSql = workItem.Statement.cleanSql;
                 }
@@ -1148,7 +1149,7 @@ namespace PrileRix.Windows
                     // parameters.
                     workStatement.ParsedOutParams[tokenList.get_SourceTokens(i).AsText.TrimStart('@').ToLower()] = new SqlParam
                     {
-                        Value = tokenText,
+                        Value = "System.DBNull",
                         Order = int.MaxValue,
                         Name = tokenList.get_SourceTokens(i).AsText.TrimStart('@')
                     };

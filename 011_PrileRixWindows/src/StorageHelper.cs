@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
-using Monitors.DAL.Metrics;
 using Monitors.DAL;
-using Monitors.DAL.Logging;
 
-using gudusoft.gsqlparser;
 using log4net;
 using System.Management;
 
@@ -34,6 +31,7 @@ namespace PrileRix.Windows
 				if (!directory.Exists)
 				{
 					directory.Create();
+					directory.Refresh();
 				}
 
 				// Set profiler folder to be compressed
