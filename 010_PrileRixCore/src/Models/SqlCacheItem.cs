@@ -7,7 +7,7 @@ namespace PrileRix.Core.Models
 		public string StrippedSql;
 		public string Display;
 		/// <summary>
-		/// Set at creation in UTC; CleanupCache removes items whose time lies before now.
+		/// Set at creation and on each hit, in UTC; CleanupCache removes items not used for a day.
 		/// </summary>
 		public DateTime Cached = DateTime.UtcNow;
 
