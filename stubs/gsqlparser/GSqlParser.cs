@@ -184,7 +184,7 @@ namespace gudusoft.gsqlparser
                     if (start >= 0)
                     {
                         int end = i - 1;
-                        while (!Significant(end))
+                        while (tokens[end].TokenType == TTokenType.ttwhitespace)
                         {
                             end--;
                         }

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Monitors.DAL;
+using PrileRix.Core;
+using PrileRix.Windows;
+using Profiler.Models;
+using Xunit;
+using static PrileRix.Core.SqlParserBase;
+
+// the parser keeps its caches and its parsers in statics
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrileRixWindows.Tests
+{
+    public class GuduSqlParserTests
+    {
+        public GuduSqlParserTests()
+        {
+            ProfilerSettings.PrefixMode = true;
+        }
+
+        static Dictionary<string, SqlParam> Params(params string[] nameValues)
+        {
+            return Enumerable.Range(0, nameValues.Length / 2).ToDictionary(i => nameValues[2 * i].ToLower(),
+                i => new SqlParam { Name = nameValues[2 * i], Value = nameValues[2 * i + 1], Order = i });
+        }
+
+        [Theory]
+        [InlineData(DbVendorType.Generic, "SELECT * FROM Orders WHERE CustomerId = 5 AND Status = 'open'", "SELECT * FROM Orders WHERE CustomerId = 7 AND Status = 'closed'",
+            "SELECT Orders", "SELECT * FROM Orders WHERE CustomerId = @_p0 AND Status = @_p1")]
+        [InlineData(DbVendorType.Generic, "SELECT Name FROM Products WHERE Id IN (1, 2, 3) AND Kind = 'x'", "SELECT Name FROM Products WHERE Id IN (4, 5) AND Kind = 'y'",
+            "SELECT Products", "SELECT Name FROM Products WHERE Id IN (@_p0_in_list) AND Kind = @_p1")]
+        [InlineData(DbVendorType.MicrosoftSql, "select o.Id from dbo.Orders o inner join [dbo].[Customers] c on c.Id = o.CustomerId and c.Region = 'EU' where o.Total > 100",
+            "select o.Id from dbo.Orders o inner join [dbo].[Customers] c on c.Id = o.CustomerId and c.Region = 'US' where o.Total > 5",
+            "SELECT dbo.Orders, dbo.Customers", "select o.Id from dbo.Orders o inner join [dbo].[Customers] c on c.Id = o.CustomerId and c.Region = @_p1 where o.Total > @_p0")]
+        [InlineData(DbVendorType.Generic, "SELECT x.n FROM (SELECT Name AS n FROM Products WHERE Price > 10) x WHERE x.n LIKE 'a%'",
+            "SELECT x.n FROM (SELECT Name AS n FROM Products WHERE Price > 99) x WHERE x.n LIKE 'b%'",
+            "SELECT Products", "SELECT x.n FROM (SELECT Name AS n FROM Products WHERE Price > @_p1) x WHERE x.n LIKE @_p0")]
+        [InlineData(DbVendorType.Generic, "SELECT (SELECT COUNT(*) FROM Orders WHERE Total > 5) AS n", "SELECT (SELECT COUNT(*) FROM Orders WHERE Total > 8) AS n",
+            "SELECT Orders", "SELECT (SELECT COUNT(*) FROM Orders WHERE Total > @_p0) AS n")]
+        [InlineData(DbVendorType.Generic, "SELECT 1", "SELECT 2", "SELECT @_p0", "SELECT @_p0")]
+        [InlineData(DbVendorType.MicrosoftSql, "INSERT INTO Orders (CustomerId, Note) VALUES (5, 'first')", "INSERT INTO Orders (CustomerId, Note) VALUES (6, 'second')",
+            "INSERT Orders", "INSERT INTO Orders (CustomerId, Note) VALUES (@_p0, @_p1)")]
+        [InlineData(DbVendorType.MySql, "UPDATE Orders SET Total = 20, Note = NULL WHERE Id = 3 AND Paid = true", "UPDATE Orders SET Total = 30, Note = NULL WHERE Id = 4 AND Paid = false",
+            "UPDATE Orders", "UPDATE Orders SET Total = @_p2, Note = @_p3 WHERE Id = @_p0 AND Paid = @_p1")]
+        [InlineData(DbVendorType.Oracle, "DELETE FROM Orders WHERE Id IN (1, 2)", "DELETE FROM Orders WHERE Id IN (3)", "DELETE Orders", "DELETE FROM Orders WHERE Id IN (@_p0_in_list)")]
+        [InlineData(DbVendorType.MicrosoftSql, "EXEC dbo.GetOrders @CustomerId = 5, @Status = N'open'", "EXEC dbo.GetOrders @CustomerId = 6, @Status = N'paid'",
+            "dbo.GetOrders", "EXEC dbo.GetOrders @CustomerId = @_p0, @Status = @_p1")]
+        public void ParseStatic_StripsLiteralsSoOtherValuesShareHashAndDisplay(DbVendorType vendor, string sql, string otherSql, string display, string strippedSql)
+        {
+            var statement = GuduSqlParser.ParseStatic(sql, true, vendor, true);
+            var other = GuduSqlParser.ParseStatic(otherSql, true, vendor, true);
+
+            Assert.Equal(display, statement.display);
+            Assert.Equal(strippedSql, statement.strippedSql);
+            Assert.Equal(strippedSql.GetMD5Checksum(), statement.hash);
+            Assert.Equal(statement.hash, other.hash);
+            Assert.Equal(display, other.display);
+            Assert.Equal(sql, statement.rawSql);
+        }
+
+        [Fact]
+        public void ParseStatic_PutsValuesBackInCleanSql()
+        {
+            var update = GuduSqlParser.ParseStatic("UPDATE Orders SET Note = NULL, Total = 20 WHERE Id = 3", true, DbVendorType.Generic, true);
+            Assert.Equal("UPDATE Orders\r\nSET Note = NULL, Total = 20\r\nWHERE Id = 3", update.cleanSql);
+
+            var sproc = GuduSqlParser.ParseStatic("dbo.GetOrders", true, DbVendorType.MicrosoftSql, true, Params("CustomerId", "42", "Status", "open"));
+            Assert.Equal("dbo.GetOrders", sproc.display);
+            Assert.Equal("EXEC dbo.GetOrders\r\n     @CustomerId = 42, @Status = 'open'", sproc.cleanSql);
+
+            var named = GuduSqlParser.ParseStatic("SELECT * FROM Orders WHERE CustomerId = @CustomerId", true, DbVendorType.MicrosoftSql, true, Params("CustomerId", "42"));
+            Assert.Equal("SELECT *\r\nFROM Orders\r\nWHERE CustomerId = 42 /* @CustomerId */", named.cleanSql);
+
+            var markers = GuduSqlParser.ParseStatic("SELECT * FROM `users` WHERE id = ? AND name = ?", true, DbVendorType.MySql, true, Params("1", "5", "2", "bob"));
+            Assert.Equal("SELECT * FROM `users` WHERE id = ? AND name = ?", markers.strippedSql);
+            Assert.Equal("SELECT *\r\nFROM `users`\r\nWHERE id = 5 AND name = 'bob'", markers.cleanSql);
+        }
+
+        [Fact]
+        public void ParseStatic_IgnoresTransactionCommandsAndEmptyText()
+        {
+            Assert.Null(GuduSqlParser.ParseStatic("commit", true));
+            Assert.Null(GuduSqlParser.ParseStatic(" ; ", true));
+            Assert.Equal("SET NOCOUNT ON", GuduSqlParser.ParseStatic("SET NOCOUNT ON", true, DbVendorType.MicrosoftSql, true).display);
+        }
+
+        [Fact]
+        public void ParseCore_HitsEachCache()
+        {
+            var parser = new GuduSqlParser();
+            Func<string, DbVendorType, Dictionary<string, SqlParam>, ParseResult> parse = (sql, vendor, incoming) => parser.ParseCore(sql, incoming != null, vendor, false, incoming);
+
+            var first = parse("SELECT * FROM CacheA WHERE Id = 1", DbVendorType.Generic, null);
+            Assert.Equal(CacheHitMode.None, first.CacheHitMode);
+            Assert.True(first.Took > TimeSpan.Zero);
+            Assert.Equal(CacheHitMode.CrossReference, parse("SELECT * FROM CacheA WHERE Id = 1", DbVendorType.Generic, null).CacheHitMode);
+            Assert.Equal(CacheHitMode.AfterParsedCacheHit, parse("SELECT * FROM CacheA WHERE Id = 2", DbVendorType.Generic, null).CacheHitMode);
+
+            parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, null);
+            Assert.Equal(CacheHitMode.RawSql, parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, null).CacheHitMode);
+
+            parse("dbo.CacheC", DbVendorType.MicrosoftSql, null);
+            Assert.Equal(CacheHitMode.RawSqlAsExec, parse("dbo.CacheC", DbVendorType.MicrosoftSql, null).CacheHitMode);
+
+            parse("EXEC dbo.CacheD @a, @b", DbVendorType.MicrosoftSql, Params());
+            var withParams = parse("dbo.CacheD", DbVendorType.MicrosoftSql, Params("a", "1", "b", "x"));
+            Assert.Equal(CacheHitMode.RawSqlWithParams, withParams.CacheHitMode);
+            Assert.Equal("EXEC dbo.CacheD 1 /* @a */, 'x' /* @b */", withParams.SqlStatement.cleanSql);
+
+            parse("INSERT INTO CacheE (a) VALUES (1)", DbVendorType.MicrosoftSql, null);
+            Assert.Equal(CacheHitMode.AfterParsedCacheHit, parse("INSERT INTO CacheE (a) VALUES (2)", DbVendorType.MicrosoftSql, null).CacheHitMode);
+            var batch = parse("INSERT INTO CacheE (a) VALUES (3), (4)", DbVendorType.MicrosoftSql, null);
+            Assert.Equal(CacheHitMode.RawSqlInsertBatch, batch.CacheHitMode);
+            Assert.Equal("INSERT CacheE", batch.SqlStatement.display);
+
+            // entries used lately outlive a cleanup
+            parser.CleanupCache();
+            Assert.Equal(CacheHitMode.RawSql, parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, null).CacheHitMode);
+        }
+
+        [Fact]
+        public void ParseCore_OverMaxLengthFallsBackToBaseParser()
+        {
+            string sql = "SELECT * FROM LongOrders WHERE Note = '" + new string('x', 30000) + "'";
+
+            var result = new GuduSqlParser().ParseCore(sql, true);
+
+            Assert.Equal("SELECT LongOrders", result.SqlStatement.display);
+            Assert.Equal("SELECT LongOrders".GetMD5Checksum(), result.SqlStatement.hash);
+        }
+
+        [Fact]
+        public void OutsidePrefixMode_NewStatementGoesToSqlCacheAndUploadQueue()
+        {
+            ProfilerSettings.PrefixMode = false;
+            while (ProfilerSettings.SqlUploadQueue.TryTake(out _)) { }
+
+            var statement = GuduSqlParser.ParseStatic("SELECT * FROM Uploaded WHERE Id = 1", false);
+            GuduSqlParser.ParseStatic("SELECT * FROM Uploaded WHERE Id = 2", false);
+
+            Assert.True(DeviceDataController.SqlQueryCacheExists(statement.hash));
+            Assert.Null(statement.rawSql);
+            var queued = Assert.Single(ProfilerSettings.SqlUploadQueue);
+            Assert.Equal(statement.hash, queued.hash);
+            Assert.Equal("SELECT * FROM Uploaded WHERE Id = @_p0", queued.cleanSql);
+            Assert.Null(queued.strippedSql);
+        }
+    }
+}
