@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Monitors.DAL;
 using PrileRix.Core;
@@ -135,6 +136,8 @@ namespace PrileRixWindows.Tests
         public void OutsidePrefixMode_NewStatementGoesToSqlCacheAndUploadQueue()
         {
             ProfilerSettings.PrefixMode = false;
+            // the DAL's SQLite file goes to a new folder, so no row is left from an earlier run
+            AppDomain.CurrentDomain.SetData("DataDirectory", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
             while (ProfilerSettings.SqlUploadQueue.TryTake(out _)) { }
 
             var statement = GuduSqlParser.ParseStatic("SELECT * FROM Uploaded WHERE Id = 1", false);
