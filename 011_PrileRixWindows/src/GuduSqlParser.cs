@@ -491,8 +491,7 @@ namespace PrileRix.Windows
                                 Hash = sqlStatementWork.Statement.hash,
                                 IsMsSqlSproc = sqlStatementWork.IsMsSqlSproc,
                                 ParsedOutParams = (short)sqlStatementWork.ParsedOutParams.Count,
-                                StrippedSql = sqlStatementWork.Statement.strippedSql,
-                                LastUpdated = DateTime.UtcNow
+                                StrippedSql = sqlStatementWork.Statement.strippedSql
                             });
 
                             //queue up the upload

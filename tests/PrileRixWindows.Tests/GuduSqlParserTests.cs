@@ -16,6 +16,13 @@ namespace PrileRixWindows.Tests
 {
     public class GuduSqlParserTests
     {
+        static GuduSqlParserTests()
+        {
+            // the DAL's SQLite file goes to a new folder before any test reaches it, so no row is
+            // left from an earlier run
+            AppDomain.CurrentDomain.SetData("DataDirectory", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+        }
+
         public GuduSqlParserTests()
         {
             ProfilerSettings.PrefixMode = true;
@@ -136,8 +143,6 @@ namespace PrileRixWindows.Tests
         public void OutsidePrefixMode_NewStatementGoesToSqlCacheAndUploadQueue()
         {
             ProfilerSettings.PrefixMode = false;
-            // the DAL's SQLite file goes to a new folder, so no row is left from an earlier run
-            AppDomain.CurrentDomain.SetData("DataDirectory", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
             while (ProfilerSettings.SqlUploadQueue.TryTake(out _)) { }
 
             var statement = GuduSqlParser.ParseStatic("SELECT * FROM Uploaded WHERE Id = 1", false);
