@@ -22,7 +22,7 @@ namespace DevDash
       {
         Log.Debug("Starting App discovery");
 
-        var signalr = PrefixEventManager.SignalR_Client.Invoke();
+        var signalr = PrefixEventManager.SignalR_Client.Invoke(null);
 
         var discovery = PrefixEventManager.DiscoverApps.Invoke(force);
         if (discovery != null)

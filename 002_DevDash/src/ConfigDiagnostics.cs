@@ -1,4 +1,5 @@
 using CLRProfiler;
+using DevDash.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Profiler.Models;
@@ -131,7 +132,7 @@ namespace DevDash
                     // The data-source check above may already have set ProfilerLoaded to true, so
                     // this keeps that value instead of letting the event viewer result overwrite
                     // it.
-                    info.ProfilerLoaded = info.ProfilerLoaded == true || info.EventViewerScanResult == EventViewerScanResult.SingleProfilerFound;
+                    info.ProfilerLoaded = info.ProfilerLoaded == true || info.EventViewerScanResult == EventViewerScanResult.Success;
 
                     if (dotnotProfilerEnabled)
                     {
@@ -146,10 +147,10 @@ namespace DevDash
                                     ToastLevel.Banner
                                 );
                             }
-                            else if (info.EventViewerScanResult != Profiler.Models.EventViewerScanResult.NoResult)
+                            else if (info.EventViewerScanResult != Profiler.Models.EventViewerScanResult.NotFound)
                             {
                                 if (scanResult.Status == Profiler.Models.EventViewerScanResult.MultipleProfilerFound ||
-                                    scanResult.Status == Profiler.Models.EventViewerScanResult.SomeOtherProfilerFound)
+                                    scanResult.Status == Profiler.Models.EventViewerScanResult.WrongProfiler)
                                 {
                                     DataManager.SendToastMessage(
                                         $"New IIS Express process found (pid {info.ProcessID}), but a different profiler ({LookupProfilerName(info.EventViewerFoundProfilerCLSID)}) is active. Conflicting profiler found.",
@@ -217,7 +218,7 @@ namespace DevDash
                             // Unlike IIS Express, this overwrites ProfilerLoaded with the scan
                             // result alone. The data-source check below then runs on every pass
                             // and can raise it to true later.
-                            info.ProfilerLoaded = info.EventViewerScanResult == EventViewerScanResult.SingleProfilerFound;
+                            info.ProfilerLoaded = info.EventViewerScanResult == EventViewerScanResult.Success;
                         }
 
                         if (DataSourceManager.Sources.Any(x => x.SourceName == process.Id.ToString()))
@@ -395,7 +396,7 @@ namespace DevDash
                 case "{FF68FEB9-E58A-4B75-A2B8-90CE7D915A26}":
                     name = "New Relic";
                     break;
-                case "{AD5651A8-B5C8-46ca-A11B-E82AEC2B8E78}":
+                case "{AD5651A8-B5C8-46CA-A11B-E82AEC2B8E78}":
                     name = "Microsoft SCOM";
                     break;
                 case "{324F817A-7420-4E6D-B3C1-143FBED6D855}":
@@ -410,7 +411,7 @@ namespace DevDash
                 case "{B7038F67-52FC-4DA2-AB02-969B3C1EDA03}":
                     name = "Ruxit";
                     break;
-                case "{DA7CFC47-3E35-4c-4e-B495-534F93B28683}":
+                case "{DA7CFC47-3E35-4C4E-B495-534F93B28683}":
                     name = "Dynatrace";
                     break;
             }

@@ -67,7 +67,7 @@ namespace DevDash
 
                         }
 
-                        if (SettingsManager.IsDotNetProfilerConfigured())
+                        if (!SettingsManager.IsDotNetProfilerConfigured())
                         {
                             EventTracker.TrackEvent("Profiler disabled", false);
                         }

@@ -23,11 +23,12 @@ namespace DevDashWindowsHost
         }
 
         /// <summary>
-        /// Configures logging, reads stackify.ini (creating it when missing) and starts the web
+        /// Joins this host's Windows facilities to the dashboard (PrefixEventListener), configures logging, reads stackify.ini (creating it when missing) and starts the web
         /// server on its port.
         /// </summary>
         public static IDisposable Start()
         {
+            new PrefixEventListener();
             XmlConfigurator.Configure();
             SettingsManager.RefreshSettings();
             string url = $"http://localhost:{SettingsManager.DashSettings.Port}/";

@@ -23,6 +23,7 @@ namespace Profiler.Models
 		Failed = 3,
 		WrongProfilerFailed = 4,
 		WrongProfiler = 5,
-		NotFound = 6
+		NotFound = 6,
+		MultipleProfilerFound = 7
 	}
 }

@@ -22,6 +22,7 @@ namespace DevDash.Tests
 
 		public DashHost()
 		{
+			IisStandIn.Install();
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			Port = ((IPEndPoint)listener.LocalEndpoint).Port;

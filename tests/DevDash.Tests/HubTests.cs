@@ -54,7 +54,7 @@ namespace DevDash.Tests
 			Assert.InRange(gone.Elapsed.TotalSeconds, 5, 12);
 		}
 
-		private static async Task<bool> Within(int seconds, Func<bool> condition)
+		internal static async Task<bool> Within(int seconds, Func<bool> condition)
 		{
 			var watch = Stopwatch.StartNew();
 			while (!condition() && watch.Elapsed.TotalSeconds < seconds)
