@@ -57,7 +57,7 @@ namespace DevDash
 
     public static string GetBearer()
     {
-      return GetAccountInfo().CurrentBearer;
+      return GetAccountInfo()?.CurrentBearer;
     }
 
     private static AccountData GetCachedAccountInfo()
@@ -162,10 +162,14 @@ namespace DevDash
       SetAccountInfo(data);
       PrefixEventManager.SignalR_Client.Invoke(null)
         .isRegistered(
-          data.GetLicenseType(),
-          data.GetFunctionType(),
-          data.Email,
-          Uris.UpgradeLink);
+          new AccountInfo
+          {
+            License = data.GetLicenseType(),
+            FunctionType = data.GetFunctionType(),
+            LicenseExpiration = data.LicenseExpirationDate,
+            Email = data.Email,
+            UpgradeLink = Uris.UpgradeLink
+          });
     }
 
     public static void SetDeviceLicense(LicenseType license)

@@ -205,12 +205,10 @@ namespace DevDash
                             Interlocked.Exchange(ref _lastBannerSent, DateTime.UtcNow.ToBinary());
 
                             var index = 0;
-                            // The upper bound Count - 1 is exclusive, so the last banner in the
-                            // list is never picked at random. With three or fewer banners left,
-                            // index 0 is always used.
+                            // With three or fewer banners left, index 0 is always used.
                             if (UseBanners.Count > 3)
                             {
-                                index = RandomNumberGenerator.Next(UseBanners.Count - 1);
+                                index = RandomNumberGenerator.Next(UseBanners.Count);
                             }
 
                             banner = new TraceListItem<TraceListBanner>(new TraceListBanner()
@@ -379,9 +377,7 @@ namespace DevDash
                 var index = 0;
                 if (UsePupups.Count > 3)
                 {
-                    // As with banners, the exclusive upper bound means the last entry is never
-                    // picked at random.
-                    index = RandomNumberGenerator.Next(UsePupups.Count - 1);
+                    index = RandomNumberGenerator.Next(UsePupups.Count);
                 }
 
                 PrefixEventManager.SignalR_Client(connectionId).marketingPopUp(UsePupups[index]);

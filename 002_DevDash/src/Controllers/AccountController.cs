@@ -57,8 +57,8 @@ namespace DevDash.Controllers
             var functionType = info.GetFunctionType();
             // Verification is attempted only when the account still reports PleaseVerifyEmail.
             // Otherwise the post just renders the account page.
-            var verify = functionType.Any(AvailableFunctionType.PleaseVerifyEmail);
-            tokens.trialAvailable = functionType.Any(AvailableFunctionType.TrialAvailable);
+            var verify = functionType.Any(AvailableFunctionType.NeedEmailVerification);
+            tokens.trialAvailable = functionType.Any(AvailableFunctionType.PremiumTrialEligible);
 
             try
             {
@@ -72,7 +72,7 @@ namespace DevDash.Controllers
                         if (isAjax)
                             return new HttpResponseMessage(HttpStatusCode.Unauthorized)
                             {
-                                Content = new StringContent($"{{\"success\":false,\"message\":\"{tokens.message}\"}}", Encoding.UTF8, "appliation/json"),
+                                Content = new StringContent($"{{\"success\":false,\"message\":\"{tokens.message}\"}}", Encoding.UTF8, "application/json"),
                                 ReasonPhrase = "Invalid verification token"
                             };
 
@@ -89,15 +89,15 @@ namespace DevDash.Controllers
                     // The function type is read again after the ping, because the ping is what
                     // updates the account data that decides whether a trial is available.
                     functionType = info.GetFunctionType();
-                    tokens.trialAvailable = (functionType & AvailableFunctionType.TrialAvailable) ==
-                                            AvailableFunctionType.TrialAvailable;
+                    tokens.trialAvailable = (functionType & AvailableFunctionType.PremiumTrialEligible) ==
+                                            AvailableFunctionType.PremiumTrialEligible;
                 }
 
                 if (isAjax)
                     return new HttpResponseMessage(HttpStatusCode.OK)
                     {
                         Content =
-                            new StringContent("{\"success\":true,\"message\":\"Successfully verified email address.\"}", Encoding.UTF8, "appliation/json")
+                            new StringContent("{\"success\":true,\"message\":\"Successfully verified email address.\"}", Encoding.UTF8, "application/json")
                     };
 
                 return StaticController.GetFile("pages/account/index.html", tokens);
@@ -141,8 +141,8 @@ namespace DevDash.Controllers
             };
 
             var functionType = info.GetFunctionType();
-            var verify = functionType.Any(AvailableFunctionType.PleaseVerifyEmail);
-            tokens.trialAvailable = functionType.Any(AvailableFunctionType.TrialAvailable);
+            var verify = functionType.Any(AvailableFunctionType.NeedEmailVerification);
+            tokens.trialAvailable = functionType.Any(AvailableFunctionType.PremiumTrialEligible);
 
             // Accounts that still need email verification always get the verification page,
             // whatever else the function type allows.
@@ -163,11 +163,11 @@ namespace DevDash.Controllers
             var info = AccountManager.GetAccountInfo();
             // An account already on a trial is treated as activated, so the API is not called
             // again and the same success response is returned.
-            var activated = info.GetLicenseType() == LicenseType.Trial;
+            var activated = info.GetLicenseType() == LicenseType.PremiumTrial;
 
             try
             {
-                if (info.GetLicenseType() != LicenseType.Trial)
+                if (info.GetLicenseType() != LicenseType.PremiumTrial)
                 {
                     activated = AccountApi.ActivateTrial().GetAwaiter().GetResult();
                     if (activated)
@@ -184,7 +184,7 @@ namespace DevDash.Controllers
                     if (isAjax)
                         return new HttpResponseMessage(HttpStatusCode.OK)
                         {
-                            Content = new StringContent($"{{\"success\":true,\"exprires\":\"{info.LicenseExpirationDate:O}\"}}", Encoding.UTF8, "application/json")
+                            Content = new StringContent($"{{\"success\":true,\"expires\":\"{info.LicenseExpirationDate:O}\"}}", Encoding.UTF8, "application/json")
                         };
 
                     var tokens = new TrialActivatedTokens
@@ -198,7 +198,7 @@ namespace DevDash.Controllers
                 var type = info.GetFunctionType();
                 // This is an exact comparison, so the hint appears only when PleaseVerifyEmail is
                 // the sole flag set.
-                if (type == AvailableFunctionType.PleaseVerifyEmail)
+                if (type == AvailableFunctionType.NeedEmailVerification)
                     error = "Please verify email address.";
             }
             catch (AggregateException ae)
@@ -360,7 +360,7 @@ namespace DevDash.Controllers
 
             var info = AccountManager.GetAccountInfo();
             var functionType = info.GetFunctionType();
-            var trialAvailable = functionType.Any(AvailableFunctionType.TrialAvailable);
+            var trialAvailable = functionType.Any(AvailableFunctionType.PremiumTrialEligible);
 
             if (!response.Success)
             {
@@ -544,7 +544,7 @@ namespace DevDash.Controllers
                      });
                 }
 
-                var trialAvailable = info.GetFunctionType().Any(AvailableFunctionType.TrialAvailable);
+                var trialAvailable = info.GetFunctionType().Any(AvailableFunctionType.PremiumTrialEligible);
 
                 if (info.GetLicenseType() != LicenseType.Premium)
                 {

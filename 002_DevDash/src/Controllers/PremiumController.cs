@@ -10,6 +10,7 @@ using PrileRix.Core;
 using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
+using StackifyApi = DevDash.PelleVik;
 
 namespace DevDash.Controllers
 {
@@ -17,7 +18,7 @@ namespace DevDash.Controllers
     /// These endpoints are gated by PremiumAuthorize and use data from the hosted monitoring
     /// service.
     /// </summary>
-    public class PremiumController : _ApiController
+    public partial class PremiumController : _ApiController
     {
         
 
@@ -82,42 +83,6 @@ namespace DevDash.Controllers
             }
 
             return info;
-        }
-
-        [HttpPost]
-        [Route("remote/{*key}")]
-        [PremiumAuthorize]
-        public HttpResponseMessage GetRemoteTrace(string key)
-        {
-            var connId = string.Empty;
-            // connId stays empty when the field is absent or blank.
-            var form = Request.ReadAsFormData();
-            if (form.ContainsKey("connId"))
-            {
-                if (!string.IsNullOrEmpty(form["connId"]))
-                    connId = form["connId"];
-            }
-
-            TraceKey tkey;
-            if (!TraceKey.TryParse(key, out tkey))
-            {
-                return new HttpResponseMessage(HttpStatusCode.BadRequest)
-                {
-                    ReasonPhrase = "Invalid Key Format"
-                };
-            }
-
-            //tell the api to send the trace via SignalR
-            var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1));
-            // The request is fire-and-forget. It returns 200 at once and the trace arrives later
-            // through the hub, with the work cancelled after one minute.
-            Task.Factory.StartNew(() =>
-            {
-                HubApi.TriggerGetRemoteTrace(tkey, connId, cancel);
-            }, cancel.Token);
-
-
-            return new HttpResponseMessage(HttpStatusCode.OK);
         }
     }
 }

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.AspNet.SignalR;
+using Profiler.Models;
 
 namespace DevDash.Models
 {
@@ -8,6 +10,11 @@ namespace DevDash.Models
     /// </summary>
     public static class DataManager
     {
+        /// <summary>
+        /// The messages from the online service's last sync that held any.
+        /// </summary>
+        public static List<Message> Messages { get; set; }
+
         /// <summary>
         /// Sends the toast to the client with that connection id, or to every client when it is
         /// empty; the browser gets toast(message, level).

@@ -36,7 +36,7 @@ namespace DevDash.PelleVik
                 var messages =
                     await
                         ApiClient.PostAuthenticated<List<Message>>(url,
-                            new {version = Assembly.GetEntryAssembly().GetName().Version.ToString(), UserId = account?.Id ?? Guid.Empty.ToString(), DeviceId = SettingsManager.DashSettings.DeviceID, DemoMode = account?.DemoMode ?? false}
+                            new {version = Assembly.GetEntryAssembly().GetName().Version.ToString(), UserId = account?.Id ?? Guid.Empty.ToString(), DeviceId = SettingsManager.DashSettings.DeviceID, Demo = account?.DemoMode ?? false}
                         ).ConfigureAwait(false);
 
                 // An empty list leaves the previously stored messages, banners and pop-ups in
@@ -44,7 +44,7 @@ namespace DevDash.PelleVik
                 if (messages.Count == 0) return true;
 
                 DataManager.Messages = messages;
-                var message = messages.FirstOrDefault(x => x.Type == MessageDisplayTypes.Update);
+                var message = messages.FirstOrDefault(x => x.Type == (short)MessageType.Version);
                 if (message != null)
                 {
                     // The upgrade notice is pushed only while SignalR is connected; otherwise it
@@ -56,13 +56,13 @@ namespace DevDash.PelleVik
                 }
                 
                 // Banner and pop-up lists are replaced only when at least one entry has a link.
-                var bannerUrl = messages.Where(i => i.Type == MessageDisplayTypes.Banner && !string.IsNullOrWhiteSpace(i.Link)).Select(i => i.Link).ToList();
+                var bannerUrl = messages.Where(i => i.Type == (short)MessageType.Banner && !string.IsNullOrWhiteSpace(i.Link)).Select(i => i.Link).ToList();
                 if (bannerUrl.Count > 0)
                 {
                     MarketingManager.SetBanners(bannerUrl);
                 }
 
-                var popupUrls = messages.Where(i => i.Type == MessageDisplayTypes.Popup && !string.IsNullOrWhiteSpace(i.Link)).Select(i => i.Link).ToList();
+                var popupUrls = messages.Where(i => i.Type == (short)MessageType.PopUp && !string.IsNullOrWhiteSpace(i.Link)).Select(i => i.Link).ToList();
                 if (popupUrls.Count > 0)
                 {
                     MarketingManager.SetPopups(popupUrls);
@@ -119,8 +119,8 @@ namespace DevDash.PelleVik
                 }
 
                 //something has changed. so store those settings for later usage and also do the transition in the code
-                var deviceLic = (LicenseType) (account.DeviceLicense ?? (short) LicenseType.Free);
-                var userLic = (LicenseType) (account.UserLicense ?? (short) LicenseType.Free);
+                var deviceLic = (LicenseType) (account.DeviceLicense ?? (short) LicenseType.Standard);
+                var userLic = (LicenseType) (account.UserLicense ?? (short) LicenseType.Standard);
                 var funType = (AvailableFunctionType) (account.FunctionType ?? 0);
 
                 account.DeviceLicense = (short) response.DeviceLicenseMode;
@@ -251,12 +251,12 @@ namespace DevDash.PelleVik
                 };                
             }
 
-            ValidateStackifyUserResponse data = null;
+            ValidateBelnoniaUserResponse data = null;
             try
             {
                 data =
                     await
-                        ApiClient.AuthenticateAccount<ValidateStackifyUserResponse>(Uris.LinkStackify,
+                        ApiClient.AuthenticateAccount<ValidateBelnoniaUserResponse>(Uris.LinkBelnonia,
                             new { email = account.Email, password = password }, account.Email, password).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -336,7 +336,7 @@ namespace DevDash.PelleVik
                 requestDateUtc = DateTime.UtcNow,
                 requestID = traceKey.TraceId,
                 header = traceKey.ToString(),
-                format = TraceFormat.Binary,
+                format = TraceFormat.SavedTrace,
                 key = traceKey.ToString()
             };
 
@@ -385,13 +385,13 @@ namespace DevDash.PelleVik
                 {
                     case LicenseType.Demo:
                         break;
-                    case LicenseType.Free:
+                    case LicenseType.Standard:
                         break;
-                    case LicenseType.Paid:
+                    case LicenseType.Premium:
                         break;
                     // Only a trial licence stores an expiry date; other known modes leave it
                     // unchanged, and an unknown mode throws.
-                    case LicenseType.Trial:
+                    case LicenseType.PremiumTrial:
                         info.LicenseExpirationDate = license.TrialExpirationDate;
                         AccountManager.SetAccountInfo(info);
                         break;
@@ -401,7 +401,7 @@ namespace DevDash.PelleVik
             }
 
             // True only when the device ends on a trial, even if the call reported success.
-            return license.DeviceLicenseMode == LicenseType.Trial;
+            return license.DeviceLicenseMode == LicenseType.PremiumTrial;
         }
 
         public static async Task<TokenAuthResponse> ValidateAuthenticationToken(TokenAuthRequest request)
@@ -423,7 +423,7 @@ namespace DevDash.PelleVik
         {
             try
             {
-                return await ApiClient.PostAuthenticated<TokenRegisterResponse>(Uris.RegisterStackifyViaAuthToken,
+                return await ApiClient.PostAuthenticated<TokenRegisterResponse>(Uris.RegisterBelnoniaViaAuthToken,
                     request).ConfigureAwait(false);
             }
             catch (ApiClientException ex)

@@ -98,9 +98,9 @@ namespace DevDash.PelleVik
                     var licenseType = (AuthorizationCodes)result.Status;
                     switch (licenseType)
                     {
-                        case AuthorizationCodes.AccountNotFound:
-                        case AuthorizationCodes.LicenseAccountNotFound:
-                        case AuthorizationCodes.LicenseExpired:
+                        case AuthorizationCodes.TokenExpired:
+                        case AuthorizationCodes.PaymentRequired:
+                        case AuthorizationCodes.InvalidCredentials:
                         case AuthorizationCodes.TooManyActivations:
                             throw new LicenseTypeException(result.ReasonPhrase, licenseType);
                     }

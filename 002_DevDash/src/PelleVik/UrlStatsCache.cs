@@ -67,7 +67,7 @@ namespace DevDash.PelleVik
             // Throws when no account is signed in, because GetAccountInfo() is dereferenced.
             var licenseType = AccountManager.GetAccountInfo().GetLicenseType();
             // Other license types get only a fresh disk entry; a stale one returns null.
-            if (licenseType != LicenseType.Paid && licenseType != LicenseType.Trial)
+            if (licenseType != LicenseType.Premium && licenseType != LicenseType.PremiumTrial)
             {
                 //if expired or personal, only serve disk cache
                 return null;
@@ -79,7 +79,7 @@ namespace DevDash.PelleVik
                 item = AccountApi.GetUrlStats(appName, urlKey).GetAwaiter().GetResult();
                 if (item != null)
                 {
-                    SaveToDisk(item, stayAtTop: true);
+                    SaveToDisk(item, overwrite: true);
                 }
                 return item;
             }

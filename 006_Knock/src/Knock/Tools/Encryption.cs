@@ -24,6 +24,7 @@ namespace Knock.Tools
 
         public static string Decrypt(string cipher, string key, string iv)
         {
+            if (cipher == null) return null;
             using (var aes = Create(key, iv))
             using (var decryptor = aes.CreateDecryptor())
             {
