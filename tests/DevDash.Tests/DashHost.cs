@@ -1,8 +1,10 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using DevDashWindowsHost;
 using Xunit;
 
@@ -17,6 +19,8 @@ namespace DevDash.Tests
 		public readonly int Port;
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "devdash-" + Guid.NewGuid().ToString("N"));
 		public readonly HttpClient Http;
+		/// <summary>The online service's stand-in, on the ports the tests' settings name.</summary>
+		public readonly OnlineService.Service Online;
 		private readonly string _previousFolder = Environment.CurrentDirectory;
 		private readonly IDisposable _server;
 
@@ -30,6 +34,12 @@ namespace DevDash.Tests
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(Path.Combine(Folder, "stackify.ini"), $"[Settings]\nPort={Port}\n");
 			Environment.CurrentDirectory = Folder;
+			// The program reads its version from the entry assembly, which a test's domain lacks:
+			// running this assembly's empty Main makes it the entry assembly.
+			if (Assembly.GetEntryAssembly() == null)
+				AppDomain.CurrentDomain.ExecuteAssembly(typeof(DashHost).Assembly.Location);
+			Online = OnlineService.Service.Start(new Uri(ConfigurationManager.AppSettings["Uri.ApiRoot"]).Port,
+				new Uri(ConfigurationManager.AppSettings["Uri.LinkBelnonia"]).Port);
 			_server = Program.Start();
 			Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
 		}
@@ -38,8 +48,13 @@ namespace DevDash.Tests
 		{
 			Http.Dispose();
 			_server.Dispose();
+			Online.Dispose();
 			Environment.CurrentDirectory = _previousFolder;
 			try { Directory.Delete(Folder, true); } catch (IOException) { }
+		}
+
+		public static void Main()
+		{
 		}
 	}
 
