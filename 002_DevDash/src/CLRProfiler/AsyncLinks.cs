@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Profiler.Models;
@@ -23,15 +24,16 @@ namespace CLRProfiler
 		public static readonly object Sync = new object();
 		public static Dictionary<string, Link> _Links = new Dictionary<string, Link>();
 		/// <summary>
-		/// Link keys by the Unix ms they were first seen, oldest first, for cleanup.
+		/// Link keys by the Unix ms they were first read, oldest first, for cleanup.
 		/// </summary>
 		public static SortedDictionary<long, HashSet<string>> _LinksReference = new SortedDictionary<long, HashSet<string>>();
 
 		/// <summary>
-		/// The link of the hand-off (type, key), made when first seen at the given Unix ms.
+		/// The link of the hand-off (type, key), made when first seen.
 		/// </summary>
-		internal static Link Get(string type, string key, long ms)
+		internal static Link Get(string type, string key)
 		{
+			var ms = (long)DateTime.UtcNow.Subtract(ExtensionMethods.EPOCH_START).TotalMilliseconds;
 			var pointer = new AsyncPointer { AsyncType = type, MatchKey = key };
 			key = pointer.GetUniqueKey();
 			lock (Sync)

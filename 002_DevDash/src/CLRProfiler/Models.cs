@@ -39,6 +39,9 @@ namespace CLRProfiler.Models
 		public Dictionary<int, Frame> Anchors = new Dictionary<int, Frame>();
 		public long LastCounter;
 		public decimal LastMs;
+		/// <summary>
+		/// When a line of the request was last read.
+		/// </summary>
 		public DateTime LastActivityUtc;
 	}
 }

@@ -141,7 +141,7 @@ namespace CLRProfiler
 			}
 			ctx.LastCounter = counter;
 			ctx.LastMs = ms;
-			ctx.LastActivityUtc = ExtensionMethods.EPOCH_START.AddMilliseconds((double)ms);
+			ctx.LastActivityUtc = DateTime.UtcNow;
 			var open = ctx.Open[thread];
 			var current = open.Count > 0 ? open.Peek() : ctx.Anchors[thread];
 			switch (kind)
@@ -174,7 +174,7 @@ namespace CLRProfiler
 				case 'A':
 					lock (AsyncLinks.Sync)
 					{
-						var started = AsyncLinks.Get(f[3], f[4], (long)ms);
+						var started = AsyncLinks.Get(f[3], f[4]);
 						started.Pointer.Started = current;
 						started.RequestId = ctx.Request.requestUniqueId;
 					}
@@ -182,7 +182,7 @@ namespace CLRProfiler
 				case 'L':
 					lock (AsyncLinks.Sync)
 					{
-						AsyncLinks.Get(f[3], f[4], (long)ms).Targets.Add(ctx.Request.requestUniqueId);
+						AsyncLinks.Get(f[3], f[4]).Targets.Add(ctx.Request.requestUniqueId);
 					}
 					break;
 				case 'E':
@@ -216,7 +216,7 @@ namespace CLRProfiler
 				Owner = this,
 				LastCounter = counter,
 				LastMs = ms,
-				LastActivityUtc = ExtensionMethods.EPOCH_START.AddMilliseconds((double)ms)
+				LastActivityUtc = DateTime.UtcNow
 			};
 			RequestCache.Items[id] = ctx;
 			Bind(thread, ctx, null);
