@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using DevDash.Models;
 using Profiler.Models;
+using Profiler.UIConverters;
 using Newtonsoft.Json;
 
 namespace DevDash
@@ -297,6 +298,19 @@ namespace DevDash
         {
             // Any value other than a case-insensitive "true", including null, gives false.
             return "true".Equals(value, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Names in props["linkedRequests"] (comma-separated ids) the requests the log engine saw
+        /// this one hand work to or take work from; the cached request's props stay as they are.
+        /// </summary>
+        public static void AddLinksToOtherRequests(this UIProfileTrace trace)
+        {
+            var linked = CLRProfiler.AsyncLinks.LinkedTo(trace.id);
+            if (linked.Count > 0)
+            {
+                trace.props = new Dictionary<string, string>(trace.props ?? new Dictionary<string, string>()) { ["linkedRequests"] = string.Join(",", linked) };
+            }
         }
     }
 }
