@@ -67,7 +67,7 @@ namespace CLRProfiler
 		{
 			lock (Sync)
 			{
-				return _Links.Values.Where(x => x.RequestId == requestId).SelectMany(x => x.Targets)
+				return _Links.Values.Where(x => x.RequestId != null && x.RequestId == requestId).SelectMany(x => x.Targets)
 					.Concat(_Links.Values.Where(x => x.RequestId != null && x.Targets.Contains(requestId)).Select(x => x.RequestId))
 					.Where(x => x != requestId).Distinct().ToList();
 			}
