@@ -23,8 +23,8 @@ namespace DevDashWindowsHost
         }
 
         /// <summary>
-        /// Configures logging, reads stackify.ini (creating it when missing) and starts the web
-        /// server on its port.
+        /// Configures logging, reads stackify.ini (creating it when missing), starts the web
+        /// server on its port and the reading of the profiler logs.
         /// </summary>
         public static IDisposable Start()
         {
@@ -32,6 +32,8 @@ namespace DevDashWindowsHost
             SettingsManager.RefreshSettings();
             string url = $"http://localhost:{SettingsManager.DashSettings.Port}/";
             IDisposable server = WebApp.Start<Startup>(url);
+            // The profilers write their logs there, one folder per process.
+            CLRProfiler.ProfileLogManager.Start($"{DevDash.Models.DataManager.GetLocalDataFolder()}ProfilerLogs");
             Log.Info($"Dashboard listening on {url}");
             return server;
         }

@@ -33,7 +33,7 @@ namespace CLRProfiler
 		/// </summary>
 		internal static Link Get(string type, string key)
 		{
-			var ms = (long)DateTime.UtcNow.Subtract(ExtensionMethods.EPOCH_START).TotalMilliseconds;
+			var ms = (long)DateTime.UtcNow.Subtract(Profiler.Models.ExtensionMethods.EPOCH_START).TotalMilliseconds;
 			var pointer = new AsyncPointer { AsyncType = type, MatchKey = key };
 			key = pointer.GetUniqueKey();
 			lock (Sync)

@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Profiler.Models;
 using PrileRix.Core;
+using PrileRix.Windows;
 
 namespace CLRProfiler
 {
@@ -300,7 +301,7 @@ namespace CLRProfiler
 			request.reqEnd = request.reqEnd ?? ctx.LastMs;
 			Complete(request);
 
-			var began = ExtensionMethods.EPOCH_START.AddMilliseconds((double)request.reqBegin.Value);
+			var began = Profiler.Models.ExtensionMethods.EPOCH_START.AddMilliseconds((double)request.reqBegin.Value);
 			if (began < _from || began > _to)
 			{
 				return;
@@ -381,7 +382,7 @@ namespace CLRProfiler
 		SqlStatement ParseSql(string sql, bool java)
 		{
 			var vendor = java ? SqlParserBase.DbVendorType.Generic : SqlParserBase.DbVendorType.MicrosoftSql;
-			return new SqlParserBase().Parse(sql, _collectCleanSql, vendor)?.Clone();
+			return GuduSqlParser.ParseStatic(sql, _collectCleanSql, vendor)?.Clone();
 		}
 
 		static void Sort(List<Frame> frames)

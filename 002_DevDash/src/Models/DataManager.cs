@@ -1,5 +1,12 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using CLRProfiler;
 using Microsoft.AspNet.SignalR;
+using Profiler.Models;
+using PrileRix.Core;
 
 namespace DevDash.Models
 {
@@ -41,6 +48,99 @@ namespace DevDash.Models
         public static string GetUserDataFolder(string userId)
         {
             return $"{GetLocalDataFolder()}{userId}{Path.DirectorySeparatorChar}";
+        }
+
+        public static DateTime EPOCH_START => Profiler.Models.ExtensionMethods.EPOCH_START;
+
+        /// <summary>
+        /// The requests of each 10-second period, by the period's start (UTC).
+        /// </summary>
+        public static ConcurrentDictionary<DateTime, AppSummary> Summaries = new ConcurrentDictionary<DateTime, AppSummary>();
+
+        public static List<Message> Messages { get; set; }
+
+        /// <summary>
+        /// The trace list: the captured requests, newest first.
+        /// </summary>
+        public static List<RequestSummary> List()
+        {
+            return ProfileCache.List();
+        }
+
+        public static RequestSummary GetSummary(SavedProfileTrace trace)
+        {
+            return trace.GetSummary();
+        }
+
+        /// <summary>
+        /// Empties the queue of finished requests: keeps each with its trace-list row, adds it to
+        /// the current 10-second summary and sends the new rows to the browsers. Returns how many
+        /// were kept.
+        /// </summary>
+        public static int UploadProfileRequests(ConcurrentQueue<IProfileRequest> queue)
+        {
+            var summaries = new List<RequestSummary>();
+            while (queue.TryDequeue(out var request))
+            {
+                try
+                {
+                    var summary = request.GetSummary();
+                    if (summary == null)
+                    {
+                        continue;
+                    }
+                    request.urlKey = summary.UrlKey;
+                    ProfileCache.Add(request, summary);
+                    AddToSummary(request, summary);
+                    summaries.Add(summary);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Error keeping request " + request.requestUniqueId, ex);
+                }
+            }
+            if (summaries.Count > 0)
+            {
+                MarketingManager.SendToTraceList(summaries);
+            }
+            return summaries.Count;
+        }
+
+        private static void AddToSummary(IProfileRequest request, RequestSummary summary)
+        {
+            var period = DateTime.UtcNow.Truncate(TimeSpan.FromSeconds(10));
+            var s = Summaries.GetOrAdd(period, p => new AppSummary { Items = new List<AppSummary.Item>(), TimePeriod = p, EpochMs = (long)p.Subtract(EPOCH_START).TotalMilliseconds });
+            lock (s)
+            {
+                s.RequestCount++;
+                s.TotalTime += summary.TookMs;
+                foreach (var calls in (request.DetailItems ?? new List<Item>()).GroupBy(x => x.type))
+                {
+                    var item = s.Items.FirstOrDefault(x => x.ItemType == calls.Key);
+                    if (item == null)
+                    {
+                        s.Items.Add(item = new AppSummary.Item { ItemType = calls.Key });
+                    }
+                    item.Count += calls.Sum(x => x.cnt);
+                    item.TotalTime += calls.Sum(x => x.time) * 1000;
+                    item.AvgItemTime = item.TotalTime / item.Count;
+                }
+                s.Items.ForEach(x => x.AvgOverallTime = x.TotalTime / s.RequestCount);
+                s.Changed = true;
+            }
+        }
+
+        /// <summary>
+        /// Drops the requests left half-read and the hand-off links older than the cache age.
+        /// </summary>
+        public static void CleanupRequestCache()
+        {
+            var cutoff = DateTime.UtcNow.AddMinutes(-SettingsManager.DashSettings.MaxCacheAgeMins);
+            foreach (var stale in RequestCache.Items.Where(x => x.Value.LastActivityUtc < cutoff).ToList())
+            {
+                RequestCache.Items.TryRemove(stale.Key, out _);
+            }
+            AsyncLinks.Cleanup((long)cutoff.Subtract(EPOCH_START).TotalMilliseconds);
         }
     }
 }
