@@ -316,7 +316,8 @@ namespace CLRProfiler
 		}
 
 		/// <summary>
-		/// Orders the frames, turns raw SQL into statements and counts the calls by type.
+		/// Orders the frames, turns raw SQL into statements, counts the calls by type and sums their
+		/// times by name (DetailItems) and by type (MainItems).
 		/// </summary>
 		void Complete(SavedProfileTrace request)
 		{
@@ -374,6 +375,13 @@ namespace CLRProfiler
 			}
 			request.SqlStatements = statements.Values.ToList();
 			request.DetailItems = items.Values.ToList();
+			// the same calls by type
+			request.MainItems = request.DetailItems.GroupBy(x => x.type).Select(calls =>
+			{
+				var main = new Item { type = calls.Key, name = calls.Key };
+				calls.ForEach(main.MergeTiming);
+				return main;
+			}).ToList();
 		}
 
 		/// <summary>

@@ -99,9 +99,17 @@ namespace DevDash.Models
                     Log.Error("Error keeping request " + request.requestUniqueId, ex);
                 }
             }
-            if (summaries.Count > 0)
+            try
             {
-                MarketingManager.SendToTraceList(summaries);
+                if (summaries.Count > 0)
+                {
+                    MarketingManager.SendToTraceList(summaries);
+                }
+            }
+            catch (Exception ex)
+            {
+                // the requests are kept; the browsers get them from the list instead
+                Log.Error("Error sending requests to the browsers", ex);
             }
             return summaries.Count;
         }
