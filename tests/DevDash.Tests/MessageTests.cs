@@ -38,11 +38,12 @@ namespace DevDash.Tests
 			bool synced = await AccountApi.SyncMessages();
 			var version = _hub.Next("version");
 			string banner = SendTraceList(60);
-			MarketingManager.SendPopup(_hub.ConnectionId);
+			var acknowledged = await _host.Http.PostAsync("event/windowlostfocus", Online.Json(new UserEventData { connectionid = _hub.ConnectionId }));
 			var popup = _hub.Next("marketingPopUp");
-			MarketingManager.SendPopup(_hub.ConnectionId);
+			await _host.Http.PostAsync("event/windowlostfocus", Online.Json(new UserEventData { connectionid = _hub.ConnectionId }));
 
 			Assert.True(synced);
+			Assert.Equal("Acknowledged", await acknowledged.Content.ReadAsStringAsync());
 			Assert.Equal(new short[] { 99, 0, 1001, 1001, 1001, 1001, 1002 }, DataManager.Messages.Select(m => m.Type));
 			Assert.True((bool)version[0]);
 			Assert.Contains(banner, Banners);
