@@ -1,3 +1,4 @@
+// The online-service stand-in as a program of its own (see Service.cs), for the README's start.
 using System;
 using System.Threading;
 
