@@ -23,8 +23,9 @@ namespace DevDashWindowsHost
         }
 
         /// <summary>
-        /// Joins this host's Windows facilities to the dashboard (PrefixEventListener), configures logging, reads stackify.ini (creating it when missing) and starts the web
-        /// server on its port.
+        /// Joins this host's Windows facilities to the dashboard (PrefixEventListener), configures
+        /// logging, reads stackify.ini (creating it when missing), starts the web server on its
+        /// port, the reading of the profiler logs and the resource tracker's timers.
         /// </summary>
         public static IDisposable Start()
         {
@@ -33,6 +34,9 @@ namespace DevDashWindowsHost
             SettingsManager.RefreshSettings();
             string url = $"http://localhost:{SettingsManager.DashSettings.Port}/";
             IDisposable server = WebApp.Start<Startup>(url);
+            // The profilers write their logs there, one folder per process.
+            CLRProfiler.ProfileLogManager.Start($"{DevDash.Models.DataManager.GetLocalDataFolder()}ProfilerLogs");
+            var tracker = SystemResourceTracker.Instance;
             Log.Info($"Dashboard listening on {url}");
             return server;
         }

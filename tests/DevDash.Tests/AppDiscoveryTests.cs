@@ -30,8 +30,8 @@ namespace DevDash.Tests
 		{
 			// A site no scan has seen yet (the tracker's scans cache the others without a client).
 			int id = new Random().Next(100, 1000);
-			string config = File.ReadAllText(IisStandIn.ApplicationHost);
-			File.WriteAllText(IisStandIn.ApplicationHost, config.Replace("</sites>", $"<site name=\"Shop\" id=\"{id}\"><application path=\"/\">" +
+			string config = File.ReadAllText(TestMachine.ApplicationHost);
+			File.WriteAllText(TestMachine.ApplicationHost, config.Replace("</sites>", $"<site name=\"Shop\" id=\"{id}\"><application path=\"/\">" +
 				"<virtualDirectory path=\"/\" physicalPath=\"%windir%\\..\\inetpub\\intranet\" /></application></site></sites>"));
 			var connection = new HubConnection($"http://localhost:{_host.Port}/");
 			IHubProxy hub = connection.CreateHubProxy("SignalHub");
@@ -47,7 +47,7 @@ namespace DevDash.Tests
 				Assert.Equal(new[] { "W3SVC_1_ROOT-1", "W3SVC_1_ROOT_api-1", "W3SVC_2_ROOT-2", $"W3SVC_{id}_ROOT-{id}" }.OrderBy(x => x), apps.Keys.OrderBy(x => x));
 				var root = apps["W3SVC_1_ROOT-1"];
 				Assert.Equal(("Storefront", "Development", "DefaultAppPool", "Default Web Site", "1"), (root.Z01_DisplayName, root.EnvironmentSetting, root.AppPoolName, root.SiteName, root.Z03_SiteID));
-				Assert.Equal(Path.Combine(IisStandIn.Root, "inetpub", "wwwroot"), Path.GetFullPath(root.PhysicalPath.Replace('\\', '/')));
+				Assert.Equal(Path.Combine(TestMachine.Root, "inetpub", "wwwroot"), Path.GetFullPath(root.PhysicalPath.Replace('\\', '/')));
 				Assert.Equal(("Default Web Site/api", "2.1", "/api"), (apps["W3SVC_1_ROOT_api-1"].Z01_DisplayName, apps["W3SVC_1_ROOT_api-1"].AppVersion, apps["W3SVC_1_ROOT_api-1"].ApplicationPath));
 				// The intranet folder has no web.config: listed with the server's settings alone.
 				Assert.Equal(("Intranet/", "IntranetPool"), (apps["W3SVC_2_ROOT-2"].Z01_DisplayName, apps["W3SVC_2_ROOT-2"].AppPoolName));
@@ -66,7 +66,7 @@ namespace DevDash.Tests
 			finally
 			{
 				connection.Stop();
-				File.WriteAllText(IisStandIn.ApplicationHost, config);
+				File.WriteAllText(TestMachine.ApplicationHost, config);
 			}
 		}
 
@@ -77,17 +77,17 @@ namespace DevDash.Tests
 			// The first look only notes the file's time.
 			Assert.Null(PrefixEventManager.DiscoverApps(false));
 
-			string config = File.ReadAllText(IisStandIn.ApplicationHost);
-			File.WriteAllText(IisStandIn.ApplicationHost, config.Replace("id=\"2\"", "id=\"7\""));
-			File.SetLastWriteTimeUtc(IisStandIn.ApplicationHost, DateTime.UtcNow.AddMinutes(1));
+			string config = File.ReadAllText(TestMachine.ApplicationHost);
+			File.WriteAllText(TestMachine.ApplicationHost, config.Replace("id=\"2\"", "id=\"7\""));
+			File.SetLastWriteTimeUtc(TestMachine.ApplicationHost, DateTime.UtcNow.AddMinutes(1));
 			var scan = PrefixEventManager.DiscoverApps(false);
 			Assert.Contains(scan, x => x.Z04_AppID == "W3SVC_7_ROOT");
 			Assert.Null(PrefixEventManager.DiscoverApps(false));
 			// A newer time with the same content is no change.
-			File.SetLastWriteTimeUtc(IisStandIn.ApplicationHost, DateTime.UtcNow.AddMinutes(2));
+			File.SetLastWriteTimeUtc(TestMachine.ApplicationHost, DateTime.UtcNow.AddMinutes(2));
 			Assert.Null(PrefixEventManager.DiscoverApps(false));
-			File.WriteAllText(IisStandIn.ApplicationHost, config);
-			File.SetLastWriteTimeUtc(IisStandIn.ApplicationHost, DateTime.UtcNow.AddMinutes(3));
+			File.WriteAllText(TestMachine.ApplicationHost, config);
+			File.SetLastWriteTimeUtc(TestMachine.ApplicationHost, DateTime.UtcNow.AddMinutes(3));
 			Assert.Equal(3, PrefixEventManager.DiscoverApps(false).Count);
 
 			Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp", true).SetValue("MajorVersion", 6);

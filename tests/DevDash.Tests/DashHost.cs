@@ -1,8 +1,10 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using DevDashWindowsHost;
 using Xunit;
 
@@ -17,12 +19,14 @@ namespace DevDash.Tests
 		public readonly int Port;
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "devdash-" + Guid.NewGuid().ToString("N"));
 		public readonly HttpClient Http;
+		/// <summary>The online service's stand-in, on the ports the tests' settings name.</summary>
+		public readonly OnlineService.Service Online;
 		private readonly string _previousFolder = Environment.CurrentDirectory;
 		private readonly IDisposable _server;
 
 		public DashHost()
 		{
-			IisStandIn.Install();
+			TestMachine.Install();
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -31,7 +35,17 @@ namespace DevDash.Tests
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(Path.Combine(Folder, "stackify.ini"), $"[Settings]\nPort={Port}\n");
 			Environment.CurrentDirectory = Folder;
+			// The program reads its version from the entry assembly, which a test's domain lacks:
+			// running this assembly's empty Main makes it the entry assembly.
+			if (Assembly.GetEntryAssembly() == null)
+				AppDomain.CurrentDomain.ExecuteAssembly(typeof(DashHost).Assembly.Location);
+			Online = OnlineService.Service.Start(new Uri(ConfigurationManager.AppSettings["Uri.ApiRoot"]).Port,
+				new Uri(ConfigurationManager.AppSettings["Uri.LinkBelnonia"]).Port);
 			_server = Program.Start();
+			// The tracker's first cleanup, 5 seconds in, finds the IIS stand-in's apps and then runs
+			// the hourly job, which would otherwise meet a test's account half way.
+			HubTests.Within(20, () => !PrileRix.Core.ProfilerSettings.CachedWebApps.IsEmpty).Wait();
+			System.Threading.Thread.Sleep(1000);
 			Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
 		}
 
@@ -39,8 +53,13 @@ namespace DevDash.Tests
 		{
 			Http.Dispose();
 			_server.Dispose();
+			Online.Dispose();
 			Environment.CurrentDirectory = _previousFolder;
 			try { Directory.Delete(Folder, true); } catch (IOException) { }
+		}
+
+		public static void Main()
+		{
 		}
 	}
 
