@@ -72,7 +72,7 @@ namespace DevDash.Tests
 					// The hourly job: the usage event, the messages (with the new version) and the ping.
 					Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(10000)));
 					Assert.Contains("\"name\":\"Profiler enabled\"", await sent);
-					Assert.Equal(true, (bool)browser.Next("version")[0]);
+					Assert.True((bool)browser.Next("version")[0]);
 					Assert.Contains(DataManager.Messages, m => m.Html == "A new version is available.");
 				}
 			}
