@@ -25,7 +25,7 @@ namespace DevDash.Controllers
     using PrileRix.Core;
     using PrileRix.Core.Models;
 
-    using StackifyApi;
+    using PelleVik;
     using static CLRProfiler.Configs;
 
     public class CustomConfigController : _ApiController
@@ -56,7 +56,7 @@ namespace DevDash.Controllers
             // An empty connId sends the applications to every connected client.
             dynamic connection = string.IsNullOrWhiteSpace(connId) ? hub.Clients.All : hub.Clients.Client(connId);
 
-            StackifyApi.AppConfigNameCache.Instance?.LoadCacheItems().ForEach(i => { connection.registerApplication(new { Id = i.Id, Path = i.PhysicalPath, Name = i.Name, AppType = i.ApplicationType }); });
+            AppConfigNameCache.Instance?.LoadCacheItems().ForEach(i => { connection.registerApplication(new { Id = i.Id, Path = i.PhysicalPath, Name = i.Name, AppType = i.ApplicationType }); });
 
             return new HttpResponseMessage(HttpStatusCode.Accepted);
         }
