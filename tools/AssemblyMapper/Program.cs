@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Mono.Cecil;
 using NamedPipeWrapper;
 using Newtonsoft.Json;
@@ -22,6 +23,19 @@ namespace AssemblyMapper
 		private const string PipeName = "StackifyAssemblyMapper";
 
 		public static int Main(string[] args)
+		{
+			// Started as "...\tools\AssemblyMapper.exe", Mono on Linux takes the folder above for the
+			// program's own: its libraries are loaded from beside it.
+			string folder = Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', '/'));
+			AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+			{
+				string file = Path.Combine(folder, new AssemblyName(e.Name).Name + ".dll");
+				return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+			};
+			return Map(args);
+		}
+
+		private static int Map(string[] args)
 		{
 			int d = Array.IndexOf(args, "-d");
 			if (d < 0 || d + 1 >= args.Length || args.Length != 3)

@@ -18,6 +18,14 @@ namespace DevDash.PelleVik
 
 		}
 
+		/// <summary>
+		/// The file is this cache's own, so the default config's null id reads it too.
+		/// </summary>
+		public new List<ConfigMap> GetFromCache(string id)
+		{
+			return GetFromCache<List<ConfigMap>>(GetItemPath(id), UseEncryption);
+		}
+
 		public override string GetId(List<ConfigMap> item)
 		{
 			return this.appid;
