@@ -202,6 +202,7 @@ namespace DevDash.Tests
 		[Fact]
 		public async Task OverHttpTheFreeLicenceIsAskedToUpgradeOnEveryRoute()
 		{
+			AccountManager.SetAccountInfo(AccountManager.GetDefaultAccountInfo());
 			var routes = new[] { "GET config", "POST config/applications", "PUT config/applications/x", "POST config/applications/x", "POST config/path/x",
 				"GET config/current", "GET config/current/x", "POST config/current", "POST config/current/x",
 				"POST config/current/mapping/x", "DELETE config/current/mapping/x", "POST config/find/x" };
@@ -209,7 +210,7 @@ namespace DevDash.Tests
 			{
 				string[] parts = route.Split(' ');
 				var response = await _host.Http.SendAsync(new HttpRequestMessage(new HttpMethod(parts[0]), parts[1]));
-				Assert.True(response.StatusCode == HttpStatusCode.UpgradeRequired, route);
+				Assert.True(response.StatusCode == HttpStatusCode.UpgradeRequired, $"{route}: {response.StatusCode}");
 			}
 		}
 
