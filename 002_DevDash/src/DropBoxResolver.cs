@@ -12,7 +12,7 @@ namespace DevDash
     public string Resolve(UriBuilder uri)
     {
       var host = uri.Host;
-      var query = string.IsNullOrWhiteSpace(uri.Query) ? new NameValueCollection() : uri.Query.ParseQueryString();
+      var query = string.IsNullOrWhiteSpace(uri.Query) ? new NameValueCollection() : System.Web.HttpUtility.ParseQueryString(uri.Query);
       if (host.EndsWith(".dropbox.com", StringComparison.OrdinalIgnoreCase) && query["dl"] == "0")
       {
         query["dl"] = "1";

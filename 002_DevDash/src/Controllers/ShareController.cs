@@ -204,7 +204,7 @@ namespace DevDash.Controllers
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {
                     Content = new StringContent(
-                        JsonConvert.SerializeObject(new { success = true, url = $"/share/Online/{id}" }), Encoding.UTF8,
+                        JsonConvert.SerializeObject(new { success = true, url = $"/share/Online/{Path.GetFileNameWithoutExtension(destination)}" }), Encoding.UTF8,
                         "application/json")
                 };
             }

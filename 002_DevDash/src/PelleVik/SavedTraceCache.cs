@@ -32,7 +32,7 @@ namespace DevDash.PelleVik
         public static string GenerateId(SavedTrace item)
         {
             return
-                $"{(string.IsNullOrWhiteSpace(item.Author) ? "anonymous" : item.Author)}-{item.Trace.GenerateName()}";
+                $"{(string.IsNullOrWhiteSpace(item.Author) ? "anonymous" : item.Author)}-{item.Trace.GenerateName()}".CleanNameForFileSystem();
 
         }
 

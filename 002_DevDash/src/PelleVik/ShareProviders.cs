@@ -38,7 +38,7 @@ namespace DevDash.PelleVik
                     Description = "Traces are shared online at traces.example",
                     Settings = new Dictionary<string, string>
                     {
-                        {"uploadEndpoint", "https://traces.example/api/upload" }
+                        {"uploadEndpoint", CLRProfiler.Configs.GetSetting("Uri.TraceUpload") ?? "https://traces.example/api/upload" }
                     }
                 }
             };
