@@ -1,7 +1,7 @@
 namespace Profiler.Models
 {
 	/// <summary>
-	/// Uknown is 0 and the default. The rest are numbered implicitly 1 to 9, so inserting a member
+	/// Uknown is 0 and the default. The rest are numbered implicitly 1 to 10, so inserting a member
 	/// shifts every later value.
 	/// </summary>
 	public enum RemoteTraceMessageType
@@ -15,6 +15,7 @@ namespace Profiler.Models
 		Warning,
 		Error,
 		NoLongerCached,
-		Hide
+		Hide,
+		Unauthorized
 	}
 }

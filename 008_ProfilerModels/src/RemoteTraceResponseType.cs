@@ -14,5 +14,8 @@ namespace Profiler.Models
 		TeaserTrial = 6,
 		Error = 7,
 		Unauthenticated = 8,
+		Ping = 9,
+		Pong = 10,
+		OK = 11,
 	}
 }

@@ -67,14 +67,14 @@ namespace DevDash.PelleVik
 			}
 
 			var stackifyHubProxy = conn.CreateHubProxy("prefixclienthub");
-			connection.remoteTraceMessage(traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Update, "");
+			SendRemoteTraceUpdate(connection, traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Status, "");
 
 			bool completed = false;
 			bool disposed = false;
 
 			Action<string, RemoteTraceMessageType, string> messageHandler = null;
-			// Every branch except Update ends the request by cancelling the token, which runs the
-			// cleanup registered below; Update only relays progress and keeps the connection open.
+			// Every branch except Status ends the request by cancelling the token, which runs the
+			// cleanup registered below; Status only relays progress and keeps the connection open.
 			messageHandler = new Action<string, RemoteTraceMessageType, string>((message, status, moreinfo) =>
 			{
 				if (cancel.IsCancellationRequested)
@@ -85,10 +85,10 @@ namespace DevDash.PelleVik
 
 				switch (status)
 				{
-					// AccessDenied means the live lookup failed but a stored copy may exist, so
+					// NoLongerCached means the live lookup failed but a stored copy may exist, so
 					// the trace is fetched from the account API, written to disk and sent to the
 					// browser before the connection is torn down.
-					case RemoteTraceMessageType.AccessDenied:
+					case RemoteTraceMessageType.NoLongerCached:
 						SendRemoteTraceUpdate(connection, traceKey.TraceId, message, status, moreinfo);
 						try
 						{
@@ -121,15 +121,15 @@ namespace DevDash.PelleVik
 						finally
 						{
 							// Cancel runs whether the stored fetch succeeded, returned null or
-							// threw, so the hub connection is always closed after an AccessDenied
+							// threw, so the hub connection is always closed after a NoLongerCached
 							// message.
 							cancel.Cancel();
 						}
 						break;
-					case RemoteTraceMessageType.Update:
+					case RemoteTraceMessageType.Status:
 						SendRemoteTraceUpdate(connection, traceKey.TraceId, message, status, moreinfo);
 						break;
-					case RemoteTraceMessageType.UpgradeRequired:
+					case RemoteTraceMessageType.TeaseTrial:
 						SendRemoteTraceUpdate(connection, traceKey.TraceId, message, status, moreinfo);
 						completed = true;
 
@@ -137,7 +137,7 @@ namespace DevDash.PelleVik
 
 						cancel.Cancel();
 						break;
-					case RemoteTraceMessageType.PremiumRequired:
+					case RemoteTraceMessageType.Tease:
 						SendRemoteTraceUpdate(connection, traceKey.TraceId, message, status, moreinfo);
 						completed = true;
 
@@ -188,7 +188,7 @@ namespace DevDash.PelleVik
 				// caught here.
 				conn.Start().Wait(cancel.Token);
 
-				connection.remoteTraceMessage(traceKey.TraceId, "Connected", RemoteTraceMessageType.Update, "");
+				SendRemoteTraceUpdate(connection, traceKey.TraceId, "Connected", RemoteTraceMessageType.Status, "");
 			}
 			catch (AggregateException ax)
 			{
@@ -279,9 +279,9 @@ namespace DevDash.PelleVik
 						case TaskStatus.RanToCompletion:
 							switch (invoke.Result)
 							{
-								// Ack only confirms the request was accepted; the trace or its
+								// Authorized only confirms the request was accepted; the trace or its
 								// outcome arrives later through the findTraceUpdate handler.
-								case RemoteTraceResponseType.Ack:
+								case RemoteTraceResponseType.Authorized:
 									// do nothing, handled by message callback
 									break;
 								case RemoteTraceResponseType.Ping:
@@ -294,23 +294,23 @@ namespace DevDash.PelleVik
 									completed = true;
 									cancel.Cancel();
 									break;
-								case RemoteTraceResponseType.Unauthorized:
+								case RemoteTraceResponseType.Unauthenticated:
 									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Oh no!  We couldn't authenticate your request.", RemoteTraceMessageType.Unauthorized, "");
 									completed = true;
 									cancel.Cancel();
 									break;
-								case RemoteTraceResponseType.Forbidden:
+								case RemoteTraceResponseType.Unauthorized:
 									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Whoops, appears you don't have access to that resource.", RemoteTraceMessageType.Unauthorized, "");
 									completed = true;
 									cancel.Cancel();
 									break;
-								case RemoteTraceResponseType.PremiumRequired:
-									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Remote trace requires a premium license.  Ready to upgrade?", RemoteTraceMessageType.PremiumRequired, "");
+								case RemoteTraceResponseType.Teaser:
+									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Remote trace requires a premium license.  Ready to upgrade?", RemoteTraceMessageType.Tease, "");
 									completed = true;
 									cancel.Cancel();
 									break;
-								case RemoteTraceResponseType.UpgradeRequired:
-									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Remote trace requires a premium license.  Ready to trial or upgrade?", RemoteTraceMessageType.UpgradeRequired, "");
+								case RemoteTraceResponseType.TeaserTrial:
+									SendRemoteTraceUpdate(connection, traceKey.TraceId, "Remote trace requires a premium license.  Ready to trial or upgrade?", RemoteTraceMessageType.TeaseTrial, "");
 									completed = true;
 									cancel.Cancel();
 									break;
