@@ -34,6 +34,46 @@ namespace DevDash.Tests
 				PrefixEventManager.IsSignalRConnected = () => SignalHub.IsConnected;
 		}
 
+		public static string NewEmail() => $"user-{Guid.NewGuid():N}@example.test";
+
+		/// <summary>The verification code in the user's mailbox.</summary>
+		public static Task<string> Mail(DashHost host, string email) =>
+			Client.GetStringAsync($"{host.Online.Url}standin/mail?to={Uri.EscapeDataString(email)}");
+
+		/// <summary>An account made on the service's web site.</summary>
+		public static async Task GiveUser(DashHost host, string email, string password) =>
+			(await Client.PostAsync($"{host.Online.Url}standin/users", Json(new UserModel { Email = email, Password = password }))).EnsureSuccessStatusCode();
+
+		/// <summary>The web sign-in, answering the token its link to the dashboard carries.</summary>
+		public static async Task<string> WebSignIn(DashHost host, string email, string password) =>
+			await (await Client.PostAsync($"{host.Online.Url}standin/signin", Json(new UserModel { Email = email, Password = password }))).Content.ReadAsStringAsync();
+
+		/// <summary>
+		/// Starts from a fresh install's account and registers a new email through the account
+		/// route, verifying it when asked to.
+		/// </summary>
+		public static async Task<string> Register(DashHost host, bool verify = false)
+		{
+			AccountManager.SetAccountInfo(AccountManager.GetDefaultAccountInfo());
+			string email = NewEmail();
+			(await host.Http.PostAsync($"account/register/{email}", null)).EnsureSuccessStatusCode();
+			Assert.Equal(email, AccountManager.GetAccountInfo().Email);
+			if (verify)
+				await PostForm(host, "account", "token", await Mail(host, email));
+			return email;
+		}
+
+		/// <summary>Gives the stored account these licences, as a licence server once did.</summary>
+		public static AccountData SetLicence(LicenseType license, bool demo = false, string id = null)
+		{
+			var account = AccountManager.GetAccountInfo();
+			account.DeviceLicense = account.UserLicense = (short)license;
+			account.DemoMode = demo;
+			account.Id = id ?? account.Id;
+			AccountManager.SetAccountInfo(account);
+			return account;
+		}
+
 		public static async Task<string> PostForm(DashHost host, string path, string name, string value, bool ajax = false)
 		{
 			var request = new HttpRequestMessage(HttpMethod.Post, path)

@@ -10,6 +10,7 @@ using PrileRix.Core;
 using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
+using StackifyApi = DevDash.PelleVik;
 
 namespace DevDash.Controllers
 {
