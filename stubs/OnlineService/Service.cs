@@ -4,7 +4,10 @@
 // registration by email mails a verification code to a mailbox that GET standin/mail?to= reads, and
 // password and token sign-in check against the users a caller gave it (POST standin/users). As a
 // licence server it always refuses: every account has the free licence with no expiry, and trials,
-// URL statistics and shared traces are refused. The messages come from messages.json.
+// URL statistics and stored remote traces are refused, and so is the remote-trace hub (see
+// RemoteTraceHub.cs, served under signalr/). The messages come from messages.json. As the online
+// trace share it keeps the traces posted to api/upload in memory and answers the address that
+// reads each back (GET standin/trace?id=).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,6 +19,8 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Microsoft.AspNet.SignalR;
 using Owin;
 using Profiler.Models;
 using Profiler.Models.Models;
@@ -33,6 +38,7 @@ namespace OnlineService
         private readonly ConcurrentDictionary<string, User> _users = new ConcurrentDictionary<string, User>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _signInTokens = new Dictionary<string, string>();
         private readonly List<StoredMessage> _messages;
+        private readonly ConcurrentDictionary<string, JToken> _traces = new ConcurrentDictionary<string, JToken>();
         private readonly Random _random = new Random();
         private readonly Dictionary<string, Func<Call, object>> _routes;
         private IDisposable _web;
@@ -61,6 +67,8 @@ namespace OnlineService
                 ["api/prefix/GetTableTrace"] = Licensed,
                 ["api/prefixtoken/validate"] = ValidateSignInToken,
                 ["api/prefixtoken/register"] = RegisterWithSignInToken,
+                ["api/upload"] = KeepTrace,
+                ["standin/trace"] = c => _traces.TryGetValue(c.Request.QueryString["id"] ?? "", out var trace) ? trace : c.Refuse(404, "No such trace"),
                 // What a user has outside the dashboard: the service's web sign-in and their mailbox.
                 ["standin/users"] = GiveUser,
                 ["standin/signin"] = WebSignIn,
@@ -198,6 +206,17 @@ namespace OnlineService
             return known ? call.Refuse(402, "No licence for this") : call.Refuse(401, "Unknown account");
         }
 
+        /// <summary>The trace share: keeps the trace of a posted {name, trace, screenshot} and answers its address.</summary>
+        private object KeepTrace(Call call)
+        {
+            var trace = call.Read<JObject>()["trace"];
+            if (trace == null || trace.Type != JTokenType.Object)
+                return call.Refuse(400, "No trace");
+            string id = NewToken();
+            _traces[id] = trace;
+            return $"{Url}standin/trace?id={id}";
+        }
+
         /// <summary>A sign-in token from the web sign-in stays valid until a device registers with it.</summary>
         private object ValidateSignInToken(Call call)
         {
@@ -326,6 +345,7 @@ namespace OnlineService
     {
         public void Configuration(IAppBuilder app)
         {
+            app.Map("/signalr", map => map.RunSignalR(new HubConfiguration()));
             app.Use(new Func<AppFunc, AppFunc>(next => env => Service.Current.Handle(env, next)));
         }
     }

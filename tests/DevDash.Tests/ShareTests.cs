@@ -106,6 +106,19 @@ namespace DevDash.Tests
 		}
 
 		[Fact]
+		public async Task ATraceSharedOnlineIsKeptByTheServiceAndReadBackFromTheAddressItAnswers()
+		{
+			string id = await Capture();
+			Assert.Equal(HttpStatusCode.UpgradeRequired, (await _host.Http.PostAsync($"share/Online/{id}", Form("screenshot", ""))).StatusCode);
+
+			var shared = await Call<ShareController>(c => c.Save("Online", id), Form("screenshot", "data:image/png;base64,AAAA"));
+			string address = await shared.Content.ReadAsStringAsync();
+			Assert.StartsWith(_host.Online.Url + "standin/trace?id=", address);
+			var fetched = await Json(await Call<ShareController>(c => c.UploadUrl(address)));
+			Assert.Equal(id, (string)(await Model("Online", ((string)fetched["url"]).Substring("/share/Online/".Length)))["Trace"]["id"]);
+		}
+
+		[Fact]
 		public async Task SavingShowingAndDownloadingRefuseWhatIsNotThere()
 		{
 			string id = await Capture();

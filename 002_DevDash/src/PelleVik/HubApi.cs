@@ -103,9 +103,6 @@ namespace DevDash.PelleVik
 							else
 							{
 								SendRemoteTraceUpdate(connection, traceKey.TraceId, "Apologies, we couldn't find that trace, please try again in a few moments.", RemoteTraceMessageType.Error, "");
-								// Leaving completed false here makes the cancellation callback
-								// send a second, generic failure message after the one just sent.
-								completed = false;
 							}
 						}
 						catch (LicenseTypeException lte)
@@ -122,7 +119,8 @@ namespace DevDash.PelleVik
 						{
 							// Cancel runs whether the stored fetch succeeded, returned null or
 							// threw, so the hub connection is always closed after a NoLongerCached
-							// message.
+							// message; each outcome has sent its own, so the cleanup adds none.
+							completed = true;
 							cancel.Cancel();
 						}
 						break;
