@@ -50,7 +50,7 @@ namespace DevDash.Tests
 
 		internal static HttpContent Form(string name, string value) => new FormUrlEncodedContent(new Dictionary<string, string> { { name, value } });
 
-		internal static async Task<bool> Within(int seconds, Func<bool> condition)
+		private static async Task<bool> Within(int seconds, Func<bool> condition)
 		{
 			var watch = Stopwatch.StartNew();
 			while (!condition() && watch.Elapsed.TotalSeconds < seconds)
