@@ -30,6 +30,8 @@ namespace DevDashWindowsHost
         public static IDisposable Start()
         {
             new PrefixEventListener();
+            // The dashboard parses SQL and switches the profiler in prefix mode.
+            ProfilerSettings.PrefixMode = true;
             XmlConfigurator.Configure();
             SettingsManager.RefreshSettings();
             string url = $"http://localhost:{SettingsManager.DashSettings.Port}/";

@@ -25,12 +25,6 @@ namespace CLRProfiler
 		/// </summary>
 		public static ConcurrentQueue<IProfileRequest> RequestQueue = new ConcurrentQueue<IProfileRequest>();
 
-		static ProfileLogProcessor()
-		{
-			// This engine runs inside the dashboard only, so SQL is parsed in prefix mode.
-			ProfilerSettings.PrefixMode = true;
-		}
-
 		/// <summary>
 		/// Takes the queue once it holds more requests than the batch size, and empties it.
 		/// </summary>
