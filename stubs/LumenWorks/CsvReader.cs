@@ -9,27 +9,19 @@ namespace LumenWorks.Framework.IO.Csv
     public class CsvReader : IDisposable
     {
         private readonly TextFieldParser parser;
-        private string[] headers;
+        private readonly string[] headers;
         private string[] record;
 
         public CsvReader(TextReader reader, bool hasHeaders, char delimiter)
         {
             parser = new TextFieldParser(reader) { HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false };
             parser.SetDelimiters(delimiter.ToString());
-            if (hasHeaders)
-                headers = parser.ReadFields() ?? new string[0];
+            headers = (hasHeaders ? parser.ReadFields() : null) ?? new string[0];
         }
 
-        /// <summary>The header count, or the width of the current record when there are no headers.</summary>
-        public int FieldCount
-        {
-            get { return (headers ?? record ?? new string[0]).Length; }
-        }
+        public int FieldCount => headers.Length;
 
-        public string[] GetFieldHeaders()
-        {
-            return headers ?? new string[0];
-        }
+        public string[] GetFieldHeaders() => headers;
 
         public bool ReadNextRecord()
         {
@@ -37,15 +29,8 @@ namespace LumenWorks.Framework.IO.Csv
             return record != null;
         }
 
-        public string this[int field]
-        {
-            get
-            {
-                if (record == null)
-                    throw new InvalidOperationException("No current record.");
-                return field < record.Length ? record[field] : null;
-            }
-        }
+        /// <summary>The current record's field, or null past its end.</summary>
+        public string this[int field] => field < record.Length ? record[field] : null;
 
         public void Dispose()
         {

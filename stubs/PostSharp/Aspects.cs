@@ -19,16 +19,9 @@ namespace PostSharp.Aspects
             this.values = values ?? new object[0];
         }
 
-        public int Count
-        {
-            get { return values.Length; }
-        }
+        public int Count => values.Length;
 
-        public object this[int index]
-        {
-            get { return values[index]; }
-            set { values[index] = value; }
-        }
+        public object this[int index] => values[index];
     }
 
     public class MethodExecutionArgs
@@ -39,15 +32,14 @@ namespace PostSharp.Aspects
             Arguments = arguments;
         }
 
-        public object Instance { get; private set; }
-        public Arguments Arguments { get; private set; }
+        public object Instance { get; }
+        public Arguments Arguments { get; }
         public object MethodExecutionTag { get; set; }
         public object ReturnValue { get; set; }
         public Exception Exception { get; set; }
     }
 
     [Serializable]
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Constructor, AllowMultiple = true)]
     public abstract class OnMethodBoundaryAspect : Attribute
     {
         public virtual void CompileTimeInitialize(MethodBase method, AspectInfo aspectInfo) { }

@@ -21,9 +21,9 @@ namespace Microsoft.Practices.TransientFaultHandling
             LastException = lastException;
         }
 
-        public int CurrentRetryCount { get; private set; }
-        public TimeSpan Delay { get; private set; }
-        public Exception LastException { get; private set; }
+        public int CurrentRetryCount { get; }
+        public TimeSpan Delay { get; }
+        public Exception LastException { get; }
     }
 
     public abstract class RetryStrategy
@@ -107,9 +107,7 @@ namespace Microsoft.Practices.TransientFaultHandling
                         throw;
                     if (retry == 1 && strategy.FastFirstRetry)
                         delay = TimeSpan.Zero;
-                    var handler = Retrying;
-                    if (handler != null)
-                        handler(this, new RetryingEventArgs(retry, delay.Value, ex));
+                    Retrying?.Invoke(this, new RetryingEventArgs(retry, delay.Value, ex));
                     Thread.Sleep(delay.Value);
                 }
             }
