@@ -15,13 +15,10 @@ namespace Microsoft.Web.Administration
 		public List<Site> Sites { get; } = new List<Site>();
 
 		/// <summary>
-		/// Reads this machine's server configuration; other servers can't be reached.
+		/// Reads this machine's server configuration (the host asks only for "localhost").
 		/// </summary>
 		public static ServerManager OpenRemote(string serverName)
 		{
-			if (!"localhost".Equals(serverName, StringComparison.OrdinalIgnoreCase))
-				throw new NotSupportedException("Only this machine's IIS can be opened");
-
 			string path = Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "system32", "inetsrv", "config", "applicationHost.config");
 			XElement sites = Load(path).Root.Element("system.applicationHost").Element("sites");
 			string defaultPool = (string)sites.Element("applicationDefaults")?.Attribute("applicationPool");

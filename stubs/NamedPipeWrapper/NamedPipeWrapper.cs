@@ -18,12 +18,10 @@ namespace NamedPipeWrapper
 	/// </summary>
 	public class NamedPipeConnection<T>
 	{
-		public readonly int Id;
 		internal readonly PipeStream Stream;
 
-		internal NamedPipeConnection(int id, PipeStream stream)
+		internal NamedPipeConnection(PipeStream stream)
 		{
-			Id = id;
 			Stream = stream;
 		}
 
@@ -68,7 +66,6 @@ namespace NamedPipeWrapper
 		private readonly string _pipeName;
 		private readonly List<PipeStream> _streams = new List<PipeStream>();
 		private volatile bool _running;
-		private int _connections;
 
 		public event Action<NamedPipeConnection<T>, T> ClientMessage;
 		public event Action<Exception> Error;
@@ -120,7 +117,7 @@ namespace NamedPipeWrapper
 				while (_running)
 				{
 					stream.WaitForConnection();
-					var connection = new NamedPipeConnection<T>(Interlocked.Increment(ref _connections), stream);
+					var connection = new NamedPipeConnection<T>(stream);
 					new Thread(() => Read(connection)) { IsBackground = true }.Start();
 					stream = Listen();
 				}
@@ -169,7 +166,7 @@ namespace NamedPipeWrapper
 		/// <summary>
 		/// Connects, waiting up to the timeout for the server; TimeoutException when none came.
 		/// </summary>
-		public void Start(int timeoutMilliseconds = 5000)
+		public void Start(int timeoutMilliseconds)
 		{
 			_stream.Connect(timeoutMilliseconds);
 		}

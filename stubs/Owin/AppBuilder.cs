@@ -11,7 +11,7 @@ namespace Owin
     public interface IAppBuilder
     {
         /// <summary>Adds a stage: a Func&lt;AppFunc, AppFunc&gt; that gets the next stage and returns its own.</summary>
-        IAppBuilder Use(object middleware, params object[] args);
+        IAppBuilder Use(object middleware);
     }
 
     public static class MapExtensions
@@ -52,7 +52,7 @@ namespace Microsoft.Owin.Extensions
     {
         readonly List<Func<AppFunc, AppFunc>> stages = new List<Func<AppFunc, AppFunc>>();
 
-        public global::Owin.IAppBuilder Use(object middleware, params object[] args)
+        public global::Owin.IAppBuilder Use(object middleware)
         {
             stages.Add((Func<AppFunc, AppFunc>)middleware);
             return this;

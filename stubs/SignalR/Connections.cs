@@ -137,11 +137,7 @@ namespace Microsoft.AspNet.SignalR
             {
                 Type type = HubType(name);
                 if (type == null) continue;
-                try
-                {
-                    using (Hub hub = Create(type, connection.Id))
-                        handler(hub).Wait();
-                }
+                try { handler(Create(type, connection.Id)).Wait(); }
                 catch (Exception) { }
             }
         }

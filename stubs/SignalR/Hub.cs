@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Microsoft.AspNet.SignalR
 {
-    public abstract class Hub : IDisposable
+    public abstract class Hub
     {
         public HubCallerContext Context { get; set; }
         public HubCallerClients Clients { get; set; }
@@ -14,9 +14,6 @@ namespace Microsoft.AspNet.SignalR
         public virtual Task OnConnected() => Task.FromResult(0);
         public virtual Task OnReconnected() => Task.FromResult(0);
         public virtual Task OnDisconnected(bool stopCalled) => Task.FromResult(0);
-
-        protected virtual void Dispose(bool disposing) { }
-        public void Dispose() => Dispose(true);
     }
 
     public class HubCallerContext

@@ -211,17 +211,14 @@ namespace Owin
                 if (method == null)
                     throw new InvalidOperationException("'" + methodName + "' method could not be resolved on hub '" + hubName + "'.");
                 object[] values = method.GetParameters().Select((p, i) => args[i].ToObject(p.ParameterType)).ToArray();
-                using (Hub hub = Connections.Create(type, ConnectionId))
+                object result = method.Invoke(Connections.Create(type, ConnectionId), values);
+                if (result is Task task)
                 {
-                    object result = method.Invoke(hub, values);
-                    if (result is Task task)
-                    {
-                        await task;
-                        result = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty("Result").GetValue(task) : null;
-                    }
-                    if (method.ReturnType != typeof(void) && method.ReturnType != typeof(Task))
-                        answer["R"] = result == null ? JValue.CreateNull() : JToken.FromObject(result);
+                    await task;
+                    result = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty("Result").GetValue(task) : null;
                 }
+                if (method.ReturnType != typeof(void) && method.ReturnType != typeof(Task))
+                    answer["R"] = result == null ? JValue.CreateNull() : JToken.FromObject(result);
             }
             catch (Exception e)
             {

@@ -12,7 +12,6 @@ using System.Web.Http.Cors;
 
 namespace System.Web.Http.Cors
 {
-	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false)]
 	public sealed class EnableCorsAttribute : Attribute
 	{
 		/// <summary>

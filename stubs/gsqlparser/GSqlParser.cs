@@ -1,4 +1,4 @@
-// STAND-IN for gudusoft.gsqlparser, a commercial SQL parser that no package registry serves.
+// Stand-in for gudusoft.gsqlparser, a commercial SQL parser that no package registry serves.
 // It holds only the members PrileRix.Windows.GuduSqlParser calls, and it is no SQL grammar: a
 // small tokenizer, statements split at ';', the type from a statement's first word, the FROM
 // tables, WHERE range and IN lists of a statement, an EXEC's procedure and parameters, the
@@ -41,9 +41,6 @@ namespace gudusoft.gsqlparser
         public TSourceToken StartToken;
     }
 
-    /// <summary>One FROM item: a table and the tables joined to it.</summary>
-    public class TLzJoin : TLz_List { }
-
     public class TLzCustomExpression
     {
         public TLzOpType oper;
@@ -57,7 +54,8 @@ namespace gudusoft.gsqlparser
         public TLzTableType TableType;
         public TCustomSqlStatement SubQuery;
         public string TableName = "";
-        public TLzJoin OwnerJoin;
+        /// <summary>The FROM item (a table and the tables joined to it) the table stands in.</summary>
+        public TLz_List OwnerJoin;
     }
 
     public class TLzTableList : List<TLzTable> { }
@@ -410,7 +408,7 @@ namespace gudusoft.gsqlparser
             }
 
             // FROM items are split at commas; each is one join of a table and the tables joined to it
-            TLzJoin join = null;
+            TLz_List join = null;
             bool expectTable = true;
             int fromEnd = NextClause(clauses, from, end);
             for (int i = Sig(from + 1); i < fromEnd; i = Sig(i + 1))
@@ -431,7 +429,7 @@ namespace gudusoft.gsqlparser
                 }
                 else if (expectTable)
                 {
-                    join = join ?? new TLzJoin { StartToken = token };
+                    join = join ?? new TLz_List { StartToken = token };
                     var table = new TLzTable { OwnerJoin = join };
                     if (token.AsText == "(")
                     {
