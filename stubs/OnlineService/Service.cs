@@ -31,7 +31,7 @@ namespace OnlineService
     public sealed class Service : IDisposable
     {
         /// <summary>The header that hands the client the bearer to send next.</summary>
-        public const string NextTokenHeader = "x-stackify-next-authtoken";
+        private const string NextTokenHeader = "x-stackify-next-authtoken";
 
         internal static Service Current;
 
@@ -50,9 +50,9 @@ namespace OnlineService
         /// <summary>The https address, or null when the https port could not be opened.</summary>
         public string TlsUrl { get; private set; }
 
-        private Service(string messagesFile)
+        private Service()
         {
-            _messages = JsonConvert.DeserializeObject<List<StoredMessage>>(File.ReadAllText(messagesFile));
+            _messages = JsonConvert.DeserializeObject<List<StoredMessage>>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "messages.json")));
             _routes = new Dictionary<string, Func<Call, object>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["api/prefix/register"] = Register,
@@ -76,27 +76,21 @@ namespace OnlineService
             };
         }
 
-        /// <summary>
-        /// Serves http on localhost:<paramref name="port"/> and, when <paramref name="tlsPort"/> is
-        /// set, https on localhost:tlsPort (see Tls).
-        /// </summary>
-        public static Service Start(int port, int tlsPort = 0, string messagesFile = null)
+        /// <summary>Serves http on localhost:<paramref name="port"/> and https on localhost:<paramref name="tlsPort"/> (see Tls).</summary>
+        public static Service Start(int port, int tlsPort)
         {
-            var service = new Service(messagesFile ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "messages.json"));
+            var service = new Service();
             Current = service;
             service.Url = $"http://localhost:{port}/";
             service._web = WebApp.Start<Startup>(service.Url);
-            if (tlsPort > 0)
+            try
             {
-                try
-                {
-                    service._tls = Tls.Start(tlsPort, port);
-                    service.TlsUrl = $"https://localhost:{tlsPort}/";
-                }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("The https port is not open: " + ex.Message);
-                }
+                service._tls = Tls.Start(tlsPort, port);
+                service.TlsUrl = $"https://localhost:{tlsPort}/";
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("The https port is not open: " + ex.Message);
             }
             return service;
         }
