@@ -28,7 +28,7 @@ namespace PrileRix.Core
 		public static BlockingCollection<SqlStatement> SqlUploadQueue = new BlockingCollection<SqlStatement>();
 
 		/// <summary>
-		/// Known apps keyed by lower-cased physical path.
+		/// Known web apps keyed by "appId-siteId", known services by lower-cased physical path.
 		/// </summary>
 		public static ConcurrentDictionary<string, DeviceAppInfo> CachedWebApps = new ConcurrentDictionary<string, DeviceAppInfo>();
 		public static ConcurrentDictionary<string, DeviceAppInfo> CachedServiceApps = new ConcurrentDictionary<string, DeviceAppInfo>();

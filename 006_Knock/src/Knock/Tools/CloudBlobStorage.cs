@@ -146,7 +146,6 @@ namespace Knock.Tools
             var cloudStorageAccountFromClientId =
                 new StorageCredentials(AccountName, _AzureStorageKey);
 
-            // The second argument selects HTTPS endpoints.
             var cloudStorageAccount =
                 StorageAccount(cloudStorageAccountFromClientId);
 
