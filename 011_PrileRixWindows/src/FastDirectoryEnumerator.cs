@@ -11,8 +11,6 @@ namespace PrileRix.Windows
 	public class FileData
 	{
 		public string Name { get; set; }
-		public string Path { get; set; }
-		public long Size { get; set; }
 	}
 
 	public static class FastDirectoryEnumerator
@@ -26,7 +24,7 @@ namespace PrileRix.Windows
 			var name = new Regex("^" + Regex.Escape(searchPattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
 			return new DirectoryInfo(path).EnumerateFiles("*", searchOption)
 				.Where(x => name.IsMatch(x.Name))
-				.Select(x => new FileData { Name = x.Name, Path = x.FullName, Size = x.Length });
+				.Select(x => new FileData { Name = x.Name });
 		}
 	}
 }

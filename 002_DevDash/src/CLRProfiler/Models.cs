@@ -9,7 +9,6 @@ namespace CLRProfiler.Models
 	/// </summary>
 	public class ScanFileResult
 	{
-		public string FileName { get; set; }
 		/// <summary>
 		/// Complete lines read so far; the next pass over a growing file starts after them.
 		/// </summary>

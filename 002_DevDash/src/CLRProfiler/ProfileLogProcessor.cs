@@ -77,7 +77,7 @@ namespace CLRProfiler
 			_java = file.Source?.IsJava == true;
 			_from = from;
 			_to = to;
-			_result = new ScanFileResult { FileName = file.FileName, Lines = Math.Max(count, startLine), ProfilerRequests = new List<IProfileRequest>() };
+			_result = new ScanFileResult { Lines = Math.Max(count, startLine), ProfilerRequests = new List<IProfileRequest>() };
 			for (var i = 0; i < count; i++)
 			{
 				var line = lines[i].TrimEnd('\r');
