@@ -1,11 +1,13 @@
 using System;
-using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Xml.Linq;
 using DevDashWindowsHost;
+using Microsoft.ApplicationInsights.Extensibility;
 using Xunit;
 
 namespace DevDash.Tests
@@ -19,7 +21,9 @@ namespace DevDash.Tests
 		public readonly int Port;
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "devdash-" + Guid.NewGuid().ToString("N"));
 		public readonly HttpClient Http;
-		/// <summary>The online service's stand-in, on the ports the tests' settings name.</summary>
+		/// <summary>The telemetry endpoint's address, where a test may listen.</summary>
+		public readonly string Telemetry;
+		/// <summary>The online service's stand-in.</summary>
 		public readonly OnlineService.Service Online;
 		private readonly string _previousFolder = Environment.CurrentDirectory;
 		private readonly IDisposable _server;
@@ -27,10 +31,25 @@ namespace DevDash.Tests
 		public DashHost()
 		{
 			TestMachine.Install();
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			// The online service's stand-in (http and https) goes on ports picked here, written to this
+			// domain's .config file, where the program reads its addresses. Mono reads that file once,
+			// when the domain first needs it (its first socket does), so it is written before then,
+			// and the ports come from below the range the system hands out for port 0.
+			int api = new Random().Next(20000, 32000), tls = api + 1;
+			string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			var config = XDocument.Load(file);
+			var settings = config.Root.Element("appSettings");
+			settings.Elements().Where(x => ((string)x.Attribute("key")).StartsWith("Uri.")).Remove();
+			foreach (var (key, value) in new[] { ("Uri.ApiRoot", $"http://localhost:{api}/"),
+				("Uri.LinkBelnonia", $"https://localhost:{tls}/api/prefix/validatebelnoniauser"), ("Uri.TraceUpload", $"http://localhost:{api}/api/upload") })
+				settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+			config.Save(file);
+			// The program's own port and the telemetry endpoint, set in the telemetry SDK's active
+			// configuration, are free ones.
+			int[] ports = FreePorts(2);
+			Port = ports[0];
+			Telemetry = $"http://localhost:{ports[1]}/";
+			TelemetryConfiguration.Active.TelemetryChannel.EndpointAddress = Telemetry + "v2/track";
 
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(Path.Combine(Folder, "stackify.ini"), $"[Settings]\nPort={Port}\n");
@@ -39,14 +58,22 @@ namespace DevDash.Tests
 			// running this assembly's empty Main makes it the entry assembly.
 			if (Assembly.GetEntryAssembly() == null)
 				AppDomain.CurrentDomain.ExecuteAssembly(typeof(DashHost).Assembly.Location);
-			Online = OnlineService.Service.Start(new Uri(ConfigurationManager.AppSettings["Uri.ApiRoot"]).Port,
-				new Uri(ConfigurationManager.AppSettings["Uri.LinkBelnonia"]).Port);
+			Online = OnlineService.Service.Start(api, tls);
 			_server = Program.Start();
 			// The tracker's first cleanup, 5 seconds in, finds the IIS stand-in's apps and then runs
 			// the hourly job, which would otherwise meet a test's account half way.
 			HubTests.Within(20, () => !PrileRix.Core.ProfilerSettings.CachedWebApps.IsEmpty).Wait();
 			System.Threading.Thread.Sleep(1000);
 			Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
+		}
+
+		private static int[] FreePorts(int count)
+		{
+			var listeners = Enumerable.Range(0, count).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+			listeners.ForEach(l => l.Start());
+			int[] ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
+			listeners.ForEach(l => l.Stop());
+			return ports;
 		}
 
 		public void Dispose()

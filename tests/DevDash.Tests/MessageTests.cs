@@ -83,8 +83,7 @@ namespace DevDash.Tests
 		[Fact]
 		public async Task TelemetryFlushesItsQueueWithThePlaceholderKeyAndADemonstrationSendsNothing()
 		{
-			var listener = new HttpListener();
-			listener.Prefixes.Add("http://localhost:47615/");
+			var listener = new HttpListener { Prefixes = { _host.Telemetry } };
 			listener.Start();
 			try
 			{

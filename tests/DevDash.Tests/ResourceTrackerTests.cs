@@ -4,7 +4,6 @@ using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using DevDash.Models;
-using Microsoft.ApplicationInsights.Extensibility;
 using PrileRix.Core;
 using Xunit;
 
@@ -55,8 +54,7 @@ namespace DevDash.Tests
 			DataManager.Summaries[recent] = new AppSummary();
 			await Online.Register(_host);
 			DiagnosticsTests.SwitchProfiler(_host, "true");
-			var telemetry = new HttpListener();
-			telemetry.Prefixes.Add(new Uri(new Uri(TelemetryConfiguration.Active.TelemetryChannel.EndpointAddress), "/").ToString());
+			var telemetry = new HttpListener { Prefixes = { _host.Telemetry } };
 			telemetry.Start();
 			try
 			{
