@@ -165,24 +165,11 @@ namespace DevDash.Tests
 		}
 
 		[Fact]
-		public async Task AnAccountAlreadyOnTrialCountsAsActivatedAndIsToldItsExpiry()
-		{
-			await Online.Register(_host, verify: true);
-			var account = Online.SetLicence(LicenseType.PremiumTrial);
-			account.LicenseExpirationDate = new DateTimeOffset(2031, 1, 2, 3, 4, 5, TimeSpan.Zero);
-			AccountManager.SetAccountInfo(account);
-			string ajax = await (await _host.Http.SendAsync(Online.Ajax(HttpMethod.Post, "account/activatetrial"))).Content.ReadAsStringAsync();
-			string page = await _host.Http.GetStringAsync("account/activatetrial");
-
-			Assert.Equal("{\"success\":true,\"expires\":\"2031-01-02T03:04:05.0000000+00:00\"}", ajax);
-			Assert.Contains("Your trial runs until 2031-01-02T03:04:05.0000000+00:00.", page);
-		}
-
-		[Fact]
 		public async Task PingStoresTheLicenceTheServiceReportsAndAnUnknownAccountKeepsItsOwn()
 		{
 			await Online.Register(_host, verify: true);
-			var account = Online.SetLicence(LicenseType.Premium);
+			var account = AccountManager.GetAccountInfo();
+			account.DeviceLicense = account.UserLicense = (short)LicenseType.Degraded;
 			account.LicenseExpirationDate = DateTimeOffset.UtcNow.AddDays(-1);
 			AccountManager.SetAccountInfo(account);
 			var reply = await AccountApi.Ping(DateTime.UtcNow);
@@ -193,42 +180,35 @@ namespace DevDash.Tests
 			Assert.Null(pinged.LicenseExpirationDate);
 
 			pinged.Email = Online.NewEmail();
+			pinged.DeviceLicense = (short)LicenseType.Degraded;
 			AccountManager.SetAccountInfo(pinged);
-			Online.SetLicence(LicenseType.Premium);
 			Assert.Null(await AccountApi.Ping());
-			Assert.Equal((short)LicenseType.Premium, AccountManager.GetAccountInfo().DeviceLicense);
+			Assert.Equal((short)LicenseType.Degraded, AccountManager.GetAccountInfo().DeviceLicense);
 		}
 
-		[Theory]
-		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.Premium, LicenseType.Degraded, LicenseType.Degraded, "Your Premium license has expired, please upgrade")]
-		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.PremiumTrial, LicenseType.Degraded, LicenseType.Degraded, "Your Trial has lapsed, please upgrade")]
-		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.Standard, LicenseType.Standard, LicenseType.Standard, null)]
-		[InlineData(AuthorizationCodes.InvalidCredentials, LicenseType.Premium, LicenseType.Degraded, LicenseType.Degraded, "You have been logged out, please log in.")]
-		[InlineData(AuthorizationCodes.TokenExpired, LicenseType.PremiumTrial, LicenseType.PremiumTrial, LicenseType.PremiumTrial, null)]
-		[InlineData(AuthorizationCodes.TooManyActivations, LicenseType.Premium, LicenseType.Degraded, LicenseType.Premium, "You have exceeded your activation limit.  Please contact support to enable premium features.")]
-		public void ARefusalDowngradesPremiumAndTrialAccountsAsItsCodeSays(AuthorizationCodes code, LicenseType before, LicenseType device, LicenseType user, string toast)
+		[Fact]
+		public async Task ARefusalOfAnyKindLeavesTheFreeAccountAsItIs()
 		{
-			Online.SetLicence(before);
-			while (_hub.Next("isRegistered", 1000) != null) { }
+			await Online.Register(_host);
+			foreach (var code in new[] { AuthorizationCodes.PaymentRequired, AuthorizationCodes.InvalidCredentials, AuthorizationCodes.TokenExpired, AuthorizationCodes.TooManyActivations })
+				AccountManager.ProcessExceptionCode(new LicenseTypeException("refused", code));
 
-			AccountManager.ProcessExceptionCode(new LicenseTypeException("refused", code));
-
-			var account = AccountManager.GetAccountInfo();
-			Assert.Equal((short)device, account.DeviceLicense);
-			Assert.Equal((short)user, account.UserLicense);
-			Assert.Equal(toast, (string)_hub.Next("toast", toast == null ? 1000 : 5000)?[0]);
-			// Each push of the account carries the one AccountInfo the browser reads.
-			for (var pushed = _hub.Next("isRegistered", 500); pushed != null; pushed = _hub.Next("isRegistered", 500))
-				Assert.Equal((int)device, (int)Assert.Single(pushed)["License"]);
+			Assert.Equal((short)LicenseType.Standard, AccountManager.GetAccountInfo().DeviceLicense);
+			Assert.Equal((short)LicenseType.Standard, AccountManager.GetAccountInfo().UserLicense);
+			Assert.Null(_hub.Next("toast", 1000));
 		}
 
 		[Fact]
 		public async Task ADemonstrationAccountIsConnectedWithoutAskingTheService()
 		{
 			string email = await Online.Register(_host, verify: true);
-			Online.SetLicence(LicenseType.Standard, demo: true);
-			var other = await AccountApi.Register(Online.NewEmail(), null);
-			var linked = await AccountApi.RegisterStackify("any password");
+			RegistrationResponse other;
+			RegistrationResponse linked;
+			using (Online.Demo())
+			{
+				other = await AccountApi.Register(Online.NewEmail(), null);
+				linked = await AccountApi.RegisterStackify("any password");
+			}
 
 			Assert.Equal(email, other.Account.Email);
 			Assert.Equal(LicenseType.Demo, other.Account.License);

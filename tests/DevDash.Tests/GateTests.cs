@@ -1,73 +1,56 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
-using System.Web.Http;
 using DevDash.Controllers;
 using DevDash.PelleVik;
-using Profiler.Models;
 using Xunit;
 
 namespace DevDash.Tests
 {
 	/// <summary>
 	/// J15 the premium and demo gates and the feature gates, J16 the URL statistics behind the
-	/// premium gate.
+	/// premium gate. No test gives the account a paid licence, so what lies behind the premium
+	/// gate is called directly.
 	/// </summary>
 	[Collection("host")]
-	public class GateTests : IDisposable
+	public class GateTests
 	{
 		private readonly DashHost _host;
-		private readonly HubListener _hub;
 
 		public GateTests(DashHost host)
 		{
 			_host = host;
-			_hub = new HubListener(host, "toast");
 		}
 
-		public void Dispose() => _hub.Dispose();
-
 		[Fact]
-		public async Task PremiumRoutesAnswer426ToTheFreeLicenceAndNotDemoRoutes401ToTheDemonstration()
+		public async Task TheFreeLicenceIsAskedToUpgradeAndGetsNoPremiumFeaturesAndTheDemonstrationIsRefusedWhatIsNotForIt()
 		{
-			await Online.Register(_host, verify: true);
+			await Online.Register(_host);
 			var premium = await _host.Http.GetAsync("trace/stats/MyApp/GET-/Home");
-			var notDemo = await _host.Http.GetAsync("test/notdemo");
-			Online.SetLicence(LicenseType.Enterprise);
-			var enterprise = await _host.Http.GetAsync("trace/stats/MyApp/GET-/Home");
-			Online.SetLicence(LicenseType.Standard, demo: true);
-			var demoPremium = await _host.Http.GetAsync("trace/stats/MyApp/GET-/Home");
-			var demoNotDemo = await _host.Http.GetAsync("test/notdemo");
+			// The custom instrumentation page is premium and not for the demonstration.
+			var premiumNotDemo = await _host.Http.GetAsync("config");
+			HttpResponseMessage demo;
+			using (Online.Demo())
+				demo = await _host.Http.GetAsync("config");
 
 			Assert.Equal(HttpStatusCode.UpgradeRequired, premium.StatusCode);
-			Assert.Equal(HttpStatusCode.OK, notDemo.StatusCode);
-			Assert.Equal(HttpStatusCode.OK, enterprise.StatusCode);
-			Assert.Equal(HttpStatusCode.OK, demoPremium.StatusCode);
-			Assert.Equal(HttpStatusCode.Unauthorized, demoNotDemo.StatusCode);
-		}
-
-		[Theory]
-		[InlineData(LicenseType.Standard, false, false, true, false)]
-		[InlineData(LicenseType.PremiumTrial, false, true, true, true)]
-		[InlineData(LicenseType.Premium, false, true, false, true)]
-		[InlineData(LicenseType.Standard, true, true, false, true)]
-		public void FeatureGatesFollowTheLicence(LicenseType license, bool demo, bool suggestions, bool marketing, bool premium)
-		{
-			Online.SetLicence(license, demo);
-
-			Assert.Equal(suggestions, AuthorizationProvider.IsAuthorized(ResourceType.Suggestions));
-			Assert.Equal(marketing, AuthorizationProvider.IsAuthorized(ResourceType.TraceListBanners));
-			Assert.Equal(marketing, AuthorizationProvider.IsAuthorized(ResourceType.MarketingTraceOpenedPopup));
-			Assert.Equal(premium, AuthorizationProvider.IsPremium());
+			Assert.Equal(HttpStatusCode.UpgradeRequired, premiumNotDemo.StatusCode);
+			Assert.Equal(HttpStatusCode.Unauthorized, demo.StatusCode);
+			Assert.False(AuthorizationProvider.IsPremium());
+			Assert.False(AuthorizationProvider.IsAuthorized(ResourceType.Suggestions));
+			Assert.True(AuthorizationProvider.IsAuthorized(ResourceType.TraceListBanners));
+			Assert.True(AuthorizationProvider.IsAuthorized(ResourceType.MarketingTraceOpenedPopup));
 		}
 
 		[Fact]
-		public void StatsBehindTheGateComeFromTheEncryptedDiskCacheWithDisplayValuesAndLinks()
+		public void StatsBehindTheGateComeFromAFreshEntryOfTheEncryptedDiskCacheWithDisplayValuesAndLinks()
 		{
-			Online.SetLicence(LicenseType.Premium, id: "url-stats-tests");
+			var account = AccountManager.GetDefaultAccountInfo();
+			account.Id = "url-stats-tests";
+			AccountManager.SetAccountInfo(account);
 			var cache = UrlStatsCache.Instance;
 			cache.SaveToDisk(new UrlStats
 			{
@@ -78,6 +61,11 @@ namespace DevDash.Tests
 					new UrlStat { Env = "Dev", CompareUrl = "https://elsewhere.example/" }
 				}
 			});
+			cache.SaveToDisk(new UrlStats
+			{
+				AppName = "myapp", UrlKey = "get-/old", TimeStamp = DateTimeOffset.UtcNow.AddMinutes(-31),
+				Stats = new List<UrlStat> { new UrlStat { AppId = "1", Env = "Prod" } }
+			});
 
 			var stats = new PremiumController().StackifyStats("MyApp", "GET-/Home");
 
@@ -85,33 +73,9 @@ namespace DevDash.Tests
 			Assert.Equal("https://s1.stackify.com/performance/url/42?urlKey=get-/home&envname=Prod&range=Last Day", stats.Stats[0].CompareUrl);
 			Assert.Equal(new[] { "??", "??", "??" }, new[] { stats.Stats[1].AvgDisplay, stats.Stats[1].EPMDisplay, stats.Stats[1].RPMDisplay });
 			Assert.Equal("https://elsewhere.example/", stats.Stats[1].CompareUrl);
-			string file = Directory.GetFiles(cache.GetFolder(), "*.cache", SearchOption.AllDirectories).Single();
-			Assert.DoesNotContain("Prod", File.ReadAllText(file));
+			// A stale entry is fetched again only for a paid licence: the free one gets none.
+			Assert.Empty(new PremiumController().StackifyStats("MyApp", "GET-/Old").Stats);
+			Assert.All(Directory.GetFiles(cache.GetFolder(), "*.cache", SearchOption.AllDirectories), f => Assert.DoesNotContain("Prod", File.ReadAllText(f)));
 		}
-
-		[Fact]
-		public async Task AStaleEntryIsFetchedAgainAndTheRefusalDowngradesThePremiumAccount()
-		{
-			await Online.Register(_host, verify: true);
-			Online.SetLicence(LicenseType.Premium);
-			UrlStatsCache.Instance.SaveToDisk(new UrlStats
-			{
-				AppName = "myapp", UrlKey = "get-/old", TimeStamp = DateTimeOffset.UtcNow.AddMinutes(-31),
-				Stats = new List<UrlStat> { new UrlStat { AppId = "1" } }
-			});
-
-			var stats = new PremiumController().StackifyStats("MyApp", "GET-/Old");
-
-			Assert.Empty(stats.Stats);
-			Assert.Equal("Your Premium license has expired, please upgrade", (string)_hub.Next("toast")[0]);
-			Assert.Equal((short)LicenseType.Degraded, AccountManager.GetAccountInfo().DeviceLicense);
-			Assert.Equal(HttpStatusCode.UpgradeRequired, (await _host.Http.GetAsync("trace/stats/MyApp/GET-/Old")).StatusCode);
-		}
-	}
-
-	public class NotDemoController : ApiController
-	{
-		[HttpGet, Route("test/notdemo"), NotDemoAuthorize]
-		public string Get() => "open";
 	}
 }

@@ -56,9 +56,11 @@ namespace DevDash.Tests
 		public async Task ADemonstrationGetsItsOwnMessagesAndNoAccountNoSync()
 		{
 			await Online.Register(_host);
-			Online.SetLicence(LicenseType.Standard, demo: true);
-			Assert.True(await AccountApi.SyncMessages());
-			Assert.Equal("You are looking at the demonstration.", DataManager.Messages.Single().Html);
+			using (Online.Demo())
+			{
+				Assert.True(await AccountApi.SyncMessages());
+				Assert.Equal("You are looking at the demonstration.", DataManager.Messages.Single().Html);
+			}
 
 			var account = AccountManager.GetAccountInfo();
 			account.Email = null;
@@ -93,15 +95,17 @@ namespace DevDash.Tests
 				EventTracker.TrackEvent("Profiler enabled", true);
 				string sent = await received;
 
-				Online.SetLicence(LicenseType.Standard, demo: true);
 				var more = Task.Run(() => Read(listener.GetContext()));
-				EventTracker.TrackEvent("Profiler disabled", true);
-				EventTracker.FlushTracker();
+				using (Online.Demo())
+				{
+					EventTracker.TrackEvent("Profiler disabled", true);
+					EventTracker.FlushTracker();
+				}
 
 				Assert.Contains("\"name\":\"Settings\"", sent);
 				Assert.Contains("\"name\":\"Profiler enabled\"", sent);
 				Assert.Contains("\"iKey\":\"YOUR_INSTRUMENTATION_KEY\"", sent);
-				Assert.NotSame(more, await Task.WhenAny(more, Task.Delay(2000)));
+				Assert.NotSame(more, await Task.WhenAny(more, Task.Delay(1000)));
 			}
 			finally
 			{

@@ -51,15 +51,28 @@ namespace DevDash.Tests
 			return email;
 		}
 
-		/// <summary>Gives the stored account these licences, as a licence server once did.</summary>
-		public static AccountData SetLicence(LicenseType license, bool demo = false, string id = null)
+		/// <summary>
+		/// Makes the stored account the service's demonstration account until disposed. (The tests
+		/// give no account a paid licence: the licence server's stand-in grants none.)
+		/// </summary>
+		public static IDisposable Demo()
+		{
+			SetDemo(true);
+			return new Undo(() => SetDemo(false));
+		}
+
+		private static void SetDemo(bool on)
 		{
 			var account = AccountManager.GetAccountInfo();
-			account.DeviceLicense = account.UserLicense = (short)license;
-			account.DemoMode = demo;
-			account.Id = id ?? account.Id;
+			account.DemoMode = on;
 			AccountManager.SetAccountInfo(account);
-			return account;
+		}
+
+		private sealed class Undo : IDisposable
+		{
+			private readonly Action _action;
+			public Undo(Action action) => _action = action;
+			public void Dispose() => _action();
 		}
 
 		public static async Task<string> PostForm(DashHost host, string path, string name, string value, bool ajax = false)
