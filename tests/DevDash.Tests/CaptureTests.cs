@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,8 +7,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using DevDash.Models;
-using Microsoft.AspNet.SignalR;
-using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -90,21 +87,11 @@ E 21 45 {""STATUS"":""200""}
 			return false;
 		}
 
-		private async Task<(HubConnection, BlockingCollection<string>)> Hub(params string[] methods)
+		/// <summary>Whether a push of the method that carries the text comes within 10 seconds of the last.</summary>
+		private static bool Received(HubListener browser, string method, string text)
 		{
-			var client = new HubConnection($"http://localhost:{_host.Port}/");
-			var proxy = client.CreateHubProxy("SignalHub");
-			var got = new BlockingCollection<string>();
-			foreach (var method in methods)
-				proxy.On<JToken>(method, x => got.Add(method + " " + x));
-			await client.Start();
-			return (client, got);
-		}
-
-		private static bool Received(BlockingCollection<string> got, string text)
-		{
-			while (got.TryTake(out string item, 10000))
-				if (item.Contains(text))
+			for (var push = browser.Next(method, 10000); push != null; push = browser.Next(method, 10000))
+				if (string.Join(" ", push).Contains(text))
 					return true;
 			return false;
 		}
@@ -179,8 +166,7 @@ E 21 45 {""STATUS"":""200""}
 		[Fact]
 		public async Task ALogFileWrittenIntoTheOutputFolderIsListedAndPushedToTheBrowser()
 		{
-			var (client, got) = await Hub("requestCompleted");
-			using (client)
+			using (var browser = new HubListener(_host, "requestCompleted"))
 			{
 				// written in two goes, the second finishing the line the first left open
 				var text = Log(DotNetLog, "live-1");
@@ -189,7 +175,7 @@ E 21 45 {""STATUS"":""200""}
 				Assert.DoesNotContain((await List()), x => (string)x["ID"] == "live-1");
 				File.AppendAllText(file, text.Substring(text.Length - 20));
 
-				Assert.True(Received(got, "live-1"));
+				Assert.True(Received(browser, "requestCompleted", "live-1"));
 				Assert.True(await Listed("live-1"));
 			}
 		}
@@ -221,8 +207,7 @@ E 21 45 {""STATUS"":""200""}
 		{
 			var before = JObject.Parse(await _host.Http.GetStringAsync("settings"));
 			Assert.Equal(_host.Port, (int)before["Port"]);
-			var (client, got) = await Hub("toast");
-			using (client)
+			using (var browser = new HubListener(_host, "toast"))
 			{
 				try
 				{
@@ -235,7 +220,7 @@ E 21 45 {""STATUS"":""200""}
 					Assert.Contains("MaxRequestCount=150", ini);
 					Assert.Contains("CaptureDebug=True", ini);
 					Assert.Contains("ShowSuggestions=False", ini);
-					Assert.True(Received(got, "to finish changing the port"));
+					Assert.True(Received(browser, "toast", "to finish changing the port"));
 					Assert.Equal(150, (int)JObject.Parse(await _host.Http.GetStringAsync("settings"))["CacheSize"]);
 
 					// out of range: the cache size stays

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -63,7 +62,7 @@ namespace DevDash.Tests
 
 			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
 			Assert.Contains("<html", await page.Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
-			Assert.True(await Within(10, () => Pushed("registerApplication").Count(a => (string)a["Path"] == Windows(app)) == 2));
+			Assert.True(await HubTests.Within(10, () => Pushed("registerApplication").Count(a => (string)a["Path"] == Windows(app)) == 2));
 		}
 
 		[Fact]
@@ -78,7 +77,7 @@ namespace DevDash.Tests
 			Assert.Equal(Windows(web).Replace("\\", "_").ToLower(), (string)webApp["Id"]);
 			Assert.Equal("Shop|IIS Express", $"{webApp["Name"]}|{webApp["AppType"]}");
 			Assert.Equal("Worker app|Executable", $"{exeApp["Name"]}|{exeApp["AppType"]}");
-			Assert.True(await Within(10, () => Pushed("registerApplication").Count == 2));
+			Assert.True(await HubTests.Within(10, () => Pushed("registerApplication").Count == 2));
 			Assert.Equal(new[] { "Shop", "Worker app" }, Pushed("registerApplication").Select(a => (string)a["Name"]));
 		}
 
@@ -140,7 +139,7 @@ namespace DevDash.Tests
 			Assert.Equal(HttpStatusCode.NotFound, Controller().LoadApplication("c~no_such_app").StatusCode);
 			Assert.Equal(HttpStatusCode.NotFound, Controller().LoadApplication(" ").StatusCode);
 			Assert.Equal(HttpStatusCode.NotFound, Controller().LoadPath("").StatusCode);
-			Assert.True(await Within(10, () => Pushed("toast").Any(t => (string)t == "Application not found")));
+			Assert.True(await HubTests.Within(10, () => Pushed("toast").Any(t => (string)t == "Application not found")));
 		}
 
 		[Fact]
@@ -163,7 +162,7 @@ namespace DevDash.Tests
 			Assert.Equal("Jobs.Run.Stop", string.Join(",", Controller().GetConfig(id).Select(m => $"{m.Class}.{m.Method}")));
 			Assert.Contains("Shop.Cart", File.ReadAllText(Path.Combine(_host.Folder, "ProfileClientConfig.txt")));
 			Assert.Contains("Jobs.Run", File.ReadAllText(Path.Combine(_host.Folder, "configs", id, "ProfileClientConfig.txt")));
-			Assert.True(await Within(10, () => Pushed("toast").Count == 4));
+			Assert.True(await HubTests.Within(10, () => Pushed("toast").Count == 4));
 			Assert.Equal("Default Custom Configuration has been saved", (string)Pushed("toast")[0]);
 			Assert.Equal("Custom Configuration for Worker app has been saved, Please restart the application.", (string)Pushed("toast")[3]);
 		}
@@ -183,7 +182,7 @@ namespace DevDash.Tests
 			Directory.CreateDirectory(Path.Combine(_folder, "empty"));
 
 			Assert.Equal(HttpStatusCode.OK, Controller().DirectorySelector(_folder).StatusCode);
-			Assert.True(await Within(10, () => Pushed("directoryFound").Any(f => (bool?)f["done"] == true)));
+			Assert.True(await HubTests.Within(10, () => Pushed("directoryFound").Any(f => (bool?)f["done"] == true)));
 
 			var found = Pushed("directoryFound").Where(f => f["apps"] != null).Select(f => f["apps"].Single()).ToList();
 			Assert.Equal(new[] { $"{web}|True|False", $"{exe}|False|True" }, found.Select(a => $"{a["path"]}|{a["webApp"]}|{a["executable"]}").OrderBy(a => a));
@@ -195,7 +194,7 @@ namespace DevDash.Tests
 			Assert.Equal(HttpStatusCode.BadRequest, Controller(null).DirectorySelector(_folder).StatusCode);
 			Assert.Equal(HttpStatusCode.OK, Controller().DirectorySelector(Path.Combine(_folder, "none")).StatusCode);
 
-			Assert.True(await Within(10, () => Pushed("directoryFound").Any()));
+			Assert.True(await HubTests.Within(10, () => Pushed("directoryFound").Any()));
 			Assert.Equal(new[] { true }, Pushed("directoryFound").Select(f => (bool)f["done"]));
 			Assert.Equal($"Directory {Windows(Path.Combine(_folder, "none"))} not found", (string)Pushed("toast").Single());
 		}
@@ -277,7 +276,7 @@ namespace DevDash.Tests
 		/// </summary>
 		private async Task<List<KeyValuePair<string, JToken>>> Analyzed()
 		{
-			Assert.True(await Within(30, () => Pushed("analyzationProgress").Any(p => (int)p["progress"] == 0)));
+			Assert.True(await HubTests.Within(30, () => Pushed("analyzationProgress").Any(p => (int)p["progress"] == 0)));
 			lock (_pushes)
 			{
 				int end = _pushes.FindIndex(p => p.Key == "analyzationProgress" && (int)p.Value["progress"] == 0) + 1;
@@ -289,13 +288,5 @@ namespace DevDash.Tests
 
 		private static IEnumerable<int> Progress(List<KeyValuePair<string, JToken>> run) =>
 			run.Where(p => p.Key == "analyzationProgress").Select(p => (int)p.Value["progress"]);
-
-		private static async Task<bool> Within(int seconds, Func<bool> condition)
-		{
-			var watch = Stopwatch.StartNew();
-			while (!condition() && watch.Elapsed.TotalSeconds < seconds)
-				await Task.Delay(100);
-			return condition();
-		}
 	}
 }

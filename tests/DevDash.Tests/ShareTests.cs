@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -37,7 +36,7 @@ namespace DevDash.Tests
 			string folder = Path.Combine(_host.Folder, "Data", "ProfilerLogs", "201");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, id + ".log"), CaptureTests.Log(CaptureTests.DotNetLog, id));
-			Assert.True(await Within(15, () => ProfileCache.GetProfileRequestFromCache(id) != null));
+			Assert.True(await HubTests.Within(15, () => ProfileCache.GetProfileRequestFromCache(id) != null));
 			return id;
 		}
 
@@ -49,14 +48,6 @@ namespace DevDash.Tests
 
 		internal static HttpContent Form(string name, string value) => new FormUrlEncodedContent(new Dictionary<string, string> { { name, value } });
 
-		private static async Task<bool> Within(int seconds, Func<bool> condition)
-		{
-			var watch = Stopwatch.StartNew();
-			while (!condition() && watch.Elapsed.TotalSeconds < seconds)
-				await Task.Delay(100);
-			return condition();
-		}
-
 		private Task<JObject> Model(string source, string name) =>
 			_host.Http.GetStringAsync($"share/model/{source}/{Uri.EscapeDataString(name)}").ContinueWith(t => JObject.Parse(t.Result));
 
@@ -66,7 +57,7 @@ namespace DevDash.Tests
 			using (var hub = new HubListener(_host, "savedTrace"))
 			{
 				// the hub hears of the connection just after the client is told it is up
-				Assert.True(await Within(5, () => SignalHub.IsConnected));
+				Assert.True(await HubTests.Within(5, () => SignalHub.IsConnected));
 				await Online.PostForm(_host, $"share/{source}", "connId", hub.ConnectionId);
 				var files = new List<string>();
 				for (var push = hub.Next("savedTrace"); push != null; push = hub.Next("savedTrace", 1000))
@@ -158,7 +149,7 @@ namespace DevDash.Tests
 			string replayed = Guid.NewGuid().ToString();
 			var log = await Json(await Call<ShareController>(c => c.UploadFile(), Upload("app.log", CaptureTests.Log(CaptureTests.DotNetLog, replayed))));
 			Assert.Equal("Starting replay of requests", (string)log["message"]);
-			Assert.True(await Within(15, () => ProfileCache.GetProfileRequestFromCache(replayed) != null));
+			Assert.True(await HubTests.Within(15, () => ProfileCache.GetProfileRequestFromCache(replayed) != null));
 		}
 
 		[Fact]

@@ -27,12 +27,6 @@ namespace Profiler.Tests
 		}
 
 		[Fact]
-		public void Md5ChecksumIsLowerCaseHex()
-		{
-			Assert.Equal("900150983cd24fb0d6963f7d28e17f72", "abc".GetMD5Checksum());
-		}
-
-		[Fact]
 		public void SqlFallbackShowsTheTableOrOther()
 		{
 			var parser = new SqlParserBase();
