@@ -93,7 +93,7 @@ namespace DevDash.Tests
 			while (!processes.All(x => TrackedProcesses.ContainsKey(x.Id)) && watch.Elapsed.TotalSeconds < 20)
 			{
 				System.Threading.Thread.Sleep(500);
-				if (watch.Elapsed.TotalSeconds > 6)
+				if (watch.Elapsed.TotalSeconds > 5)
 					ScanProcesses();
 			}
 		}

@@ -48,7 +48,6 @@ namespace DevDash.Tests
 			// Like a closed browser tab: the client goes without telling the server.
 			var gone = Stopwatch.StartNew();
 			connection.Stop(TimeSpan.FromSeconds(1));
-			Assert.False(await Within(3, () => !SignalHub.IsConnected));
 			Assert.True(await Within(15, () => !SignalHub.IsConnected));
 			// Startup's disconnect timeout is six seconds.
 			Assert.InRange(gone.Elapsed.TotalSeconds, 5, 12);

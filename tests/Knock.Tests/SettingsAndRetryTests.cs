@@ -54,7 +54,7 @@ namespace Knock.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return "Data Source=127.0.0.1," + port + ";Connect Timeout=2;User ID=app;Password=secret";
+            return "Data Source=127.0.0.1," + port + ";Connect Timeout=1;User ID=app;Password=secret";
         }
 
         [Fact]
