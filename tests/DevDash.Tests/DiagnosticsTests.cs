@@ -57,7 +57,10 @@ namespace DevDash.Tests
 			WriteProfilerEvent(other.Id, "{ad5651a8-b5c8-46ca-a11b-e82aec2b8e78}");
 			Directory.CreateDirectory(Path.Combine(_host.Folder, "Data", "ProfilerLogs", profiled.Id.ToString()));
 			WaitTillTracked(other, profiled);
-			Assert.Equal($"New IIS Express process found (pid {other.Id}), but a different profiler (Microsoft SCOM) is active. Conflicting profiler found.", Banners(1).Single());
+			// Another test run's processes may be warned about too.
+			banners = Banners(1);
+			Assert.Contains($"New IIS Express process found (pid {other.Id}), but a different profiler (Microsoft SCOM) is active. Conflicting profiler found.", banners);
+			Assert.DoesNotContain(banners, x => x.Contains($"pid {profiled.Id}"));
 			var info = TrackedProcesses[other.Id];
 			Assert.Equal((EventViewerScanResult.WrongProfiler, WebserverInfo.EnvVarStatus.Correct, false), (info.EventViewerScanResult, info.EnvironmentVariables, info.ProfilerLoaded));
 			info = TrackedProcesses[profiled.Id];
