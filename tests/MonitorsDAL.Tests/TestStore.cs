@@ -11,18 +11,14 @@ using Xunit;
 namespace MonitorsDAL.Tests
 {
     /// <summary>
-    /// Points |DataDirectory| at an emptied temporary folder, so the first context creates the store there.
+    /// Points |DataDirectory| at a new temporary folder, so the first context creates the store there.
     /// </summary>
     internal static class TestStore
     {
-        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "monitors-dal-tests");
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "monitors-dal-tests-" + Guid.NewGuid().ToString("N"));
 
         static TestStore()
         {
-            if (Directory.Exists(Folder))
-            {
-                Directory.Delete(Folder, true);
-            }
             Directory.CreateDirectory(Folder);
             AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
         }
