@@ -186,16 +186,29 @@ namespace DevDash.Tests
 			Assert.Equal((short)LicenseType.Degraded, AccountManager.GetAccountInfo().DeviceLicense);
 		}
 
-		[Fact]
-		public async Task ARefusalOfAnyKindLeavesTheFreeAccountAsItIs()
+		[Theory]
+		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.Premium, LicenseType.Degraded, LicenseType.Degraded, "Your Premium license has expired, please upgrade")]
+		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.PremiumTrial, LicenseType.Degraded, LicenseType.Degraded, "Your Trial has lapsed, please upgrade")]
+		[InlineData(AuthorizationCodes.PaymentRequired, LicenseType.Standard, LicenseType.Standard, LicenseType.Standard, null)]
+		[InlineData(AuthorizationCodes.InvalidCredentials, LicenseType.Premium, LicenseType.Degraded, LicenseType.Degraded, "You have been logged out, please log in.")]
+		[InlineData(AuthorizationCodes.TokenExpired, LicenseType.PremiumTrial, LicenseType.PremiumTrial, LicenseType.PremiumTrial, null)]
+		[InlineData(AuthorizationCodes.TooManyActivations, LicenseType.Premium, LicenseType.Degraded, LicenseType.Premium, "You have exceeded your activation limit.  Please contact support to enable premium features.")]
+		public async Task ARefusalDowngradesPremiumAndTrialAccountsAsItsCodeSays(AuthorizationCodes code, LicenseType before, LicenseType device, LicenseType user, string toast)
 		{
+			// The test's own call stands the account behind the licence check, where a refusal must
+			// take the licence back.
 			await Online.Register(_host);
-			foreach (var code in new[] { AuthorizationCodes.PaymentRequired, AuthorizationCodes.InvalidCredentials, AuthorizationCodes.TokenExpired, AuthorizationCodes.TooManyActivations })
-				AccountManager.ProcessExceptionCode(new LicenseTypeException("refused", code));
+			var account = AccountManager.GetAccountInfo();
+			account.DeviceLicense = account.UserLicense = (short)before;
+			AccountManager.SetAccountInfo(account);
+			while (_hub.Next("isRegistered", 1000) != null) { }
 
-			Assert.Equal((short)LicenseType.Standard, AccountManager.GetAccountInfo().DeviceLicense);
-			Assert.Equal((short)LicenseType.Standard, AccountManager.GetAccountInfo().UserLicense);
-			Assert.Null(_hub.Next("toast", 1000));
+			AccountManager.ProcessExceptionCode(new LicenseTypeException("refused", code));
+
+			account = AccountManager.GetAccountInfo();
+			Assert.Equal((short)device, account.DeviceLicense);
+			Assert.Equal((short)user, account.UserLicense);
+			Assert.Equal(toast, (string)_hub.Next("toast", toast == null ? 1000 : 5000)?[0]);
 		}
 
 		[Fact]
