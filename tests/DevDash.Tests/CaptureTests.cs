@@ -13,7 +13,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J2-J7: pages, ping, captured requests, live capture, replay and settings, over HTTP through
+	/// Pages, ping, captured requests, live capture, replay and settings, over HTTP through
 	/// the real Startup, with profiler logs written by hand (README, "Profiler log format").
 	/// </summary>
 	[Collection("host")]
@@ -42,7 +42,7 @@ E 7 100 {""statusCode"":""200""}
 		internal const string JavaLog = @"H {""lang"":""@LANG"",""app"":""prices"",""freq"":1000,""ticks"":0,""ms"":@MS}
 M 1 org.apache.catalina.core.StandardHostValve.invoke
 M 2 com.example.PriceDao.find
-B 21 0 @ID {""METHOD"":""GET"",""URL"":""/prices"",""reportingUrl"":""/prices""}
+B 21 0 @ID {""METHOD"":""GET"",""URL"":""/prices""}
 L 21 0 http @LINK-call
 > 21 1 1 {""CATEGORY"":""Servlet Container"",""SUBCATEGORY"":""Framework""}
 > 21 10 2 {""CATEGORY"":""Database"",""SUBCATEGORY"":""Execute"",""TT"":""DB"",""SQL"":""SELECT price FROM prices WHERE sku = 'A1'""}
@@ -139,6 +139,7 @@ E 21 45 {""STATUS"":""200""}
 			var java = rows.First(x => (string)x["ID"] == "java-1");
 			Assert.Equal("java", (string)java["Lang"]);
 			Assert.Equal(200, (int)java["Status"]);
+			Assert.Equal("GET-/prices", (string)java["UrlKey"]);
 
 			var netTrace = (await Model("net-1"))["Trace"];
 			Assert.Equal("Request Started", (string)netTrace["stacks"][0]["call"]);
@@ -188,12 +189,15 @@ E 21 45 {""STATUS"":""200""}
 			Assert.Equal(0, (int)result["BadLines"]);
 			Assert.True(await Listed("replay-net"));
 
-			var java = Write(Log(JavaLog, "replay-java", lang: ""));
+			// the second request never ends
+			string unfinished = Log(JavaLog, "replay-java-open", lang: "");
+			var java = Write(Log(JavaLog, "replay-java", lang: "") + unfinished.Substring(0, unfinished.IndexOf("E 21")));
 			result = JObject.Parse(await _host.Http.GetStringAsync($"replay?file={Uri.EscapeDataString(java)}&isjava=true"));
-			Assert.Equal(1, (int)result["Requests"]);
+			Assert.Equal(2, (int)result["Requests"]);
 			Assert.Equal(JTokenType.Null, result["ProfilerRequests"].Type);
 			var rows = await List();
 			Assert.Contains(rows, x => (string)x["ID"] == "replay-java" && (string)x["Lang"] == "java");
+			Assert.Contains(rows, x => (string)x["ID"] == "replay-java-open" && x["Status"].Type == JTokenType.Null);
 			// a replay starts from an empty cache
 			Assert.DoesNotContain(rows, x => (string)x["ID"] == "replay-net");
 

@@ -316,6 +316,13 @@ namespace CLRProfiler
 		void Complete(SavedProfileTrace request)
 		{
 			var java = request.lang == "java";
+			if (java)
+			{
+				// The summary reads a Java request's URL as its relative URL, and its STATUS also
+				// when the request never ended.
+				request.props["relativeUrl"] = request.GetProp("URL");
+				request.props["STATUS"] = request.GetProp("STATUS");
+			}
 			var items = new Dictionary<string, Item>();
 			var statements = new Dictionary<string, SqlStatement>();
 			Sort(request.stacks);
