@@ -27,7 +27,7 @@ namespace DevDash
 
         /// <summary>
         /// Reads stackify.ini again, creating it with the default port when it is missing, and
-        /// giving it a new device id when it has none.
+        /// giving it a new device id and anonymous id when it has none.
         /// </summary>
         public static void RefreshSettings()
         {
@@ -37,6 +37,12 @@ namespace DevDash
             if (ini.GetSetting(Section, "DeviceID") == null)
             {
                 ini.AddSetting(Section, "DeviceID", NewDeviceId());
+                ini.SaveSettings();
+            }
+            // The id the usage telemetry carries for this device, tied to nothing else.
+            if (ini.GetSetting(Section, "AnonymousID") == null)
+            {
+                ini.AddSetting(Section, "AnonymousID", Guid.NewGuid().ToString());
                 ini.SaveSettings();
             }
 

@@ -7,11 +7,13 @@
 // URL statistics and stored remote traces are refused, and so is the remote-trace hub (see
 // RemoteTraceHub.cs, served under signalr/). The messages come from messages.json. As the online
 // trace share it keeps the traces posted to api/upload in memory and answers the address that
-// reads each back (GET standin/trace?id=).
+// reads each back (GET standin/trace?id=). As the usage telemetry's ingestion endpoint it keeps
+// the items posted to v2/track, which GET standin/telemetry reads back.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -39,6 +41,7 @@ namespace OnlineService
         private readonly Dictionary<string, string> _signInTokens = new Dictionary<string, string>();
         private readonly List<StoredMessage> _messages;
         private readonly ConcurrentDictionary<string, JToken> _traces = new ConcurrentDictionary<string, JToken>();
+        private readonly ConcurrentQueue<JObject> _telemetry = new ConcurrentQueue<JObject>();
         private readonly Random _random = new Random();
         private readonly Dictionary<string, Func<Call, object>> _routes;
         private IDisposable _web;
@@ -68,6 +71,8 @@ namespace OnlineService
                 ["api/prefixtoken/validate"] = ValidateSignInToken,
                 ["api/prefixtoken/register"] = RegisterWithSignInToken,
                 ["api/upload"] = KeepTrace,
+                ["v2/track"] = KeepTelemetry,
+                ["standin/telemetry"] = c => _telemetry.ToArray(),
                 ["standin/trace"] = c => _traces.TryGetValue(c.Request.QueryString["id"] ?? "", out var trace) ? trace : c.Refuse(404, "No such trace"),
                 // What a user has outside the dashboard: the service's web sign-in and their mailbox.
                 ["standin/users"] = GiveUser,
@@ -211,6 +216,14 @@ namespace OnlineService
             return $"{Url}standin/trace?id={id}";
         }
 
+        /// <summary>The ingestion endpoint: keeps each telemetry item of the posted lines of JSON.</summary>
+        private object KeepTelemetry(Call call)
+        {
+            var items = call.Body.Split('\n').Where(line => line.Trim().Length > 0).Select(JObject.Parse).ToList();
+            items.ForEach(_telemetry.Enqueue);
+            return new { itemsReceived = items.Count, itemsAccepted = items.Count, errors = new object[0] };
+        }
+
         /// <summary>A sign-in token from the web sign-in stays valid until a device registers with it.</summary>
         private object ValidateSignInToken(Call call)
         {
@@ -308,7 +321,7 @@ namespace OnlineService
             public readonly HttpListenerRequest Request;
             public readonly HttpListenerResponse Response;
             public readonly string Bearer;
-            private readonly string _body;
+            public readonly string Body;
 
             public Call(HttpListenerContext context)
             {
@@ -316,13 +329,16 @@ namespace OnlineService
                 Response = context.Response;
                 string auth = Request.Headers["Authorization"];
                 Bearer = auth != null && auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : null;
-                using (var reader = new StreamReader(Request.InputStream, Encoding.UTF8))
-                    _body = reader.ReadToEnd();
+                Stream body = Request.InputStream;
+                if (Request.Headers["Content-Encoding"] == "gzip")
+                    body = new GZipStream(body, CompressionMode.Decompress);
+                using (var reader = new StreamReader(body, Encoding.UTF8))
+                    Body = reader.ReadToEnd();
             }
 
             public T Read<T>() where T : new()
             {
-                return JsonConvert.DeserializeObject<T>(_body) ?? new T();
+                return JsonConvert.DeserializeObject<T>(Body) ?? new T();
             }
 
             public object Refuse(int status, string reason)

@@ -21,8 +21,7 @@ namespace DevDash.Tests
 		public readonly int Port;
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "devdash-" + Guid.NewGuid().ToString("N"));
 		public readonly HttpClient Http;
-		/// <summary>The telemetry endpoint's address, where a test may listen.</summary>
-		public readonly string Telemetry;
+		public readonly DateTime Started = DateTime.UtcNow;
 		/// <summary>The online service's stand-in.</summary>
 		public readonly OnlineService.Service Online;
 		private readonly string _previousFolder = Environment.CurrentDirectory;
@@ -44,12 +43,9 @@ namespace DevDash.Tests
 				("Uri.LinkBelnonia", $"https://localhost:{tls}/api/prefix/validatebelnoniauser"), ("Uri.TraceUpload", $"http://localhost:{api}/api/upload") })
 				settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
 			config.Save(file);
-			// The program's own port and the telemetry endpoint, set in the telemetry SDK's active
-			// configuration, are free ones.
-			int[] ports = FreePorts(2);
-			Port = ports[0];
-			Telemetry = $"http://localhost:{ports[1]}/";
-			TelemetryConfiguration.Active.TelemetryChannel.EndpointAddress = Telemetry + "v2/track";
+			// The usage telemetry goes to the stand-in, on the port it has here.
+			TelemetryConfiguration.Active.TelemetryChannel.EndpointAddress = $"http://localhost:{api}/v2/track";
+			Port = FreePort();
 
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(Path.Combine(Folder, "stackify.ini"), $"[Settings]\nPort={Port}\n");
@@ -58,6 +54,9 @@ namespace DevDash.Tests
 			// running this assembly's empty Main makes it the entry assembly.
 			if (Assembly.GetEntryAssembly() == null)
 				AppDomain.CurrentDomain.ExecuteAssembly(typeof(DashHost).Assembly.Location);
+			// Summaries an earlier run left: the tracker's first cleanup keeps those of the last five minutes.
+			DevDash.Models.DataManager.Summaries[Started.AddMinutes(-6)] = new DevDash.Models.AppSummary();
+			DevDash.Models.DataManager.Summaries[Started.AddMinutes(-3)] = new DevDash.Models.AppSummary();
 			Online = OnlineService.Service.Start(api, tls);
 			_server = Program.Start();
 			// The tracker's first cleanup, 5 seconds in, finds the IIS stand-in's apps and then runs
@@ -67,13 +66,13 @@ namespace DevDash.Tests
 			Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
 		}
 
-		private static int[] FreePorts(int count)
+		private static int FreePort()
 		{
-			var listeners = Enumerable.Range(0, count).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-			listeners.ForEach(l => l.Start());
-			int[] ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
-			listeners.ForEach(l => l.Stop());
-			return ports;
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public void Dispose()

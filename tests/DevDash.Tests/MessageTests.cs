@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using DevDash.Models;
 using DevDash.PelleVik;
@@ -14,7 +11,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J13 the service's messages, the trace-list banners and the popup; J21 usage telemetry.
+	/// The service's messages, the trace-list banners and the popup; usage telemetry.
 	/// </summary>
 	[Collection("host")]
 	public class MessageTests : IDisposable
@@ -83,34 +80,20 @@ namespace DevDash.Tests
 		}
 
 		[Fact]
-		public async Task TelemetryFlushesItsQueueWithThePlaceholderKeyAndADemonstrationSendsNothing()
+		public async Task TelemetryFlushesItsQueueWithThePlaceholderKeyAndTheAnonymousIdAndADemonstrationSendsNothing()
 		{
-			var listener = new HttpListener { Prefixes = { _host.Telemetry } };
-			listener.Start();
-			try
-			{
-				await Online.Register(_host);
-				var received = Task.Run(() => Read(listener.GetContext()));
-				EventTracker.TrackPageView("Settings");
-				EventTracker.TrackEvent("Profiler enabled", true);
-				string sent = await received;
+			await Online.Register(_host);
+			string page = Guid.NewGuid().ToString();
+			using (Online.Demo())
+				EventTracker.TrackEvent(page + " in a demonstration", true);
+			EventTracker.TrackPageView(page);
+			EventTracker.TrackEvent("Profiler enabled", true);
 
-				var more = Task.Run(() => Read(listener.GetContext()));
-				using (Online.Demo())
-				{
-					EventTracker.TrackEvent("Profiler disabled", true);
-					EventTracker.FlushTracker();
-				}
-
-				Assert.Contains("\"name\":\"Settings\"", sent);
-				Assert.Contains("\"name\":\"Profiler enabled\"", sent);
-				Assert.Contains("\"iKey\":\"YOUR_INSTRUMENTATION_KEY\"", sent);
-				Assert.NotSame(more, await Task.WhenAny(more, Task.Delay(1000)));
-			}
-			finally
-			{
-				listener.Close();
-			}
+			var sent = await Online.Telemetry(_host, page);
+			var view = sent.Single(i => (string)i["data"]["baseData"]["name"] == page);
+			Assert.Equal("YOUR_INSTRUMENTATION_KEY", (string)view["iKey"]);
+			Assert.Equal(SettingsManager.DashSettings.AnonymousID, (string)view["tags"]["ai.device.id"]);
+			Assert.DoesNotContain(sent, i => ((string)i["data"]["baseData"]["name"]).StartsWith(page + " in"));
 		}
 
 		/// <summary>
@@ -124,19 +107,6 @@ namespace DevDash.Tests
 			while (items.Count(i => (int)i["Type"] == (int)TraceListItemType.RequestSummary) < count)
 				items.AddRange(_hub.Next("requestCompleted")[0]);
 			return (string)items.Single(i => (int)i["Type"] == (int)TraceListItemType.Banner)["Item"]["Src"];
-		}
-
-		internal static string Read(HttpListenerContext context)
-		{
-			Stream body = context.Request.InputStream;
-			if (context.Request.Headers["Content-Encoding"] == "gzip")
-				body = new GZipStream(body, CompressionMode.Decompress);
-			using (var reader = new StreamReader(body))
-			{
-				string text = reader.ReadToEnd();
-				context.Response.Close();
-				return text;
-			}
 		}
 	}
 }

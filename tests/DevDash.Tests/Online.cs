@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -27,6 +28,15 @@ namespace DevDash.Tests
 		/// <summary>The verification code in the user's mailbox.</summary>
 		public static Task<string> Mail(DashHost host, string email) =>
 			Client.GetStringAsync($"{host.Online.Url}standin/mail?to={Uri.EscapeDataString(email)}");
+
+		/// <summary>The usage telemetry the service received, once it holds an item of that name (within 10 s).</summary>
+		public static async Task<List<JToken>> Telemetry(DashHost host, string name)
+		{
+			List<JToken> items = null;
+			await HubTests.Within(10, () => (items = JArray.Parse(Client.GetStringAsync($"{host.Online.Url}standin/telemetry").Result).ToList())
+				.Any(i => (string)i["data"]["baseData"]["name"] == name));
+			return items;
+		}
 
 		/// <summary>An account made on the service's web site.</summary>
 		public static async Task GiveUser(DashHost host, string email, string password) =>
