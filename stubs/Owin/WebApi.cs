@@ -23,13 +23,13 @@ namespace Owin
                 var request = context.Request;
                 using (var message = new HttpRequestMessage(new HttpMethod(request.HttpMethod), request.Url))
                 {
-                    if (request.HasEntityBody)
-                        message.Content = new StreamContent(request.InputStream);
+                    // As under an OWIN host, a request without a body carries empty content.
+                    message.Content = new StreamContent(request.HasEntityBody ? request.InputStream : System.IO.Stream.Null);
                     foreach (string name in request.Headers.AllKeys)
                     {
                         string[] values = request.Headers.GetValues(name);
                         if (!message.Headers.TryAddWithoutValidation(name, values))
-                            message.Content?.Headers.TryAddWithoutValidation(name, values);
+                            message.Content.Headers.TryAddWithoutValidation(name, values);
                     }
                     message.Properties[HttpPropertyKeys.IsLocalKey] = new Lazy<bool>(() => request.IsLocal);
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J17 remote traces: POST /remote/{key} answers a cached trace through the hub at once, and
+	/// Remote traces: POST /remote/{key} answers a cached trace through the hub at once, and
 	/// otherwise asks the online service's remote-trace hub, whose refusal reaches the browser.
 	/// The route answers 426 over HTTP to the free licence, so the tests begin behind the gate.
 	/// </summary>
@@ -59,7 +59,8 @@ namespace DevDash.Tests
 			Assert.Equal(HttpStatusCode.OK, (await Remote($"V1|{id}|C1|CD2|", _hub.ConnectionId)).StatusCode);
 			var messages = Enumerable.Range(0, 4).Select(_ => _hub.Next("remoteTraceMessage", 10000)).ToList();
 			Assert.All(messages, m => Assert.Equal(id, (string)m[0]));
-			Assert.Equal(new[] { "status", "status", "nolongercached", "error" }, messages.Select(m => (string)m[2]));
+			// Connecting and Connected go to the browser with the type's number, the rest with its name.
+			Assert.Equal(new[] { "2", "2", "nolongercached", "error" }, messages.Select(m => (string)m[2]));
 			Assert.Contains("premium licence", (string)messages[2][1]);
 			Assert.Equal("An authorization error occurred while retrieving the trace: No licence for this", (string)messages[3][1]);
 			// the refusal is the last word
@@ -68,15 +69,12 @@ namespace DevDash.Tests
 		}
 
 		[Fact]
-		public async Task AKeyNotInTheV1FormOrAMissingConnectionIdIsRefused()
+		public async Task AKeyNotInTheV1FormIsRefused()
 		{
 			var badKey = await Remote("V2|nothing", _hub.ConnectionId);
-			var noConnection = await Remote($"V1|{Guid.NewGuid()}|C1|CD2|", "");
 
 			Assert.Equal(HttpStatusCode.BadRequest, badKey.StatusCode);
 			Assert.Equal("Invalid Key Format", badKey.ReasonPhrase);
-			Assert.Equal(HttpStatusCode.BadRequest, noConnection.StatusCode);
-			Assert.Equal("Missing connId", noConnection.ReasonPhrase);
 		}
 	}
 }

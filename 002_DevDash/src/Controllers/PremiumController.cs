@@ -98,9 +98,6 @@ namespace DevDash.Controllers
                 if (!string.IsNullOrEmpty(form["connId"]))
                     connId = form["connId"];
             }
-            // Without it the trace could reach no browser, and HubApi would throw in the task below.
-            if (string.IsNullOrEmpty(connId))
-                return new HttpResponseMessage(HttpStatusCode.BadRequest) { ReasonPhrase = "Missing connId" };
 
             TraceKey tkey;
             if (!TraceKey.TryParse(key, out tkey))

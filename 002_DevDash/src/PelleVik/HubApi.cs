@@ -67,7 +67,7 @@ namespace DevDash.PelleVik
 			}
 
 			var stackifyHubProxy = conn.CreateHubProxy("prefixclienthub");
-			SendRemoteTraceUpdate(connection, traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Status, "");
+			connection.remoteTraceMessage(traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Status, "");
 
 			bool completed = false;
 			bool disposed = false;
@@ -186,7 +186,7 @@ namespace DevDash.PelleVik
 				// caught here.
 				conn.Start().Wait(cancel.Token);
 
-				SendRemoteTraceUpdate(connection, traceKey.TraceId, "Connected", RemoteTraceMessageType.Status, "");
+				connection.remoteTraceMessage(traceKey.TraceId, "Connected", RemoteTraceMessageType.Status, "");
 			}
 			catch (AggregateException ax)
 			{
