@@ -35,7 +35,7 @@ namespace DevDash
     public static bool IsDemonstrationMode => (Configs.GetSetting("DemonstrationMode") ?? "false").Equals("true", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// In demonstration mode, non-Premium licenses are forced to Basic and the function type to
+    /// In demonstration mode, non-Premium licenses are forced to Standard and the function type to
     /// Dev; outside it nothing changes.
     /// </summary>
     private static void SetDemoModeSettings(AccountData accountData)
@@ -57,7 +57,7 @@ namespace DevDash
 
     public static string GetBearer()
     {
-      return GetAccountInfo()?.CurrentBearer;
+      return GetAccountInfo().CurrentBearer;
     }
 
     private static AccountData GetCachedAccountInfo()
@@ -162,14 +162,10 @@ namespace DevDash
       SetAccountInfo(data);
       PrefixEventManager.SignalR_Client.Invoke(null)
         .isRegistered(
-          new AccountInfo
-          {
-            License = data.GetLicenseType(),
-            FunctionType = data.GetFunctionType(),
-            LicenseExpiration = data.LicenseExpirationDate,
-            Email = data.Email,
-            UpgradeLink = Uris.UpgradeLink
-          });
+          data.GetLicenseType(),
+          data.GetFunctionType(),
+          data.Email,
+          Uris.UpgradeLink);
     }
 
     public static void SetDeviceLicense(LicenseType license)

@@ -25,9 +25,9 @@ namespace DevDashWindowsHost
         /// These flags only ever go from false to true; nothing here resets them, so once a library
         /// is seen in any app it stays reported for the life of the process.
         /// </summary>
-        public static bool UsingStackifyLib { get => DevDash.AppDiscovery.UsingStackifyLib; set => DevDash.AppDiscovery.UsingStackifyLib = value; }
-        public static bool UsingNLog { get => DevDash.AppDiscovery.UsingNLog; set => DevDash.AppDiscovery.UsingNLog = value; }
-        public static bool UsingLog4Net { get => DevDash.AppDiscovery.UsingLog4Net; set => DevDash.AppDiscovery.UsingLog4Net = value; }
+        public static bool UsingStackifyLib = false;
+        public static bool UsingNLog = false;
+        public static bool UsingLog4Net = false;
 
         /// <summary>
         /// Returns an empty list, never null, when the server is not IIS 7 or later or when opening

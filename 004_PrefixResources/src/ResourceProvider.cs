@@ -67,7 +67,7 @@ namespace Prefix.Resources
 			// "C:\src\DevDashTestConsole\bin" with assembly "Prefix.Resources" gives
 			// "C:\src\Prefix.Resources".
 			directoryName =
-				Path.Combine(directoryName.Split(new[] {"DevDashTestConsole"}, StringSplitOptions.RemoveEmptyEntries)[0], assembly.GetName().Name);
+				$"{directoryName.Split(new[] {"DevDashTestConsole"}, StringSplitOptions.RemoveEmptyEntries)[0]}{assembly.GetName().Name}";
 
 			_assemblyDirectory = directoryName;
 

@@ -120,8 +120,8 @@ namespace Monitors.DAL
                     }
                     else
                     {
-                        // A new item is added as given, stamped now unless the caller set LastUpdated.
-                        item.LastUpdated ??= DateTime.UtcNow;
+                        // A new item is added as given, so its LastUpdated must already be set by
+                        // the caller.
                         ctx.SqlQueryCache.Add(item);
                     }
 

@@ -64,7 +64,7 @@ namespace PrileRix.Windows
 
             try
             {
-                Stopwatch stopwatch = Stopwatch.StartNew();
+                Stopwatch stopwatch = null;
                 if (string.IsNullOrEmpty(sql))
                 {
                     return null;
@@ -491,7 +491,8 @@ namespace PrileRix.Windows
                                 Hash = sqlStatementWork.Statement.hash,
                                 IsMsSqlSproc = sqlStatementWork.IsMsSqlSproc,
                                 ParsedOutParams = (short)sqlStatementWork.ParsedOutParams.Count,
-                                StrippedSql = sqlStatementWork.Statement.strippedSql
+                                StrippedSql = sqlStatementWork.Statement.strippedSql,
+                                LastUpdated = DateTime.UtcNow
                             });
 
                             //queue up the upload

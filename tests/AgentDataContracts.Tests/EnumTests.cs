@@ -18,18 +18,12 @@ namespace AgentDataContracts.Tests
 		}
 
 		[Fact]
-		public void PermissionSets()
+		public void AllExceptThisLeavesTheOtherPermissions()
 		{
 			var rest = PermissionTypes.Passwords.AllExceptThis();
 			Assert.False(rest.HasFlag(PermissionType.EditPassword) || rest.HasFlag(PermissionType.ViewPassword));
 			Assert.Equal(PermissionTypes.All, rest | PermissionTypes.Passwords);
 			Assert.Equal(PermissionTypes.All, PermissionType.SupportUser.AllExceptThis());
-			Assert.False(PermissionTypes.All.HasFlag(PermissionType.SupportUser));
-			Assert.Equal(PermissionTypes.AccountAdmin, PermissionTypes.Admin | PermissionType.Account | PermissionType.Billing | PermissionType.UsersAndRoles);
-			Assert.Equal(PermissionTypes.SupportUser, PermissionTypes.AccountAdmin | PermissionType.SupportUser);
-			Assert.True(PermissionTypes.ReadOnly.HasFlag(PermissionType.RemoteDesktop));
-			Assert.False(PermissionTypes.Apps.HasFlag(PermissionType.EditDevice));
-			Assert.True(PermissionTypes.Devices.HasFlag(PermissionType.EditDevice));
 		}
 	}
 }

@@ -12,7 +12,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J14 the account pages and routes against the online service's stand-in, the licence the
+	/// The account pages and routes against the online service's stand-in, the licence the
 	/// service reports and what its refusals do to the account.
 	/// </summary>
 	[Collection("host")]

@@ -12,7 +12,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J9 IIS application discovery: AppDiscovery through the host's PrefixEventListener and
+	/// IIS application discovery: AppDiscovery through the host's PrefixEventListener and
 	/// IISAppDiscovery, on the IIS stand-in's applicationHost.config.
 	/// </summary>
 	[Collection("host")]
@@ -51,8 +51,8 @@ namespace DevDash.Tests
 				Assert.Equal(("Default Web Site/api", "2.1", "/api"), (apps["W3SVC_1_ROOT_api-1"].Z01_DisplayName, apps["W3SVC_1_ROOT_api-1"].AppVersion, apps["W3SVC_1_ROOT_api-1"].ApplicationPath));
 				// The intranet folder has no web.config: listed with the server's settings alone.
 				Assert.Equal(("Intranet/", "IntranetPool"), (apps["W3SVC_2_ROOT-2"].Z01_DisplayName, apps["W3SVC_2_ROOT-2"].AppPoolName));
-				Assert.True(AppDiscovery.UsingLog4Net && AppDiscovery.UsingNLog);
-				Assert.False(AppDiscovery.UsingStackifyLib);
+				Assert.True(DevDashWindowsHost.IISAppDiscovery.UsingLog4Net && DevDashWindowsHost.IISAppDiscovery.UsingNLog);
+				Assert.False(DevDashWindowsHost.IISAppDiscovery.UsingStackifyLib);
 
 				Assert.Equal("Shop/", AppConfigNameCache.Instance.GetFromCache($"W3SVC_{id}_ROOT-{id}").Name);
 				Assert.True(await HubTests.Within(5, () => registered.Contains($"W3SVC_{id}_ROOT-{id}|Shop/|IIS")));

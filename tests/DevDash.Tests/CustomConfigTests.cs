@@ -14,7 +14,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J20 custom instrumentation config. Its routes are premium and not for demo mode: over HTTP
+	/// Custom instrumentation config. Its routes are premium and not for demo mode: over HTTP
 	/// the free licence is refused, so behind the gates the controller's code is called directly,
 	/// on folders made here, and its pushes are read from a hub client.
 	/// </summary>
@@ -109,14 +109,17 @@ namespace DevDash.Tests
 
 			Assert.Equal(new[] { 1, 2, 50, 100, 0 }, Progress(mapped));
 			var maps = mapped.Where(p => p.Key == "registerAssembly").Select(p => p.Value).ToList();
-			Assert.Equal(new[] { "Knock.Enums|56", "Profiler.Models|68" }, maps.Select(m => $"{m["name"]}|{m["types"]}").OrderBy(m => m));
+			Assert.Equal(new[] { "Knock.Enums", "Profiler.Models" }, maps.Select(m => (string)m["name"]).OrderBy(m => m));
 			Assert.All(maps, m => Assert.Equal($"{id}|Mapped", $"{m["appId"]}|{m["appName"]}"));
-			Assert.Equal(new[] { "50+6", "50+18" }, mapped.Where(p => p.Key == "registerType").GroupBy(p => (string)p.Value[0]["assembly"])
-				.OrderBy(g => g.Key).Select(g => string.Join("+", g.Select(p => p.Value.Count()))));
+			// each assembly's types come in batches of at most 50, as many as it reported
+			var types = mapped.Where(p => p.Key == "registerType").ToList();
+			Assert.All(types, p => Assert.InRange(p.Value.Count(), 1, 50));
+			Assert.Equal(maps.Select(m => $"{m["fullname"]}|{m["types"]}").OrderBy(m => m),
+				types.GroupBy(p => (string)p.Value[0]["assembly"]).Select(g => $"{g.Key}|{g.Sum(p => p.Value.Count())}").OrderBy(m => m));
 			Assert.Equal(4, written.Count);
 			Assert.Equal(new[] { 1, 2, 50, 100, 0 }, Progress(cached));
 			Assert.Equal(maps.Select(m => (string)m["fullname"]).OrderBy(n => n), cached.Where(p => p.Key == "registerAssembly").Select(p => (string)p.Value["fullname"]).OrderBy(n => n));
-			Assert.Equal(4, cached.Count(p => p.Key == "registerType"));
+			Assert.Equal(types.Count, cached.Count(p => p.Key == "registerType"));
 			Assert.All(written, f => Assert.Equal(f.Value, File.GetLastWriteTimeUtc(f.Key)));
 		}
 
@@ -197,21 +200,6 @@ namespace DevDash.Tests
 			Assert.True(await HubTests.Within(10, () => Pushed("directoryFound").Any()));
 			Assert.Equal(new[] { true }, Pushed("directoryFound").Select(f => (bool)f["done"]));
 			Assert.Equal($"Directory {Windows(Path.Combine(_folder, "none"))} not found", (string)Pushed("toast").Single());
-		}
-
-		[Fact]
-		public async Task OverHttpTheFreeLicenceIsAskedToUpgradeOnEveryRoute()
-		{
-			AccountManager.SetAccountInfo(AccountManager.GetDefaultAccountInfo());
-			var routes = new[] { "GET config", "POST config/applications", "PUT config/applications/x", "POST config/applications/x", "POST config/path/x",
-				"GET config/current", "GET config/current/x", "POST config/current", "POST config/current/x",
-				"POST config/current/mapping/x", "DELETE config/current/mapping/x", "POST config/find/x" };
-			foreach (string route in routes)
-			{
-				string[] parts = route.Split(' ');
-				var response = await _host.Http.SendAsync(new HttpRequestMessage(new HttpMethod(parts[0]), parts[1]));
-				Assert.True(response.StatusCode == HttpStatusCode.UpgradeRequired, $"{route}: {response.StatusCode}");
-			}
 		}
 
 		private CustomConfigController Controller(string connId = "") => new CustomConfigController

@@ -10,7 +10,7 @@ using static DevDash.ConfigDiagnostics;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J10 ConfigDiagnostics.ScanProcesses over this machine's processes (IIS Express and Visual
+	/// ConfigDiagnostics.ScanProcesses over this machine's processes (IIS Express and Visual
 	/// Studio are copies of sleep under their names), the profiler events in the event log and the
 	/// banners it sends, with the profiler switched on.
 	/// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J15 the premium and demo gates and the feature gates, J16 the URL statistics behind the
+	/// The premium and demo gates and the feature gates, and the URL statistics behind the
 	/// premium gate. No test gives the account a paid licence, so what lies behind the premium
 	/// gate is called directly.
 	/// </summary>

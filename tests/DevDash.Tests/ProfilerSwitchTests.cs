@@ -7,7 +7,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J8 POST /settings/profiler/{enabled} and /settings/restartiis, through DashController and
+	/// POST /settings/profiler/{enabled} and /settings/restartiis, through DashController and
 	/// the host's PrefixEventListener, on the IIS stand-in.
 	/// </summary>
 	[Collection("host")]

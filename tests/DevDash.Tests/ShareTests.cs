@@ -15,7 +15,7 @@ using Xunit;
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J18 saving, listing, showing and downloading traces; J19 uploading them as a file or from a
+	/// Saving, listing, showing and downloading traces; uploading them as a file or from a
 	/// URL. The premium and not-demo routes answer 426 over HTTP to the free licence, so their
 	/// tests begin behind the gates, calling the controller.
 	/// </summary>

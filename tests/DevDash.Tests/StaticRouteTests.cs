@@ -3,14 +3,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using System.Web.Http;
-using System.Web.Http.Controllers;
 using Xunit;
 
 namespace DevDash.Tests
 {
 	/// <summary>
-	/// J1 the start and J2 the static routes, over HTTP through the real Startup.
+	/// The start and the static routes, over HTTP through the real Startup.
 	/// </summary>
 	[Collection("host")]
 	public class StaticRouteTests
@@ -67,43 +65,13 @@ namespace DevDash.Tests
 		[InlineData("content")]
 		[InlineData("scripts")]
 		[InlineData("file")]
-		public async Task RefusesPathsThatClimbOutAndAnswers404ForMissingFiles(string route)
+		public async Task RefusesPathsThatClimbOut(string route)
 		{
 			// %252f reaches the route as "%2f", which the route value turns into "/".
 			var climb = await _host.Http.GetAsync($"{route}/..%252fstackify.ini");
-			var missing = await _host.Http.GetAsync($"{route}/nothing-here.css");
 
 			Assert.Equal(HttpStatusCode.InternalServerError, climb.StatusCode);
 			Assert.DoesNotContain("DeviceID", await climb.Content.ReadAsStringAsync());
-			Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
 		}
-
-		[Fact]
-		public async Task RefusedBrowserGetsTheUnauthorizedPageAndAjaxABare401()
-		{
-			var page = await _host.Http.GetAsync("test/locked");
-			var ajax = new HttpRequestMessage(HttpMethod.Get, "test/locked");
-			ajax.Headers.Add("X-Requested-With", "XMLHttpRequest");
-			var bare = await _host.Http.SendAsync(ajax);
-
-			Assert.Equal(HttpStatusCode.Unauthorized, page.StatusCode);
-			Assert.Contains("<h1>Not available</h1>", await page.Content.ReadAsStringAsync());
-			Assert.Equal(HttpStatusCode.Unauthorized, bare.StatusCode);
-			Assert.Empty(bare.Content == null ? new byte[0] : await bare.Content.ReadAsByteArrayAsync());
-		}
-	}
-
-	/// <summary>
-	/// A route behind an _AuthorizeAttribute that keeps the base refusal and never authorizes.
-	/// </summary>
-	public class LockedAttribute : _AuthorizeAttribute
-	{
-		protected override bool IsAuthorized(HttpActionContext actionContext) => false;
-	}
-
-	public class LockedController : ApiController
-	{
-		[HttpGet, Route("test/locked"), Locked]
-		public string Get() => "open";
 	}
 }

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Knock.Tests
 {
-    // L5: blob storage against Azurite.
+    // Blob storage against Azurite.
     public class BlobStorageTests : IClassFixture<Azurite>
     {
         private static readonly byte[] Key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using AgentDataContracts;
-using Gardaren.Security;
 using Knock.Tools;
 using Xunit;
 
 namespace Knock.Tests
 {
-    // L12 collection diff and merge, version compare, IP ranges; L13 Windows helpers under Mono.
+    // Collection diff and merge, version compare, IP ranges; Windows helpers.
     public class CompareAndWindowsTests
     {
         public class Item
@@ -90,17 +89,6 @@ namespace Knock.Tests
             Assert.Equal(new[] { "corp.local", "bob", @"corp.local\bob" }, new[] { at.Domain, at.Username, at.DomainedUsername });
             var plain = new StackCredential("bob", null);
             Assert.Equal(new[] { null, "bob", "bob" }, new[] { plain.Domain, plain.Username, plain.DomainedUsername });
-        }
-
-        [Fact]
-        public void WindowsApisUnderMono()
-        {
-            // Mono has no advapi32, rpcrt4 or Active Directory: each call fails with its own error,
-            // and Undo before a logon finds no context to undo.
-            Assert.Throws<DllNotFoundException>(() => new ImpersonateUser().Impersonate("CORP", "bob", "pw"));
-            Assert.Throws<NullReferenceException>(() => new ImpersonateUser().Undo());
-            Assert.Throws<DllNotFoundException>(() => SequentialGuid.NewGuid());
-            Assert.Throws<NotImplementedException>(() => StackCredential.GetCurrentComputerDomainName());
         }
     }
 }

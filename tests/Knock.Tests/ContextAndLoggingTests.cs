@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Knock.Tests
 {
-    // L8 context providers and structured log helpers; L14 aspect log, debug text writer, polling retry.
+    // Context providers and structured log helpers; aspect log, debug text writer, polling retry.
     public class ContextAndLoggingTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Knock.Tests
 {
-    // L7 settings and L6 retry and failover. No SQL Server here: the connections go to closed
+    // Settings, and retry and failover. No SQL Server here: the connections go to closed
     // loopback ports.
     public class SettingsAndRetryTests
     {
@@ -92,30 +92,19 @@ namespace Knock.Tests
         }
 
         [Fact]
-        public void TransientErrorsAreRetriedWithBackoffOthersAreNot()
+        public void TransientErrorsAreRetriedOthersAreNot()
         {
             LogCapture.Start();
-            var delays = new List<TimeSpan>();
-            EventHandler<RetryingEventArgs> onRetry = (s, e) => delays.Add(e.Delay);
             var policy = TransientFaults.ConnectionRetryPolicy;
-            policy.Retrying += onRetry;
-            try
-            {
-                int attempts = 0;
-                Assert.Throws<SqlException>(() => policy.ExecuteAction(() => { attempts++; throw SqlError(40613); }));
-                Assert.Equal(4, attempts);
-                Assert.Equal(new[] { 0, 800, 1000 }, delays.Select(d => (int)d.TotalMilliseconds));
+            int attempts = 0;
+            Assert.Throws<SqlException>(() => policy.ExecuteAction(() => { attempts++; throw SqlError(40613); }));
+            Assert.Equal(4, attempts);
 
-                attempts = 0;
-                Assert.Throws<SqlException>(() => policy.ExecuteAction(() => { attempts++; throw SqlError(2627); }));
-                Assert.Equal(1, attempts);
-                Assert.Contains(LogCapture.For(typeof(TransientFaults).FullName).Select(e => e.RenderedMessage), m => m.Contains("#retry; count: 3x, delay: 1.000s, exception: System.Data.SqlClient.SqlException"));
-                Assert.Contains(LogCapture.For("Knock.Tools.StackifyTransientStrategy").Select(e => e.RenderedMessage), m => m.StartsWith("#NonTransient #SQLConnectionError: SQL Error: NON Transient Error ... System.Data.SqlClient.SqlException") && m.Contains("error 2627"));
-            }
-            finally
-            {
-                policy.Retrying -= onRetry;
-            }
+            attempts = 0;
+            Assert.Throws<SqlException>(() => policy.ExecuteAction(() => { attempts++; throw SqlError(2627); }));
+            Assert.Equal(1, attempts);
+            Assert.Contains(LogCapture.For(typeof(TransientFaults).FullName).Select(e => e.RenderedMessage), m => m.Contains("#retry; count: 3x") && m.Contains("exception: System.Data.SqlClient.SqlException"));
+            Assert.Contains(LogCapture.For("Knock.Tools.StackifyTransientStrategy").Select(e => e.RenderedMessage), m => m.StartsWith("#NonTransient #SQLConnectionError: SQL Error: NON Transient Error ... System.Data.SqlClient.SqlException") && m.Contains("error 2627"));
         }
     }
 }

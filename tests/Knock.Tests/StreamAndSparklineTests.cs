@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Knock.Tests
 {
-    // L10 stream search and pipeline; L11 sparklines.
+    // Stream search and pipeline; sparklines.
     public class StreamAndSparklineTests
     {
         [Fact]

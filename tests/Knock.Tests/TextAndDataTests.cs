@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Knock.Tests
 {
-    // L9: text and data helpers.
+    // Text and data helpers.
     public class TextAndDataTests
     {
         [Fact]

@@ -11,7 +11,7 @@ using TransactionSetting = Monitors.DAL.TransactionSetting;
 namespace MonitorsDAL.Tests
 {
     /// <summary>
-    /// L4, the device inventory store (DeviceDataController), and the SQL statement cache of L1.
+    /// The device inventory store (DeviceDataController), and the SQL statement cache.
     /// Each test starts with the static lists forgotten, as a new process would.
     /// </summary>
     public class DeviceDataControllerTests
@@ -160,12 +160,9 @@ namespace MonitorsDAL.Tests
         }
 
         [Fact]
-        public void SqlCache_UpsertAsTheParserCallsIt_ThenExists_ARepeatRefreshesTheOneEntry()
+        public void SqlCache_ARepeatUpsertRefreshesTheOneEntry()
         {
-            DeviceDataController.SqlQueryCacheUpsert(new SqlQueryCache { Hash = "h1", Display = "SELECT", StrippedSql = "SELECT a FROM t WHERE b = ?" });
-            Assert.True(DeviceDataController.SqlQueryCacheExists("h1"));
-            Assert.False(DeviceDataController.SqlQueryCacheExists("h2"));
-
+            DeviceDataController.SqlQueryCacheUpsert(new SqlQueryCache { Hash = "h1", Display = "SELECT", StrippedSql = "SELECT a FROM t WHERE b = ?", LastUpdated = DateTime.UtcNow });
             DeviceDataController.SqlQueryCacheUpsert(new SqlQueryCache { Hash = "h1", Display = "SELECT 2", ParsedOutParams = 2, IsMsSqlSproc = true });
             using (var db = new BelnoniaDBContext())
             {

@@ -12,7 +12,7 @@ using Xunit;
 namespace MonitorsDAL.Tests
 {
     /// <summary>
-    /// L3, the agent's local store (SqliteController), on a new SQLite file.
+    /// The agent's local store (SqliteController), on a new SQLite file.
     /// </summary>
     public class SqliteControllerTests
     {

@@ -55,7 +55,7 @@ namespace DevDash.Controllers
             };
 
             var functionType = info.GetFunctionType();
-            // Verification is attempted only when the account still reports PleaseVerifyEmail.
+            // Verification is attempted only when the account still reports NeedEmailVerification.
             // Otherwise the post just renders the account page.
             var verify = functionType.Any(AvailableFunctionType.NeedEmailVerification);
             tokens.trialAvailable = functionType.Any(AvailableFunctionType.PremiumTrialEligible);
@@ -184,7 +184,7 @@ namespace DevDash.Controllers
                     if (isAjax)
                         return new HttpResponseMessage(HttpStatusCode.OK)
                         {
-                            Content = new StringContent($"{{\"success\":true,\"expires\":\"{info.LicenseExpirationDate:O}\"}}", Encoding.UTF8, "application/json")
+                            Content = new StringContent($"{{\"success\":true,\"exprires\":\"{info.LicenseExpirationDate:O}\"}}", Encoding.UTF8, "application/json")
                         };
 
                     var tokens = new TrialActivatedTokens
@@ -196,7 +196,7 @@ namespace DevDash.Controllers
                 }
 
                 var type = info.GetFunctionType();
-                // This is an exact comparison, so the hint appears only when PleaseVerifyEmail is
+                // This is an exact comparison, so the hint appears only when NeedEmailVerification is
                 // the sole flag set.
                 if (type == AvailableFunctionType.NeedEmailVerification)
                     error = "Please verify email address.";

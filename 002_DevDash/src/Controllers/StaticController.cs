@@ -115,10 +115,6 @@ namespace DevDash.Controllers
 			{
 				return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
 			}
-			catch (DirectoryNotFoundException)
-			{
-				return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
-			}
 			catch (Exception ex)
 			{
 				Log.Error(ex);
