@@ -10,6 +10,8 @@ using Microsoft.Owin.Cors;
 using Microsoft.Owin.Extensions;
 using Owin;
 using System;
+using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.AspNet.WebApi.Extensions.Compression.Server;
 using System.Net.Http.Extensions.Compression.Core;
 using DevDash.Controllers;
@@ -24,14 +26,19 @@ namespace DevDash
             // A short disconnect timeout means a closed dashboard tab is dropped from the hub
             // within about six seconds.
             GlobalHost.Configuration.DisconnectTimeout = TimeSpan.FromSeconds(6);
+            // Origins must match scheme and host exactly, so http and https versions of a host
+            // count as different origins.
+            const string origins = "http://localhost, http://127.0.0.1, https://dev-ops.belnonia.example, https://qa.belnonia.example, https://mc.belnonia.example, https://s1.belnonia.example, http://prefixdemo.belnonia.example, http://demo.prefix.example";
             app.Map("/signalr", map =>
             {
-                // The hub accepts any origin and JSONP, unlike the Web API below, which is
-                // restricted to the origins listed.
-                map.UseCors(CorsOptions.AllowAll);
+                // The hub accepts the origins listed, as the Web API below does, and no JSONP.
+                CorsPolicy hubPolicy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
+                foreach (string origin in origins.Split(','))
+                    hubPolicy.Origins.Add(origin.Trim());
+                map.UseCors(new CorsOptions { PolicyProvider = new CorsPolicyProvider { PolicyResolver = request => Task.FromResult(hubPolicy) } });
                 HubConfiguration hubConfiguration = new HubConfiguration
                 {
-                    EnableJSONP = true
+                    EnableJSONP = false
                 };
                 map.RunSignalR(hubConfiguration);
             });
@@ -39,9 +46,7 @@ namespace DevDash
             // Configure Web API for self-host.
             HttpConfiguration config = new HttpConfiguration();
 
-            // Origins must match scheme and host exactly, so http and https versions of a host
-            // count as different origins.
-            EnableCorsAttribute corsAttribute = new EnableCorsAttribute("http://localhost, http://127.0.0.1, https://dev-ops.belnonia.example, https://qa.belnonia.example, https://mc.belnonia.example, https://s1.belnonia.example, http://prefixdemo.belnonia.example, http://demo.prefix.example", "*", "*");
+            EnableCorsAttribute corsAttribute = new EnableCorsAttribute(origins, "*", "*");
 
             config.EnableCors(corsAttribute);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net.Http;
 using System.Threading.Tasks;
 using DevDash.Models;
 using Microsoft.AspNet.SignalR.Client;
@@ -42,6 +43,20 @@ namespace DevDash.Tests
 			Assert.Equal("to all|1", toAll);
 			Assert.Equal("to you|3", toOne);
 			connection.Stop(TimeSpan.FromSeconds(1));
+		}
+
+		[Fact]
+		public async Task HubAnswersOnlyListedOriginsAndNoJsonp()
+		{
+			string negotiate = "signalr/negotiate?clientProtocol=1.5&connectionData=%5B%7B%22name%22%3A%22signalhub%22%7D%5D&callback=f";
+			foreach (string origin in new[] { "http://127.0.0.1", "http://other.example" })
+			{
+				var request = new HttpRequestMessage(HttpMethod.Get, negotiate);
+				request.Headers.Add("Origin", origin);
+				HttpResponseMessage response = await _host.Http.SendAsync(request);
+				Assert.Equal(origin == "http://127.0.0.1", response.Headers.Contains("Access-Control-Allow-Origin"));
+				Assert.StartsWith("{", await response.Content.ReadAsStringAsync());
+			}
 		}
 
 		internal static async Task<bool> Within(int seconds, Func<bool> condition)
