@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.Serialization;
@@ -21,6 +22,7 @@ namespace Knock.Tests
 
             Assert.Equal(3, search.Count());
             Assert.Equal(3, search.Count());
+            Assert.Equal(4, new StreamSearch(stream, new[] { "gamma", "error" }, 64, 4).Count());
 
             string pattern;
             long end;
@@ -72,6 +74,11 @@ namespace Knock.Tests
             var loaded = (MetricSparkline)serializer.ReadObject(saved);
             Assert.Equal("5,5,5,5,5,7,7,7,7,7,9,9,9,20", loaded.Create(Ten.AddMinutes(3).AddSeconds(5), 20, 1, Ten.AddMinutes(3).AddSeconds(5)));
 
+            // After segments are added and trimmed, a value after the old cursor still lands.
+            var rolled = new MetricSparkline(TimeSpan.FromMinutes(1), false, 1);
+            rolled.Create(Ten.AddSeconds(-30), 5, 1, Ten);
+            Assert.Equal("5,5,7,7", rolled.Create(Ten.AddSeconds(90), 7, 1, Ten.AddMinutes(3)));
+
             var batch = new MetricSparkline(TimeSpan.FromMinutes(1), true, 2);
             var input = new SortedDictionary<DateTime, MetricSparkline.MetricInput>
             {
@@ -80,7 +87,11 @@ namespace Knock.Tests
                 { Ten.AddMinutes(-1), new MetricSparkline.MetricInput { Value = 0.4567, Count = 1 } },
                 { Ten.AddMinutes(-1).AddSeconds(1), new MetricSparkline.MetricInput { Value = 0.3, Count = 1 } },
             };
-            Assert.Equal("6,6,0.3", batch.CreateFromBatch(input, Ten));
+            // The trend line keeps '.' as its decimal point where the culture writes a comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal("6,6,0.3", batch.CreateFromBatch(input, Ten)); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
     }
 }

@@ -1,6 +1,7 @@
 using Knock.Tools.Extensions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
@@ -74,8 +75,8 @@ namespace Knock.Tools
         }
 
         /// <summary>
-        /// First call builds twenty fresh segments and points the cursor at the oldest one. Later
-        /// calls extend and trim the existing list, so the cursor field is left as it was.
+        /// First call builds twenty fresh segments, later calls extend, trim and re-sort the
+        /// existing list; either way the cursor is pointed at the oldest segment.
         /// </summary>
         private void SetSegments(DateTime endTime)
         {
@@ -93,6 +94,9 @@ namespace Knock.Tools
             else
             {
                 UpdateSegmentList(endTime);
+
+                this._CurrentSegment = _Segments.FirstOrDefault();
+                this._CurrentSegmentIndex = 0;
             }
         }
 
@@ -289,11 +293,11 @@ namespace Knock.Tools
                     if (builder.Length > 0) 
                         builder.Append(",");
                     // Values under 1 keep three decimals, so 0.4567 becomes "0.457", while 12.345
-                    // becomes "12.35".
+                    // becomes "12.35"; the decimal point is '.' whatever the culture, as ',' parts values.
                     if (lastOrDefault < 1 && lastOrDefault != null)
-                        builder.Append(lastOrDefault.Value.ToString("0.###"));
+                        builder.Append(lastOrDefault.Value.ToString("0.###", CultureInfo.InvariantCulture));
                     else
-                        builder.Append(lastOrDefault.Value.ToString("0.##"));
+                        builder.Append(lastOrDefault.Value.ToString("0.##", CultureInfo.InvariantCulture));
                     
                 }
                 else if (builder.Length > 0)

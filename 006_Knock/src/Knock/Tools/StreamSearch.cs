@@ -18,8 +18,8 @@ namespace Knock.Tools
         private Int32 _bufferSize;
         private Int32 _trailLeadAdd;
         private Int64 bufferPosition;
-        // to address double counting on the seam during indexof
-        private Int64 lastCountPosition = -1;
+        // to address double counting on the seam during indexof, one per pattern
+        private Int64[] lastCountPosition;
 
         /// <summary>
         /// bufferSize is the first chunk read. trailLeadAdd is how many characters each later move
@@ -41,7 +41,7 @@ namespace Knock.Tools
         {
             StringBuilder buffer = new StringBuilder();
             InitBuffer(buffer);
-            lastCountPosition = -1;
+            lastCountPosition = _patterns.Select(p => -1L).ToArray();
             Int64 iRC = 0;
             iRC += MatchBufferCount(buffer);
             // Stops when Position reaches Length. The stream must report a Length.
@@ -180,13 +180,13 @@ namespace Knock.Tools
                         _patterns[iPat], RegexOptions.IgnoreCase);
                 foreach (Match m in mc)
                 {
-                    // A hit is counted only past the furthest offset already counted, so matches
-                    // in the overlap are not counted twice. The same rule applies across patterns.
+                    // A hit is counted only past the furthest offset already counted for its
+                    // pattern, so matches in the overlap are not counted twice.
                     Int64 hitPos = m.Index + bufferPosition;
-                    if (hitPos > lastCountPosition)
+                    if (hitPos > lastCountPosition[iPat])
                     {
                         count++;
-                        lastCountPosition = hitPos;
+                        lastCountPosition[iPat] = hitPos;
                     }
                 }
             }
