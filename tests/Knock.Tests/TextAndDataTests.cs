@@ -137,6 +137,9 @@ namespace Knock.Tests
                 while (reader.Read())
                     if (reader.NodeType == XmlNodeType.Element) names.Add(reader.LocalName);
             Assert.Equal(new[] { "r", "keep" }, names);
+            doc.LoadXml("<s:secret xmlns:s=\"urn:s\"><x/></s:secret>");
+            using (var reader = new FilteringXmlNodeReader("urn:s", "secret", doc))
+                Assert.False(reader.Read());
         }
     }
 }

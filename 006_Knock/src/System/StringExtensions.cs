@@ -483,9 +483,8 @@ namespace System
         {
             string result = formatString;
 
-            // The key goes into the regex unescaped, so regex characters in a key change what it
-            // matches.
-            Regex attributeRegex = new Regex("{(" + key + ")(?:}|(?::(.[^}]*)}))");
+            // The key is escaped, so regex characters in a key match themselves.
+            Regex attributeRegex = new Regex("{(" + Regex.Escape(key) + ")(?:}|(?::(.[^}]*)}))");
 
             //Check Attribute to see if the format is there, and select out the Regex Match'ed version from within the attribute string
             foreach (Match match in attributeRegex.Matches(formatString))

@@ -16,7 +16,7 @@ namespace Knock.Tools
 
         /// <summary>
         /// A matching element is skipped with its whole subtree, and so is each matching element
-        /// right after it; true is still returned and the reader sits on the node after them.
+        /// right after it; the reader sits on the node after them, or returns false at the end.
         /// </summary>
         public override bool Read()
         {
@@ -25,6 +25,7 @@ namespace Knock.Tools
             while (read && (LocalName == _filterNode) && (NamespaceURI == _filterNamespace))
             {
                 Skip();
+                read = !EOF;
             }
             return read;
         }
