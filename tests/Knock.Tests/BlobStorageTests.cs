@@ -70,6 +70,11 @@ namespace Knock.Tests
 
             var file = storage.ReadBlobToFile(storage.GetBlobStorage(uri), Key, IV);
             Assert.Equal(new[] { "user=bob ##MASKED##", "all good" }, File.ReadAllLines(file.FileName));
+
+            // A mask whose pattern does not parse fails the upload instead of sending the line unmasked.
+            masks[0] = new ClientMaskModel { FilePattern = "*app.log*", RegexPattern = "password=(\\S+" };
+            Assert.ThrowsAny<Exception>(() => storage.Upload("logs/bad.log", "text/plain", path, null, Key, IV, masks));
+            Assert.False(Container("clientfiles-42").GetBlockBlobReference("logs/bad.log").Exists());
         }
 
         [Fact]

@@ -388,13 +388,15 @@ namespace Knock.Tools
             {
                 throw ex;
             }
-
-            log.Debug("Deleting temp file");
-            try
+            finally
             {
-                File.Delete(tempFile.FileName);
+                log.Debug("Deleting temp file");
+                try
+                {
+                    File.Delete(tempFile.FileName);
+                }
+                catch { }
             }
-            catch { }
 
             log.Debug("UploadFile process complete");
             return returnUri;
@@ -547,13 +549,15 @@ namespace Knock.Tools
             {
                 throw ex;
             }
-
-            log.Debug("Deleting temp file");
-            try
+            finally
             {
-                File.Delete(tempFile.FileName);
+                log.Debug("Deleting temp file");
+                try
+                {
+                    File.Delete(tempFile.FileName);
+                }
+                catch { }
             }
-            catch { }
 
             log.Debug("UploadFile process complete");
             return returnUri;
@@ -607,14 +611,14 @@ namespace Knock.Tools
                     {
                         string line = sr.ReadLine();
                         // Masks apply in list order, so a later pattern sees earlier replacements.
-                        // Whitespace-only lines are left alone, and a mask that throws leaves the
-                        // line as it was. Line endings become Environment.NewLine.
+                        // Whitespace-only lines are left alone, and a mask that throws, or whose
+                        // pattern does not parse, fails the copy. Line endings become
+                        // Environment.NewLine.
                         foreach (var mask in useMasks)
                         {
                             if (!string.IsNullOrWhiteSpace(line))
                             {
-                                try { line = mask.GetRegEx().Replace(line, maskPattern); }
-                                catch { }
+                                line = mask.GetRegEx().Replace(line, maskPattern);
                             }
                         }
 
@@ -628,6 +632,7 @@ namespace Knock.Tools
                 log.Error(ex);
                 if (fsOut != null)
                     fsOut.Dispose();
+                File.Delete(tempFilePath);
                 throw ex;
             }
 
