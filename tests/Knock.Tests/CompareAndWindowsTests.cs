@@ -73,6 +73,8 @@ namespace Knock.Tests
             Assert.Equal(-1, Ip4("9.255.255.255").CompareTo(Ip4("10.0.0.0")));
             Assert.Throws<ArgumentOutOfRangeException>(() => Ip4("10.0.0.1").IsInRange(Ip4("::1"), Ip4("::2")));
             Assert.True(ComparibleIPAddress.IsLocalAddressInRange(Ip4("0.0.0.0"), Ip4("255.255.255.255")));
+            // This host's IPv4 addresses are passed over for an IPv6 range.
+            Assert.False(ComparibleIPAddress.IsLocalAddressInRange(Ip4("2001:db8::"), Ip4("2001:db8::ff")));
 
             Assert.True(Ip.IsLocalAddress("localhost"));
             Assert.True(Ip.IsLocalAddress(Dns.GetHostName()));

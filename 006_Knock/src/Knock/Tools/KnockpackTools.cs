@@ -410,15 +410,15 @@ namespace System.Net
         }
 
         /// <summary>
-        /// True if any address of this host lies in the range. An IPv4 range checked against a host
-        /// that also has IPv6 addresses throws on the first address of the other family.
+        /// True if any address of this host lies in the range. Addresses of the other family are
+        /// passed over.
         /// </summary>
         public static bool IsLocalAddressInRange(ComparibleIPAddress rangeStartAddress, ComparibleIPAddress rangeEndAddress)
         {
             bool result = false;
             foreach (var localAddress in GetLocalAddresses())
             {
-                if (localAddress.IsInRange(rangeStartAddress, rangeEndAddress))
+                if (localAddress.AddressFamily == rangeStartAddress.AddressFamily && localAddress.IsInRange(rangeStartAddress, rangeEndAddress))
                 {
                     result = true;
                     break;
@@ -602,10 +602,13 @@ namespace Knock.Tools
             {
                 // A missing setting is warned about only once per name per process. Later misses
                 // stay silent.
-                if (!_WarnedList.Contains(configName))
+                lock (_WarnedList)
                 {
-                    _WarnedList.Add(configName);
-                    Configs.Logger.Warn(string.Format("Config key returned null [{0}]", configName));
+                    if (!_WarnedList.Contains(configName))
+                    {
+                        _WarnedList.Add(configName);
+                        Configs.Logger.Warn(string.Format("Config key returned null [{0}]", configName));
+                    }
                 }
             }
 
