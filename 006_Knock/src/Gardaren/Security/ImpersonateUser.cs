@@ -12,11 +12,11 @@ namespace Gardaren.Security
     public class ImpersonateUser
     {
         /// <summary>
-        /// Static, so the context and token are shared by every instance; overlapping
-        /// impersonations overwrite each other.
+        /// Each instance keeps its own context and token, so Undo reverts the impersonation that
+        /// this instance started.
         /// </summary>
-        private static WindowsImpersonationContext impersonatedUser;
-        private static IntPtr tokenHandle = new IntPtr(0);
+        private WindowsImpersonationContext impersonatedUser;
+        private IntPtr tokenHandle = new IntPtr(0);
 
         /// <summary>
         /// Impersonates a different user, must call Undo() as soon as we are done
@@ -40,8 +40,8 @@ namespace Gardaren.Security
                     throw new System.ComponentModel.Win32Exception(ret);
                 }
 
-                var newId = new WindowsIdentity(tokenHandle);
-                impersonatedUser = newId.Impersonate();
+                using (var newId = new WindowsIdentity(tokenHandle))
+                    impersonatedUser = newId.Impersonate();
             }
             catch (Exception)
             {

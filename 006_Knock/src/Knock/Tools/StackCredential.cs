@@ -86,10 +86,12 @@ namespace Knock.Tools
         public static string GetCurrentComputerDomainName()
         {
             // Throws when the computer is not joined to a domain.
-            var domainName = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain();
-            if (domainName != null)
+            using (var domainName = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain())
             {
-                return domainName.Name;
+                if (domainName != null)
+                {
+                    return domainName.Name;
+                }
             }
 
             return null;
