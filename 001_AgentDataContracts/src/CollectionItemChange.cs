@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using Newtonsoft.Json;
 
 namespace AgentDataContracts
 {
@@ -25,13 +26,20 @@ namespace AgentDataContracts
     }
 
     /// <summary>
-    /// List of item changes for one device, with filtered views by change type.
+    /// List of item changes for one device, with filtered views by change type. Json.NET writes it
+    /// as an object holding the device ID and the changes; DataContractSerializer takes any list as
+    /// a collection contract, which holds the changes alone.
     /// </summary>
     [Serializable]
+    [JsonObject(MemberSerialization.OptIn)]
     public class CollectionItemChangeSet<T>:List<CollectionItemChange<T>>
     {
         [DataMember]
+        [JsonProperty(PropertyName = "ClientDeviceID")]
         public Int32 ClientDeviceID { get; set; }
+
+        [JsonProperty(PropertyName = "Changes")]
+        private CollectionItemChange<T>[] Changes { get { return this.ToArray(); } set { this.AddRange(value); } }
 
         /// <summary>
         /// These views are lazy and re-evaluated on each enumeration, so they reflect later list
