@@ -338,8 +338,9 @@ namespace Monitors.DAL
                     appInfo.ClientDeviceApplicationID = deviceapps.First().ClientDeviceApplicationID;
 
                 // Keys are lower-cased, so paths that differ only in case collide. TryAdd keeps
-                // the first entry and drops later duplicates. A null PathName would throw here.
-                ProfilerSettings.CachedServiceApps.TryAdd(appInfo.PhysicalPath.ToLower(), appInfo);
+                // the first entry and drops later duplicates. A service with no PathName has no key.
+                if (appInfo.PhysicalPath != null)
+                    ProfilerSettings.CachedServiceApps.TryAdd(appInfo.PhysicalPath.ToLower(), appInfo);
             }
         }
 

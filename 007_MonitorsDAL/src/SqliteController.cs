@@ -325,7 +325,7 @@ namespace Monitors.DAL
 
         /// <summary>
         /// Stores the namespace as the only row and sets the static cache to the given model before
-        /// writing.
+        /// writing, its ConnectionTypeID set to the stored value.
         /// </summary>
         public void UpdateLocalData(AgentDataContracts.ServiceNamespaceModel serviceNamespace)
         {
@@ -342,6 +342,7 @@ namespace Monitors.DAL
                     ConnectionTypeId = serviceNamespace.ConnectionTypeID < 1 ? (short)1 : serviceNamespace.ConnectionTypeID,
 
                 };
+                serviceNamespace.ConnectionTypeID = dbNamespace.ConnectionTypeId;
                 db.ServiceNamespace.RemoveRange(db.ServiceNamespace);
                 db.ServiceNamespace.Add(dbNamespace);
                 db.SaveChanges();

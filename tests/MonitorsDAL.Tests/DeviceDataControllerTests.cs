@@ -122,6 +122,17 @@ namespace MonitorsDAL.Tests
         }
 
         [Fact]
+        public void Services_OneWithNoPath_IsStoredAndLeftOutOfTheProfilerMap()
+        {
+            dal.PutDeviceServiceInfo(new List<DeviceServiceInfo> { new DeviceServiceInfo { ClientDeviceServiceID = 11, ClientDeviceID = 1 }, new DeviceServiceInfo { ClientDeviceServiceID = 12, ClientDeviceID = 1, PathName = @"C:\Svc\App.exe" } }, 1);
+            Assert.Equal(new[] { @"c:\svc\app.exe" }, ProfilerSettings.CachedServiceApps.Keys);
+
+            TestStore.ForgetDeviceCaches();
+            Assert.Equal(new[] { 11, 12 }, dal.GetDeviceServices(1).Select(s => s.ClientDeviceServiceID).OrderBy(id => id));
+            Assert.Equal(new[] { @"c:\svc\app.exe" }, ProfilerSettings.CachedServiceApps.Keys);
+        }
+
+        [Fact]
         public void Tasks_AFailedPutIsLoggedAndLeavesTheStoredTasks()
         {
             dal.PutDeviceTaskInfo(new List<DeviceTaskInfo> { new DeviceTaskInfo { ClientDeviceTaskID = 1, ClientDeviceID = 1, Name = "backup" } }, 1);

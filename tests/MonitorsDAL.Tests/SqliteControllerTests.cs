@@ -155,6 +155,7 @@ namespace MonitorsDAL.Tests
 
             store.UpdateLocalData(new ServiceNamespaceModel { ServicenamespaceID = 4, Namespace = "ns", ConnectionTypeID = 0 });
             Assert.Equal(("ns", (short)1), (store.GetAzureNamespaceManager().Namespace, store.GetAzureNamespaceManager().ConnectionTypeId));
+            Assert.Equal(1, SqliteController.GetSeviceNamespace().ConnectionTypeID);
 
             store.UpdateLocalData(new[] { new ServiceUrlModel { ServiceUrlID = 3, Name = "api", Url = "http://127.0.0.1/" } });
             var url = Assert.Single(store.GetServiceUrls());
