@@ -461,7 +461,7 @@ namespace PrileRix.Windows
                         //add it to the local cache
                         _Cache[sqlStatementWork.Statement.hash] = new SqlCacheItem
                         {
-                            StrippedSql = collectCleanSql ? sqlStatementWork.Statement.strippedSql : null,
+                            StrippedSql = sqlStatementWork.Statement.strippedSql,
                             IsMsSqlSproc = sqlStatementWork.IsMsSqlSproc,
                             ParsedOutParamsCount = (short)(sqlStatementWork.ParsedOutParams?.Count ?? 0),
                             Display = sqlStatementWork.Statement.display
@@ -570,9 +570,13 @@ namespace PrileRix.Windows
                         {
 
                             // The cached stripped SQL is reparsed and the incoming parameter
-                            // values are filled in to rebuild readable SQL. This assumes a parser
-                            // for sqlVendor already exists in _Parsers.
-                            TGSqlParser sqlparser = _Parsers[sqlVendor];
+                            // values are filled in to rebuild readable SQL. With no parser for
+                            // sqlVendor yet, null sends the caller on to the full parse.
+                            TGSqlParser sqlparser;
+                            if (!_Parsers.TryGetValue(sqlVendor, out sqlparser))
+                            {
+                                return null;
+                            }
 
                             sqlparser.SqlText.Text = cacheItem.StrippedSql;
                             sqlparser.Parse();

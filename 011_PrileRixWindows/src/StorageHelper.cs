@@ -50,6 +50,10 @@ namespace PrileRix.Windows
 						{
 							log.Info("Setting folder to be compressed " + path);
 							uint returnValue = (uint) managementObject.InvokeMethod("Compress", null, null).Properties["ReturnValue"].Value;
+							if (returnValue != 0)
+							{
+								log.Error("#APM Error setting file compression for " + path + ", Compress returned " + returnValue);
+							}
 						}
 					}
 				}

@@ -93,6 +93,9 @@ namespace PrileRixWindows.Tests
 
             parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, null);
             Assert.Equal(CacheHitMode.RawSql, parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, null).CacheHitMode);
+            // cached without clean SQL, then asked for it with values
+            var filled = parse("SELECT * FROM CacheB WHERE Id = @id", DbVendorType.Generic, Params("id", "42"));
+            Assert.Equal((CacheHitMode.RawSql, "SELECT *\r\nFROM CacheB\r\nWHERE Id = 42 /* @id */"), (filled.CacheHitMode, filled.SqlStatement.cleanSql));
 
             parse("dbo.CacheC", DbVendorType.MicrosoftSql, null);
             Assert.Equal(CacheHitMode.RawSqlAsExec, parse("dbo.CacheC", DbVendorType.MicrosoftSql, null).CacheHitMode);
