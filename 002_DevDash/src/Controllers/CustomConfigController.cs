@@ -74,7 +74,7 @@ namespace DevDash.Controllers
             }
 
             AppConfigNameCache cache = AppConfigNameCache.Instance;
-            AppConfigName app = cache.GetFromCache(appid);
+            AppConfigName app = cache?.GetFromCache(appid);
 
             if (cache == null || app == null)
             {
@@ -478,7 +478,7 @@ namespace DevDash.Controllers
             string message = "Default Custom Configuration has been saved";
             bool needsRestart = false;
 
-            AppConfigName app = appcache.GetFromCache(appid);
+            AppConfigName app = appcache?.GetFromCache(appid);
             ConfigCache cache = new ConfigCache(appid);
 
             if (appcache == null || String.IsNullOrWhiteSpace(appid) || app == null)
@@ -537,7 +537,7 @@ namespace DevDash.Controllers
             string appName = "--";
 
             AppConfigNameCache cache = AppConfigNameCache.Instance;
-            AppConfigName app = cache.GetFromCache(appId);
+            AppConfigName app = cache?.GetFromCache(appId);
             // An empty appId is sent to the browser as "*". appName stays "--" in that case. An
             // unregistered id is shown as its own name.
             if (String.IsNullOrWhiteSpace(appId))
@@ -607,6 +607,7 @@ namespace DevDash.Controllers
                 // Blocks this worker thread until the mapper exits, so progress 0 is only sent
                 // after every pipe message it produced.
                 process.WaitForExit();
+                process.Dispose();
                 connection.analyzationProgress(new { progress = 0 });
             }
             catch (Exception ex)
@@ -740,7 +741,11 @@ namespace DevDash.Controllers
             Dictionary<string, DateTime> files = new Dictionary<string, DateTime>();
             if (!Directory.Exists(s)) return files;
             Directory.CreateDirectory(AnalizePath);
-            List<string> dirs = Directory.EnumerateDirectories(s, "*", SearchOption.AllDirectories).ToList();
+            List<string> dirs;
+            // A subfolder that cannot be read yields an empty result too, so the mapper runs
+            // inside AnalyzePath's try and any error reaches the user.
+            try { dirs = Directory.EnumerateDirectories(s, "*", SearchOption.AllDirectories).ToList(); }
+            catch (UnauthorizedAccessException) { return files; }
             dirs.Add(s);
 
             string hashName;
