@@ -201,25 +201,36 @@ namespace DevDash
                             Interlocked.Exchange(ref _traceCount, 0);
                             // The upper bound of Random.Next is exclusive. With the defaults, the
                             // next gap is 25 to 49 summaries.
-                            Interlocked.Exchange(ref _nextBanner, RandomNumberGenerator.Next(BannerThrottleMinRange, BannerThrottleMaxRange));
+                            lock (RandomNumberGenerator)
+                            {
+                                Interlocked.Exchange(ref _nextBanner, RandomNumberGenerator.Next(BannerThrottleMinRange, BannerThrottleMaxRange));
+                            }
                             Interlocked.Exchange(ref _lastBannerSent, DateTime.UtcNow.ToBinary());
 
-                            var index = 0;
-                            // With three or fewer banners left, index 0 is always used.
-                            if (UseBanners.Count > 3)
+                            // The pick, the read and the removal hold the pool's lock, so another
+                            // call or a reset cannot shrink the pool in between.
+                            lock (UseBanners)
                             {
-                                index = RandomNumberGenerator.Next(UseBanners.Count);
+                                var index = 0;
+                                // With three or fewer banners left, index 0 is always used.
+                                if (UseBanners.Count > 3)
+                                {
+                                    lock (RandomNumberGenerator)
+                                    {
+                                        index = RandomNumberGenerator.Next(UseBanners.Count);
+                                    }
+                                }
+
+                                banner = new TraceListItem<TraceListBanner>(new TraceListBanner()
+                                {
+                                    Started = summary.Started,
+                                    Src = UseBanners[index]
+                                }, TraceListItemType.Banner);
+
+                                // Removing the shown banner rotates through the set, and the set
+                                // refills once it is empty.
+                                MarkBannerUsed(index);
                             }
-
-                            banner = new TraceListItem<TraceListBanner>(new TraceListBanner()
-                            {
-                                Started = summary.Started,
-                                Src = UseBanners[index]
-                            }, TraceListItemType.Banner);
-
-                            // Removing the shown banner rotates through the set, and the set
-                            // refills once it is empty.
-                            MarkBannerUsed(index);
                         }
                     }
                 }
@@ -249,10 +260,9 @@ namespace DevDash
         /// </remarks>
         private static void MarkBannerUsed(int index)
         {
-            // The bounds check runs outside the lock; only the removal itself is locked.
-            if (UseBanners.Count > index && index >= 0)
+            lock (UseBanners)
             {
-                lock (UseBanners)
+                if (UseBanners.Count > index && index >= 0)
                 {
                     UseBanners.RemoveAt(index);
                 }
@@ -308,9 +318,12 @@ namespace DevDash
             lock (UseBanners)
             {
                 UseBanners.Clear();
-                if (BannerUris.Count > 0)
+                lock (BannerUris)
                 {
-                    UseBanners.AddRange(BannerUris);
+                    if (BannerUris.Count > 0)
+                    {
+                        UseBanners.AddRange(BannerUris);
+                    }
                 }
             }
         }
@@ -363,21 +376,29 @@ namespace DevDash
                     return;
                 }
 
-                var date = DateTime.FromBinary(_lastPopupSent);
+                var last = Interlocked.Read(ref _lastPopupSent);
+                var date = DateTime.FromBinary(last);
                 if (date.Date >= DateTime.Now.Date)
                 {
                     return;
                 }
 
-                // Resetting the trace count means another popup needs fresh trace traffic first,
-                // in addition to waiting for the next day.
-                Interlocked.Exchange(ref _lastPopupSent, DateTime.Now.ToBinary());
+                // Only the caller that swaps today's date in sends the popup. Resetting the trace
+                // count means another popup needs fresh trace traffic first, in addition to
+                // waiting for the next day.
+                if (Interlocked.CompareExchange(ref _lastPopupSent, DateTime.Now.ToBinary(), last) != last)
+                {
+                    return;
+                }
                 Interlocked.Exchange(ref _traceSentCount, 0);
 
                 var index = 0;
                 if (UsePupups.Count > 3)
                 {
-                    index = RandomNumberGenerator.Next(UsePupups.Count);
+                    lock (RandomNumberGenerator)
+                    {
+                        index = RandomNumberGenerator.Next(UsePupups.Count);
+                    }
                 }
 
                 PrefixEventManager.SignalR_Client(connectionId).marketingPopUp(UsePupups[index]);
@@ -391,9 +412,9 @@ namespace DevDash
 
         private static void MarkPopupUsed(int index)
         {
-            if (UsePupups.Count > index && index >= 0)
+            lock (UsePupups)
             {
-                lock (UsePupups)
+                if (UsePupups.Count > index && index >= 0)
                 {
                     UsePupups.RemoveAt(index);
                 }
@@ -433,9 +454,12 @@ namespace DevDash
             lock (UsePupups)
             {
                 UsePupups.Clear();
-                if (PopupUris.Count > 0)
+                lock (PopupUris)
                 {
-                    UsePupups.AddRange(PopupUris);
+                    if (PopupUris.Count > 0)
+                    {
+                        UsePupups.AddRange(PopupUris);
+                    }
                 }
             }
         }
