@@ -93,7 +93,8 @@ namespace DevDash
 
 
             //get list of IIS Express processes
-            foreach (var process in Process.GetProcessesByName("iisexpress").Where(x => x.StartTime < DateTime.Now.AddSeconds(-5)))
+            var iisExpressProcesses = Process.GetProcessesByName("iisexpress");
+            foreach (var process in iisExpressProcesses.Where(x => x.StartTime < DateTime.Now.AddSeconds(-5)))
             {
                 WebserverInfo info;
                 bool isNewProcess = false;
@@ -175,6 +176,9 @@ namespace DevDash
                 //add to our tracking
                 TrackedProcesses[process.Id] = info;
             }
+            // Each Process holds native handles once StartTime is read; they are released here.
+            foreach (var process in iisExpressProcesses)
+                process.Dispose();
 
 
             // Once a Win32Exception is thrown here, w3wp scanning stays off for the life of the
@@ -182,7 +186,8 @@ namespace DevDash
             if (!_w3wpAccessDenied)
             {
                 //get list of IIS processes (if we can)
-                foreach (var process in Process.GetProcessesByName("w3wp"))
+                var w3wpProcesses = Process.GetProcessesByName("w3wp");
+                foreach (var process in w3wpProcesses)
                 {
                     try
                     {
@@ -249,10 +254,13 @@ namespace DevDash
                         PrileRix.Core.Log.Error("Error checking w3wp processes", ex);
                     }
                 }
+                foreach (var process in w3wpProcesses)
+                    process.Dispose();
             }
 
             //get list of Visual studio processes
-            foreach (var process in Process.GetProcessesByName("devenv"))
+            var devenvProcesses = Process.GetProcessesByName("devenv");
+            foreach (var process in devenvProcesses)
             {
                 WebserverInfo info;
                 bool isNewProcess = false;
@@ -291,6 +299,8 @@ namespace DevDash
                 //add to our tracking
                 TrackedProcesses[process.Id] = info;
             }
+            foreach (var process in devenvProcesses)
+                process.Dispose();
 
 
             //remove processes not seen for last 1 minute. 
