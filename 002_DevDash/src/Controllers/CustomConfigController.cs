@@ -74,7 +74,7 @@ namespace DevDash.Controllers
             }
 
             AppConfigNameCache cache = AppConfigNameCache.Instance;
-            AppConfigName app = cache?.GetFromCache(appid);
+            AppConfigName app = cache.GetFromCache(appid);
 
             if (cache == null || app == null)
             {
@@ -478,7 +478,7 @@ namespace DevDash.Controllers
             string message = "Default Custom Configuration has been saved";
             bool needsRestart = false;
 
-            AppConfigName app = appcache?.GetFromCache(appid);
+            AppConfigName app = appcache.GetFromCache(appid);
             ConfigCache cache = new ConfigCache(appid);
 
             if (appcache == null || String.IsNullOrWhiteSpace(appid) || app == null)
@@ -537,7 +537,7 @@ namespace DevDash.Controllers
             string appName = "--";
 
             AppConfigNameCache cache = AppConfigNameCache.Instance;
-            AppConfigName app = cache?.GetFromCache(appId);
+            AppConfigName app = cache.GetFromCache(appId);
             // An empty appId is sent to the browser as "*". appName stays "--" in that case. An
             // unregistered id is shown as its own name.
             if (String.IsNullOrWhiteSpace(appId))
