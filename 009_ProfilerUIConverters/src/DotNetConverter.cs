@@ -995,10 +995,8 @@ namespace Profiler.UIConverters
                     logMessage = altStart > 0 ? val.Substring(0, altStart) : string.Empty;
                     if (altEnd < val.Length - 1)
                     {
-                        // Trailing text after the JSON is kept with a " [...] " marker. The
-                        // substring starts at the closing bracket itself, so that bracket is
-                        // repeated.
-                        logMessage += " [...] " + val.Substring(altEnd);
+                        // Trailing text after the JSON is kept with a " [...] " marker.
+                        logMessage += " [...] " + val.Substring(altEnd + 1);
                     }
                     logMessage = logMessage.Trim();
                     return true;
@@ -1016,7 +1014,7 @@ namespace Profiler.UIConverters
                 logMessage = start > 0 ? val.Substring(0, start) : string.Empty;
                 if (end < val.Length - 1)
                 {
-                    logMessage += " [...] " + val.Substring(end);
+                    logMessage += " [...] " + val.Substring(end + 1);
                 }
                 logMessage = logMessage.Trim();
                 return true;

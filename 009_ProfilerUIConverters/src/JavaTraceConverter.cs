@@ -404,14 +404,14 @@ namespace Profiler.UIConverters
                 if (String.IsNullOrEmpty(exception))
                 {
                     uiStats["displayType"] = "log";
-                    uiStats["logMsg"] = WebUtility.HtmlEncode(level.ToUpper() + " " + message);
+                    uiStats["logMsg"] = WebUtility.HtmlEncode(level?.ToUpper() + " " + message);
                 }
                 else
                 {
                     string exceptionType = extractExceptionType(exception);
                     frame.displayHtml = "Caught <span class=\"" + PathClass + "\">" + WebUtility.HtmlEncode(exceptionType) + "</span>";
                     uiStats["displayType"] = "exception";
-                    uiStats["errorBody"] = level.ToUpper() + " " + message + "\r\n" + exception;
+                    uiStats["errorBody"] = level?.ToUpper() + " " + message + "\r\n" + exception;
                     uiStats["firstOfType"] = "exception";
                 }
             }
@@ -731,6 +731,7 @@ namespace Profiler.UIConverters
             if (bodyLineCount + headerCount > 40)
             {
                 //break up too much data into 2 log messages: message and data
+                display = WebUtility.HtmlEncode(display);
                 if (!string.IsNullOrWhiteSpace(formatHeaders) && !string.IsNullOrWhiteSpace(prettyBody))
                 {
                     // Headers and Request
@@ -838,7 +839,15 @@ namespace Profiler.UIConverters
             var headers = frame.GetProp("RESPONSE_HEADERS");
             if (!String.IsNullOrEmpty(headers))
             {
-                var headerMap = JsonConvert.DeserializeObject<Dictionary<string, string>>(headers);
+                Dictionary<string, string> headerMap = null;
+                try
+                {
+                    headerMap = JsonConvert.DeserializeObject<Dictionary<string, string>>(headers);
+                }
+                catch
+                {
+                    //do nothing
+                }
                 if (headerMap != null && 0 < headerMap.Count)
                 {
                     foreach (var item in headerMap)

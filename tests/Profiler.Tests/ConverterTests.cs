@@ -143,6 +143,28 @@ namespace Profiler.Tests
 		}
 
 		[Fact]
+		public void JavaClientDataIsEncodedAndOddFramesStillConvert()
+		{
+			var headers = "{\"Link\":\"<http://shop/p2>\"," + string.Join(",", Enumerable.Range(0, 40).Select(i => "\"H" + i + "\":\"v\"")) + "}";
+			var request = JavaRequest();
+			request.stacks[0].props["REQUEST_HEADERS"] = headers;
+			request.stacks[0].props["REQUEST_BODY"] = "a=1";
+			request.stacks[1].props["RESPONSE_HEADERS"] = headers;
+			// a header sent twice comes as a list, and a log line may carry no level
+			request.stacks[0].stacks[1].props["RESPONSE_HEADERS"] = "{\"Set-Cookie\":[\"a=1\",\"b=2\"]}";
+			var log = request.stacks[0].stacks[3].stacks[0];
+			log.props.Remove("LEVEL");
+			log.props.Remove("EXCEPTION");
+			var ui = request.GetConverter().Process(request, null);
+
+			// more than 40 lines, with a body and without one
+			Assert.Equal(2, ui.FindFrames(f => f.call == "HTTP Details" && f.GetProp("logMsg").StartsWith("Link: &lt;http://shop/p2&gt;")).Count());
+			Assert.Equal("a=1", ui.FindFrames(f => f.GetProp("logData") != null).Single().GetProp("logData"));
+			Assert.EndsWith("GET http://api.example:8080/x</span>", Find(ui, "org.apache.http.impl.client.CloseableHttpClient.execute").displayHtml);
+			Assert.Equal("failed", Find(ui, "org.slf4j.Logger.error").GetProp("logMsg").Trim());
+		}
+
+		[Fact]
 		public void BrowserTimingsAreAddedAsTheirOwnFrame()
 		{
 			var js = new JSPerformanceTrace
