@@ -227,9 +227,8 @@ namespace Profiler.Models
 
             if(!string.IsNullOrEmpty(value))
             {
-                // The parent string already starts with an arrow, so the arrows double at each
-                // level.
-                result += " -> " + value;
+                // The parent string already starts with an arrow.
+                result += value;
             }
 
             return result + " -> " + this.call;
@@ -271,8 +270,8 @@ namespace Profiler.Models
             var listFrames = this.parent.stacks;
 
             var location = listFrames.IndexOf(this);
-            // If the frame is not in the list, location is -1 and the first sibling is returned.
-            if (listFrames.Count > location + 1)
+            // A frame not in the list (-1) has no next sibling.
+            if (location > -1 && listFrames.Count > location + 1)
             {
                 return listFrames[location + 1];
             }

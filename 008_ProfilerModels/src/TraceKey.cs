@@ -33,7 +33,7 @@ namespace Profiler.Models
 				if (parts.Length < 2 || !Guid.TryParse(parts[1], out gId)) { throw new FormatException("Invalid Key Format"); }
 				traceId = parts[1];
 				if (parts.Length > 2 && !int.TryParse(parts[2].Substring(1), out clientId)) { throw new FormatException("Invalid Key Format"); }
-				if (parts.Length > 3 && !int.TryParse(parts[3].Substring(2), out deviceId)) { throw new FormatException("Invalid Key Format"); }
+				if (parts.Length > 3 && (parts[3].Length < 2 || !int.TryParse(parts[3].Substring(2), out deviceId))) { throw new FormatException("Invalid Key Format"); }
 
 			}
 			else { throw new FormatException("Invalid Key Format"); }
@@ -59,7 +59,7 @@ namespace Profiler.Models
 				if (parts.Length < 2 || !Guid.TryParse(parts[1], out gId)) { return false; }
 				traceId = parts[1];
 				if (parts.Length > 2 && !int.TryParse(parts[2].Substring(1), out clientId)) { return false; }
-				if (parts.Length > 3 && !int.TryParse(parts[3].Substring(2), out deviceId)) { return false; }
+				if (parts.Length > 3 && (parts[3].Length < 2 || !int.TryParse(parts[3].Substring(2), out deviceId))) { return false; }
 
 			}
 			else { return false; }

@@ -54,6 +54,8 @@ namespace Profiler.Tests
 			TraceKey tk;
 			Assert.False(TraceKey.TryParse("V1|" + Id + "|C1|CDy|", out tk));
 			Assert.Null(tk);
+			Assert.False(TraceKey.TryParse("V1|" + Id + "|C1|D|", out tk));
+			Assert.Throws<FormatException>(() => TraceKey.Parse("V1|" + Id + "|C1|D|"));
 			Assert.True(TraceKey.TryParse("V1|" + Id + "|C1|CD2|", out tk));
 			Assert.Equal(2, tk.DeviceId);
 		}
@@ -138,6 +140,7 @@ namespace Profiler.Tests
 			leaf.parent = mid;
 			mid.parent = request.stacks[0];
 			Assert.Equal("ba", string.Concat(request.FindParent(leaf, f => true).Select(f => f.call)));
+			Assert.Equal(" -> a -> b -> c", leaf.GetParentChain());
 
 			// more than one frame at the top, or within depth below it
 			Assert.True(request.HasFrameCountGreaterThan(1));
