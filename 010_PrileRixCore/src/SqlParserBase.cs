@@ -82,13 +82,13 @@ namespace PrileRix.Core
 		}
 
 		/// <summary>
-		/// Removes cache entries whose cached time lies before the current time.
+		/// Removes cache entries not used for a day, the time the DAL's SQL cache counts an entry fresh.
 		/// </summary>
 		public virtual void CleanupCache()
 		{
 			// Keys are copied into a list first so entries can be removed while the dictionary is
 			// walked.
-			foreach (var key in _Cache.Where(x => x.Value.Cached < DateTime.UtcNow).Select(x => x.Key).ToList())
+			foreach (var key in _Cache.Where(x => x.Value.Cached < DateTime.UtcNow.AddDays(-1)).Select(x => x.Key).ToList())
 			{
 				_Cache.Remove(key);
 			}

@@ -87,7 +87,7 @@ namespace PrileRix.Core
 					case "mid":
 					case "jar":
 					case "ttf":
-					case "eof":
+					case "eot":
 					case "woff":
 					case "svg":
 					case "svgz":

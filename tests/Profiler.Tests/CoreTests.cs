@@ -59,11 +59,11 @@ namespace Profiler.Tests
 		}
 
 		[Fact]
-		public void CleanupCacheDropsEntriesCachedBeforeNow()
+		public void CleanupCacheDropsEntriesUnusedForADay()
 		{
 			var key = Guid.NewGuid().ToString();
-			SqlParserBase._Cache[key + "old"] = new SqlCacheItem { Cached = DateTime.UtcNow.AddMinutes(-1) };
-			SqlParserBase._Cache[key + "new"] = new SqlCacheItem { Cached = DateTime.UtcNow.AddMinutes(1) };
+			SqlParserBase._Cache[key + "old"] = new SqlCacheItem { Cached = DateTime.UtcNow.AddHours(-25) };
+			SqlParserBase._Cache[key + "new"] = new SqlCacheItem { Cached = DateTime.UtcNow.AddMinutes(-1) };
 			new SqlParserBase().CleanupCache();
 			Assert.False(SqlParserBase._Cache.ContainsKey(key + "old"));
 			Assert.True(SqlParserBase._Cache.ContainsKey(key + "new"));

@@ -22,7 +22,16 @@ namespace PrileRix.Core.Threading
 		{
 			_semaphoreTimeoutMessage = timeoutMessage;
 			Init(resourceName);
-			AquireLock(timeout);
+			try
+			{
+				AquireLock(timeout);
+			}
+			catch
+			{
+				// The caller never gets this instance to dispose, so the handle is closed here.
+				Dispose();
+				throw;
+			}
 		}
 
 		public void Dispose()
