@@ -106,6 +106,10 @@ namespace DevDash.Tests
 			Assert.StartsWith(_host.Online.Url + "standin/trace?id=", address);
 			var fetched = await Json(await Call<ShareController>(c => c.UploadUrl(address)));
 			Assert.Equal(id, (string)(await Model("Online", ((string)fetched["url"]).Substring("/share/Online/".Length)))["Trace"]["id"]);
+
+			// a form without a screenshot shares the trace without one
+			var noScreenshot = await Call<ShareController>(c => c.Save("Online", id));
+			Assert.StartsWith(_host.Online.Url + "standin/trace?id=", await noScreenshot.Content.ReadAsStringAsync());
 		}
 
 		[Fact]

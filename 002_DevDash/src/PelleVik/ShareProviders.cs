@@ -139,14 +139,15 @@ namespace DevDash.PelleVik
         {
             if (trace == null) throw new ArgumentNullException(nameof(trace));
             var t = trace.CreateSavedTrace(jtrace);
-            // The indexer throws KeyNotFoundException when the form has no "screenshot" key.
-            var screenshot = form != null ? form["screenshot"] : null;
+            // A form without a "screenshot" key sends a null screenshot.
+            var screenshot = form != null && form.ContainsKey("screenshot") ? form["screenshot"] : null;
             var url = Settings["uploadEndpoint"];
-            var content = new StringContent(JsonConvert.SerializeObject(new { name, trace = t, screenshot }), Encoding.UTF8, "application/json");
-            var post = new HttpClient().PostAsync(url, content);
+            using var content = new StringContent(JsonConvert.SerializeObject(new { name, trace = t, screenshot }), Encoding.UTF8, "application/json");
+            using var client = new HttpClient();
+            var post = client.PostAsync(url, content);
             // Blocks the calling thread until the upload finishes; a non-success status throws.
             post.Wait();
-            var response = post.Result;
+            using var response = post.Result;
             response.EnsureSuccessStatusCode();
             var read = response.Content.ReadAsStringAsync();
             read.Wait();
