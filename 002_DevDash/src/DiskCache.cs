@@ -96,9 +96,11 @@ namespace DevDash
                         {
                             // Plaintext goes in chunks of 40 chars, which is 80 bytes in UTF-16,
                             // small enough for one PKCS#1 v1.5 RSA block; a 100-char JSON string
-                            // becomes blocks of 40, 40 and 20.
-                            string next40 = json.Substring(0, Math.Min(40, json.Length));
-                            json = json.Length > 40 ? json.Substring(40) : string.Empty;
+                            // becomes blocks of 40, 40 and 20. A chunk takes 39 where the 40th char
+                            // would split a surrogate pair, which each block must keep whole.
+                            int take = json.Length > 40 && char.IsHighSurrogate(json[39]) ? 39 : Math.Min(40, json.Length);
+                            string next40 = json.Substring(0, take);
+                            json = json.Length > take ? json.Substring(take) : string.Empty;
                             // The trailing space is the separator that GetFromDiskEncrypted splits
                             // on.
                             sw.Write(Convert.ToBase64String(RsaProvider.Encrypt(Encoding.Unicode.GetBytes(next40), false)) + " ");
@@ -221,20 +223,17 @@ namespace DevDash
         }
 
         /// <summary>
-        /// Unlocked ContainsKey is a fast path; the check repeats under the lock so two threads
-        /// cannot both add the same path.
+        /// Reads and adds under the lock, since the Dictionary is not safe to read while another
+        /// thread adds to it; so every thread gets the one locker of a path.
         /// </summary>
         private static object GetLocker(string path)
         {
-            if (lockers.ContainsKey(path))
-                return lockers[path];
-
             lock (lockers)
             {
                 if (!lockers.ContainsKey(path))
                     lockers.Add(path, new Object());
+                return lockers[path];
             }
-            return lockers[path];
         }
 
         #endregion staticmath
