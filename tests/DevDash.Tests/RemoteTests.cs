@@ -59,8 +59,7 @@ namespace DevDash.Tests
 			Assert.Equal(HttpStatusCode.OK, (await Remote($"V1|{id}|C1|CD2|", _hub.ConnectionId)).StatusCode);
 			var messages = Enumerable.Range(0, 4).Select(_ => _hub.Next("remoteTraceMessage", 10000)).ToList();
 			Assert.All(messages, m => Assert.Equal(id, (string)m[0]));
-			// Connecting and Connected go to the browser with the type's number, the rest with its name.
-			Assert.Equal(new[] { "2", "2", "nolongercached", "error" }, messages.Select(m => (string)m[2]));
+			Assert.Equal(new[] { "status", "status", "nolongercached", "error" }, messages.Select(m => (string)m[2]));
 			Assert.Contains("premium licence", (string)messages[2][1]);
 			Assert.Equal("An authorization error occurred while retrieving the trace: No licence for this", (string)messages[3][1]);
 			// the refusal is the last word

@@ -67,7 +67,7 @@ namespace DevDash.PelleVik
 			}
 
 			var stackifyHubProxy = conn.CreateHubProxy("prefixclienthub");
-			connection.remoteTraceMessage(traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Status, "");
+			connection.remoteTraceMessage(traceKey.TraceId, "Connecting to Stackify", RemoteTraceMessageType.Status.ToString().ToLower(), "");
 
 			bool completed = false;
 			bool disposed = false;
@@ -186,7 +186,7 @@ namespace DevDash.PelleVik
 				// caught here.
 				conn.Start().Wait(cancel.Token);
 
-				connection.remoteTraceMessage(traceKey.TraceId, "Connected", RemoteTraceMessageType.Status, "");
+				connection.remoteTraceMessage(traceKey.TraceId, "Connected", RemoteTraceMessageType.Status.ToString().ToLower(), "");
 			}
 			catch (AggregateException ax)
 			{
