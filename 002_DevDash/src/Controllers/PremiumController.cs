@@ -31,7 +31,7 @@ namespace DevDash.Controllers
 
             // The cache is keyed by lower-cased app name and url key, so lookups are
             // case-insensitive.
-            var info = StackifyApi.UrlStatsCache.Instance.Get(appName.ToLower(), urlKey.ToLower());
+            var info = StackifyApi.UrlStatsCache.Instance.Get(appName.ToLower(), urlKey?.ToLower());
             var account = AccountManager.GetAccountInfo();
 
             if (info == null)

@@ -342,8 +342,8 @@ namespace DevDash.Controllers
                 {
                     url = ResolveUrl(url);
                     lastUrl = url;
-                    var client = new HttpClient();
-                    response = await client.GetAsync(url);
+                    using (var client = new HttpClient())
+                        response = await client.GetAsync(url);
 
                     response.EnsureSuccessStatusCode();
                 }

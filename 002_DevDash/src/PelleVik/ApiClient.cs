@@ -318,7 +318,7 @@ namespace DevDash.PelleVik
         /// </summary>
         public static string Encrypt(string value)
         {
-            RSACryptoServiceProvider cryptoProvider = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider cryptoProvider = new RSACryptoServiceProvider();
             var rsaParameters = new RSAParameters();
             rsaParameters.Modulus = Convert.FromBase64String(modulus);
             rsaParameters.Exponent = Convert.FromBase64String(exponent);
