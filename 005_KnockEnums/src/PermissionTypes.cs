@@ -96,10 +96,7 @@ namespace Knock.Enums
         /// </summary>
         public static PermissionType AllExceptThis(this PermissionType type)
         {
-            var mask = (int)All;
-            var val = (int)type;
-            int compared = mask & ~val;
-            return (PermissionType)compared;
+            return All & ~type;
         }
 
     }
