@@ -119,9 +119,9 @@ namespace AgentDataContracts
 		/// Returns monitorConfig for the listed types and for every type above 147; e.g. 148
 		/// returns it, 147 returns null.
 		/// </summary>
-		public static string GetMonitorConfigIfNeededForResult(string monitorConfig, int montiorTypeID)
+		public static string GetMonitorConfigIfNeededForResult(string monitorConfig, int monitorTypeID)
 		{
-			switch (montiorTypeID)
+			switch (monitorTypeID)
 			{
 				case 0:
 				case 8:
@@ -139,7 +139,7 @@ namespace AgentDataContracts
 				case 125:
 					return monitorConfig;
 				default:
-					return montiorTypeID > 147 ? monitorConfig : null;
+					return monitorTypeID > 147 ? monitorConfig : null;
 			}
 		}
 	}
