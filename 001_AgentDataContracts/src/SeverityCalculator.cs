@@ -13,7 +13,7 @@ namespace AgentDataContracts {
             // (4), even when the check failed.
             if (!sevs.Any())
             {
-                return 4;
+                return (int)AlertSeverityLevel.Info;
             }
 
             // A check that failed or returned no number still goes through the custom severity
@@ -93,7 +93,7 @@ namespace AgentDataContracts {
                     case 200:                   // Unlocked Privilege alert
                     case 201:                   // Index Checker
                     case 202:                   // Steady State Proxy Monitor
-                        return 4;
+                        return (int)AlertSeverityLevel.Info;
 
                     // The following monitor IDs are allowed
                     case 188: // DB2 Log Archive Status                     
@@ -169,7 +169,7 @@ namespace AgentDataContracts {
             // against numeric thresholds, so the result is treated as normal.
             if (resultNumeric == null)
             {
-                return 4;
+                return (int)AlertSeverityLevel.Info;
             }
 
             // The result is rounded to 3 decimals before comparing, so 9.9996 meets a GE 10
@@ -188,7 +188,7 @@ namespace AgentDataContracts {
 
             if (!defaultThresholds.Any())
             {
-                return 4;
+                return (int)AlertSeverityLevel.Info;
             }
 
             // Of all the thresholds that were met, the lowest AlertSeverityLevel number wins. The
@@ -233,7 +233,7 @@ namespace AgentDataContracts {
         /// </summary>
         public static bool CustomSeverity(int monitorTypeID, decimal? resultNumeric, string resultText, List<AlertSeverityRecord> sevs, string monitorConfig, out int customSev)
         {
-            customSev = 4;
+            customSev = (int)AlertSeverityLevel.Info;
             // Throws instead of guessing for monitor types whose result has no meaning without
             // their config.
             if (String.IsNullOrEmpty(monitorConfig) && MonitorResult2.IsMonitorConfigNeededForResult(monitorTypeID))
@@ -835,10 +835,10 @@ namespace AgentDataContracts {
         {
             if (!sevs.Any())
             {
-                return 4;
+                return (int)AlertSeverityLevel.Info;
             }
 
-            var myStatus = 4;
+            var myStatus = (int)AlertSeverityLevel.Info;
 
             string op = getComparisonOperator(config, 4, "EQ");
             if (config.Length >= 4)
