@@ -125,9 +125,9 @@ namespace DevDashWindowsHost
             string[] results = ConfigureProfilerEnvironment.GetServiceKeyValue(@"W3SVC");
             if (results != null)
             {
-                foreach (string result1 in results)
+                foreach (string value in results)
                 {
-                    if (result1.IndexOf(ProfilerSettings.PROFILER_GUID_PREVIOUS, StringComparison.CurrentCultureIgnoreCase) != -1)
+                    if (value.IndexOf(ProfilerSettings.PROFILER_GUID_PREVIOUS, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
 
                         result = true;
@@ -182,7 +182,7 @@ namespace DevDashWindowsHost
 
             // The ini file is updated even when starting the profiler fails, so the saved setting
             // records the request, not the outcome.
-            bool result = ConfigureProfiler.StartProfiler(ProfilerSettings.PrefixMode ? false : true);
+            bool result = ConfigureProfiler.StartProfiler(!ProfilerSettings.PrefixMode);
 
             IniParser parser = new IniParser("stackify.ini");
             parser.AddSetting("Settings", "ProfileDotnet", "true");
