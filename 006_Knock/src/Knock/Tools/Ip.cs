@@ -21,16 +21,16 @@ namespace Knock.Tools
             if (ipString == "." || ipString == "127.0.0.1" || ipString == "localhost")
                 return true;
 
-            IPAddress[] hostIPv4_IPadd;
+            IPAddress[] targetAddresses;
 
             try
             {
-                hostIPv4_IPadd = Dns.GetHostAddresses(ipString);
-                var iphostadd = Dns.GetHostAddresses(Dns.GetHostName());
+                targetAddresses = Dns.GetHostAddresses(ipString);
+                var localAddresses = Dns.GetHostAddresses(Dns.GetHostName());
 
-                foreach (var wkaw in iphostadd)
+                foreach (var localAddress in localAddresses)
                 {
-                    if (hostIPv4_IPadd.Contains(wkaw))
+                    if (targetAddresses.Contains(localAddress))
                         return true;
                 }
             }
