@@ -301,9 +301,7 @@ namespace Knock.Tools
             Version v2 = new Version(ver2);
 
             //compare the two objects and get an integer indicating which is greater
-            int result = v1.CompareTo(v2);
-
-            return result;
+            return v1.CompareTo(v2);
         }
 
         /// <summary>
@@ -313,8 +311,7 @@ namespace Knock.Tools
         public string MaxVersion(List<string> sVersions)
         {
             sVersions.Sort(CompareVersions);
-            var sMax = sVersions.Last();
-            return sMax;
+            return sVersions.Last();
         }
     }
 }
@@ -337,19 +334,19 @@ namespace System.Net
             int result = 0;
             if (this.AddressFamily == value.AddressFamily)
             {
-                byte[] valueAddress = this.GetAddressBytes();
-                byte[] currentAddress = value.GetAddressBytes();
+                byte[] currentAddress = this.GetAddressBytes();
+                byte[] valueAddress = value.GetAddressBytes();
 
-                for (int i = 0; i < valueAddress.Length; i++)
+                for (int i = 0; i < currentAddress.Length; i++)
                 {
-                    if (valueAddress[i] < currentAddress[i])
+                    if (currentAddress[i] < valueAddress[i])
                     {
                         //less than
                         result = -1;
                         break;
                     }
 
-                    if (valueAddress[i] > currentAddress[i])
+                    if (currentAddress[i] > valueAddress[i])
                     {
                         //greater than
                         result = 1;
