@@ -77,7 +77,7 @@ namespace Knock.Tools
             {
                 // Read once, then cached for the life of the process. It defaults to off.
                 if (!_useFaultBlock.HasValue)
-                    _useFaultBlock = Configs.Current.GetBoolean("EnableTransientFaultHandling");
+                    _useFaultBlock = Configs.Current.GetBoolean(Configs.Keys.General.EnableTransientFaultHandling);
                 return _useFaultBlock.Value;
             }
         }
