@@ -75,7 +75,7 @@ namespace Knock.Tools
                 output.Add(Alphabet[b]);
             }
 
-            Byte[] encodedData = (Byte[])output.ToArray();
+            Byte[] encodedData = output.ToArray();
 
             if (addPadding)
             {
