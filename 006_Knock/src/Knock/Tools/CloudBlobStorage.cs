@@ -143,11 +143,11 @@ namespace Knock.Tools
         {
             CloudBlobClient cloudBlobClient;
 
-            var cloudStorageAccountFromClientId =
+            var storageCredentials =
                 new StorageCredentials(AccountName, _AzureStorageKey);
 
             var cloudStorageAccount =
-                StorageAccount(cloudStorageAccountFromClientId);
+                StorageAccount(storageCredentials);
 
             cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             return new CloudBlob(new Uri(blobUri), cloudBlobClient.Credentials);
@@ -418,11 +418,11 @@ namespace Knock.Tools
 
                 CloudBlobClient cloudBlobClient;
 
-                var cloudStorageAccountFromClientId =
+                var storageCredentials =
                     new StorageCredentials(AccountName, _AzureStorageKey);
 
                 var cloudStorageAccount =
-                    StorageAccount(cloudStorageAccountFromClientId);
+                    StorageAccount(storageCredentials);
 
                 cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
 
