@@ -86,11 +86,11 @@ namespace Knock.Tools
         public static string GetCurrentComputerDomainName()
         {
             // Throws when the computer is not joined to a domain.
-            using (var domainName = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain())
+            using (var domain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain())
             {
-                if (domainName != null)
+                if (domain != null)
                 {
-                    return domainName.Name;
+                    return domain.Name;
                 }
             }
 
