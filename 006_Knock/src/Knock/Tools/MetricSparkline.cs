@@ -145,19 +145,19 @@ namespace Knock.Tools
             // _SegmentDates are skipped so no duplicate segment is added.
             for (int i = 0; i <= 20; i++)
             {
-                var n = new Segment(this._SegmentSize, pos);
+                var seg = new Segment(this._SegmentSize, pos);
 
-                if (_SegmentDates.Contains(n.MinDate))
+                if (_SegmentDates.Contains(seg.MinDate))
                 {
                     pos = pos.Subtract(_SegmentSize);
                     continue;
                 }
 
-                this._Segments.Add(n);
-                this._SegmentDates.Add(n.MinDate);
+                this._Segments.Add(seg);
+                this._SegmentDates.Add(seg.MinDate);
 
                 //store for the next pass
-                pos = n.MinDate;
+                pos = seg.MinDate;
             }
 
             // Trimming happens only once more than twenty segments exist. Segments and their dates
