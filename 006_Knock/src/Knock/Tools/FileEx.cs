@@ -21,11 +21,7 @@ namespace Knock.Tools
         /// </summary>
         public static string GetTempFile()
         {
-            string fileName = null;
-
-            fileName = Path.GetTempFileName();
-
-            return fileName;
+            return Path.GetTempFileName();
         }
     }
 }
