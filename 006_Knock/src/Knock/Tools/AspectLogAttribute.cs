@@ -35,8 +35,7 @@ namespace Knock.Tools
         /// <param name="args"></param>
         public override void OnEntry(MethodExecutionArgs args)
         {
-            ILog log;
-            log = LogManager.GetLogger(declaringType);
+            ILog log = LogManager.GetLogger(declaringType);
 
             var builder = new StringBuilder();
             builder.Append("+ Entering ");
