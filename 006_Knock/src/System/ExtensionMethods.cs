@@ -160,11 +160,11 @@ namespace System
 
 			// Every outer item, paired with each matching inner item or with null when none
 			// matches.
-			var unmachableOuters = from outerItem in outer
+			var leftJoinedOuters = from outerItem in outer
 								   from innerItem in innerLookup[outerKeySelector(outerItem)].DefaultIfEmpty(null)
 								   select resultSelector(outerItem, innerItem);
 
-			return unmachableOuters.Concat(unmachableInners);
+			return leftJoinedOuters.Concat(unmachableInners);
 		}
 
 		public static string ToCommaDelimited( this List<string> source )
