@@ -1009,11 +1009,11 @@ namespace Monitors.DAL
                 var sb = new StringBuilder();
                 var parameters = new List<object>();
                 int i = 0;
-                foreach (var qId in queuedItems)
+                foreach (var queued in queuedItems)
                 {
                     i++;
                     sb.AppendFormat("{{{0}}},", parameters.Count);
-                    parameters.Add(qId.MonitorResultQueueGuid);
+                    parameters.Add(queued.MonitorResultQueueGuid);
 
                     if (i % 25 == 0)
                     {
@@ -1104,16 +1104,16 @@ namespace Monitors.DAL
             {
             
                 masks =
-                    db.ClientMask.Where(masks2 => masks2.RecordStatus != 2)
+                    db.ClientMask.Where(mask => mask.RecordStatus != 2)
                         .Select(
-                            masks2 => new AgentDataContracts.ClientMaskModel
+                            mask => new AgentDataContracts.ClientMaskModel
                             {
-                                ClientMaskID = masks2.ClientMaskID,
-                                FilePattern = masks2.FilePattern,
-                                RegexPattern = masks2.RegexPattern,
-                                SourceTypeID = masks2.SourceTypeID,
-                                MaskTypeID = masks2.MaskTypeID,
-                                RecordStatus = masks2.RecordStatus
+                                ClientMaskID = mask.ClientMaskID,
+                                FilePattern = mask.FilePattern,
+                                RegexPattern = mask.RegexPattern,
+                                SourceTypeID = mask.SourceTypeID,
+                                MaskTypeID = mask.MaskTypeID,
+                                RecordStatus = mask.RecordStatus
                             }).ToList();
             }
             return masks;
