@@ -185,7 +185,7 @@ namespace Monitors.DAL
             {
                 // Only the first row is ever read or updated, so the table is treated as holding a
                 // single row.
-                var agentKey = db.AgentConfig.Select(agentKey => agentKey).FirstOrDefault();
+                var agentKey = db.AgentConfig.Select(agentConfigs => agentConfigs).FirstOrDefault();
                 if (agentKey == null)
                 {
                     var newRow = new AgentConfig
@@ -238,7 +238,7 @@ namespace Monitors.DAL
         {
             using (var db = new BelnoniaDBContext())
             {
-                var agentKey = db.AgentConfig.Select(agentKey => agentKey).FirstOrDefault();
+                var agentKey = db.AgentConfig.Select(agentConfigs => agentConfigs).FirstOrDefault();
                 if (agentKey != null)
                 {
                     agentKey.APMExceptionCollection = values.APMExceptionCollection;
@@ -631,7 +631,7 @@ namespace Monitors.DAL
         {
             using (var db = new BelnoniaDBContext())
             {
-                var deviceTasks = processes.Select(d => new ClientDeviceProcess
+                var deviceProcesses = processes.Select(d => new ClientDeviceProcess
                     {
                         ClientDeviceID = d.ClientDeviceID,
                         ClientID = d.ClientID,
@@ -642,7 +642,7 @@ namespace Monitors.DAL
                     });
                 
                 db.ClientDeviceProcess.RemoveRange(db.ClientDeviceProcess);
-                db.ClientDeviceProcess.AddRange(deviceTasks);
+                db.ClientDeviceProcess.AddRange(deviceProcesses);
                 db.SaveChanges();
 
                 log.Debug("ClientDeviceProcess Updated");
@@ -763,10 +763,10 @@ namespace Monitors.DAL
             
             
             // This is a left join on MonitorID. A result whose monitor is not in the list is still
-            // returned, with y set to null.
+            // returned, with Record set to null.
             var returnResultsQuery = from mrq in results
-                                     join uqi in monitors on mrq.MonitorId equals uqi.MonitorID into xy
-                                     from m in xy.DefaultIfEmpty()
+                                     join mon in monitors on mrq.MonitorId equals mon.MonitorID into matchingMonitors
+                                     from m in matchingMonitors.DefaultIfEmpty()
                                      where !mrq.DiscontinueUploadAttempts
                                      orderby mrq.CheckStarted descending
                                      select new
@@ -774,29 +774,27 @@ namespace Monitors.DAL
                                          // The queue guid travels with each result so it can be
                                          // matched back to its row after the upload.
                                          Guid = mrq.MonitorResultQueueGuid,
-                                         x = mrq,
-                                         y = m
+                                         Queued = mrq,
+                                         Record = m
                                      };
 
             // The stored times are re-labelled as UTC without conversion. For example, 10:00 with
             // kind Unspecified becomes 10:00 UTC.
-            var returnResults = returnResultsQuery.Select(r => new Tuple<Guid, AgentDataContracts.MonitorResult2>(r.Guid, new AgentDataContracts.MonitorResult2
+            return returnResultsQuery.Select(r => new Tuple<Guid, AgentDataContracts.MonitorResult2>(r.Guid, new AgentDataContracts.MonitorResult2
             {
-                MonitorID = r.x.MonitorId,
-                CheckStarted = new DateTime(r.x.CheckStarted.Ticks, DateTimeKind.Utc),
+                MonitorID = r.Queued.MonitorId,
+                CheckStarted = new DateTime(r.Queued.CheckStarted.Ticks, DateTimeKind.Utc),
                 Count = 1,
-                ExceptionMessage = r.x.ExceptionText,
-                GroupMonitorID = r.y != null ? r.y.Z01_GroupMonitorID ?? 0 : 0,
-                IntervalSeconds = r.y != null ? r.y.SimpleScheduleSeconds : (short)1,
-                MonitorConfig = r.y == null ? null : AgentDataContracts.MonitorResult2.GetMonitorConfigIfNeededForResult(r.y.MonitorConfig, r.y.MonitorTypeID),
-                MonitorTypeId = r.y == null ? null : (int?)r.y.MonitorTypeID,
-                NextCheck = new DateTime(r.x.NextCheck.Ticks, DateTimeKind.Utc),
-                ResultNumeric = r.x.ResultNumeric,
-                ResultStatus = r.x.ResultStatus,
-                ResultText = r.x.ResultText
+                ExceptionMessage = r.Queued.ExceptionText,
+                GroupMonitorID = r.Record != null ? r.Record.Z01_GroupMonitorID ?? 0 : 0,
+                IntervalSeconds = r.Record != null ? r.Record.SimpleScheduleSeconds : (short)1,
+                MonitorConfig = r.Record == null ? null : AgentDataContracts.MonitorResult2.GetMonitorConfigIfNeededForResult(r.Record.MonitorConfig, r.Record.MonitorTypeID),
+                MonitorTypeId = r.Record == null ? null : (int?)r.Record.MonitorTypeID,
+                NextCheck = new DateTime(r.Queued.NextCheck.Ticks, DateTimeKind.Utc),
+                ResultNumeric = r.Queued.ResultNumeric,
+                ResultStatus = r.Queued.ResultStatus,
+                ResultText = r.Queued.ResultText
             })).ToList();
-
-            return returnResults;
         }
 
 
@@ -1155,29 +1153,29 @@ namespace Monitors.DAL
             }
             //Start The Function
             byte[] mac = new byte[6];
-            uint z = (uint)mac.Length;
+            uint macLength = (uint)mac.Length;
             // IPAddress.Address is defined only for IPv4 and throws for IPv6 addresses.
-            int o = (int)IP.Address;
+            int destIp = (int)IP.Address;
 
             try
             {
-                SendARP(o, 0, mac, ref z);
+                SendARP(destIp, 0, mac, ref macLength);
             }
             catch
             {
                 // If the first call throws, it is made once more, and an exception from the second
                 // call propagates.
-                SendARP(o, 0, mac, ref z);
+                SendARP(destIp, 0, mac, ref macLength);
             }
-            // SendARP has set z to the number of bytes it wrote, so only that many bytes are
+            // SendARP has set macLength to the number of bytes it wrote, so only that many bytes are
             // formatted.
-            string[] str = new string[(int)z];const int len = 0x00000002;//Should Be A Const
-            for (int i = 0; i < z; i++)
+            string[] hexPairs = new string[(int)macLength];const int len = 0x00000002;//Should Be A Const
+            for (int i = 0; i < macLength; i++)
             {
                 // Each byte becomes two hex digits, so 10 becomes "0a" before the upper-casing.
-                str[i] = mac[i].ToString("x" + len);
+                hexPairs[i] = mac[i].ToString("x" + len);
             }
-            return String.Join(":", str).ToUpper();
+            return String.Join(":", hexPairs).ToUpper();
         }
 
 
