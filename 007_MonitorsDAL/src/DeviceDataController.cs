@@ -147,7 +147,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var drives =
+                return
                     ctx.ClientDeviceDrive.Select(
                         dev =>
                         new DeviceDriveInfo() {
@@ -157,8 +157,6 @@ namespace Monitors.DAL
                             SizeGb = (short)dev.SizeGB,
                             IsOS = dev.IsOS
                         }).ToList();
-
-                return drives;
             }
         }
 
@@ -203,7 +201,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceNICs =
+                return
               ctx.ClientDeviceNIC.Select(
                   nic =>
                   new DeviceNICInfo()
@@ -220,8 +218,6 @@ namespace Monitors.DAL
                       MACAddress = nic.MacAddress,
                       DeviceNICAddress = nic.DeviceAddress ?? ""
                   }).ToList();
-
-                return ClientDeviceNICs;
             }
         }
 
@@ -428,7 +424,7 @@ namespace Monitors.DAL
             DateTime zero = SqlDateTime.MinValue.Value;
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceTasks =
+                return
                     ctx.ClientDeviceTask.ToList().Select(
                         task => new DeviceTaskInfo()
                         {
@@ -447,8 +443,6 @@ namespace Monitors.DAL
                             OverrideDisplayName = task.OverrideDisplayName,
                             AppMonitorProfiles = task.AppMonitorProfiles
                         }).ToList();
-
-                return ClientDeviceTasks;
             }
         }
 
@@ -951,7 +945,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceWebAppPools =
+                return
               ctx.ClientDeviceWebAppPool.ToList().Select(
                   WebAppPool => new DeviceWebAppPoolInfo()
                   {
@@ -964,8 +958,6 @@ namespace Monitors.DAL
                       WebAppCount = (uint?)(WebAppPool.WebAppCount != null ? WebAppPool.WebAppCount.Value : 0),
                       Status = WebAppPool.Status
                   }).ToList();
-
-                return ClientDeviceWebAppPools;
             }
         }
 
@@ -1010,7 +1002,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceProcesss = Processes.Where(Process => Process.ClientDeviceID == deviceId).Select(
+                var ClientDeviceProcesses = Processes.Where(Process => Process.ClientDeviceID == deviceId).Select(
                       Process =>
                       new ClientDeviceProcess()
                       {
@@ -1026,7 +1018,7 @@ namespace Monitors.DAL
 
                 ctx.ClientDeviceProcess.RemoveRange(oldEntries);
 
-                ctx.ClientDeviceProcess.AddRange(ClientDeviceProcesss);
+                ctx.ClientDeviceProcess.AddRange(ClientDeviceProcesses);
 
                 ctx.SaveChanges();
             }
@@ -1036,7 +1028,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceProcesss =
+                return
               ctx.ClientDeviceProcess.Where(
                   Process => Process.ClientDeviceID == deviceId).Select(
                   Process =>
@@ -1048,8 +1040,6 @@ namespace Monitors.DAL
                       MemMB = (decimal)Process.MemMB,
                       CPU = (decimal)Process.CPU,
                   }).ToList();
-
-                return ClientDeviceProcesss;
             }
         }
         #endregion
@@ -1087,7 +1077,7 @@ namespace Monitors.DAL
         {
             using (var ctx = new BelnoniaDBContext())
             {
-                var ClientDeviceWebsites = ctx.ClientDeviceWebsite.Where(Website => Website.ClientDeviceID == deviceId).AsEnumerable().Select(
+                return ctx.ClientDeviceWebsite.Where(Website => Website.ClientDeviceID == deviceId).AsEnumerable().Select(
                   Website =>
                   new ClientDeviceWebsite()
                   {
@@ -1096,8 +1086,6 @@ namespace Monitors.DAL
                       SiteName = Website.SiteName,
                       LogFileLocation = Website.LogFileLocation,
                   }).ToList();
-
-                return ClientDeviceWebsites;
             }
         }
         #endregion
