@@ -44,7 +44,7 @@ namespace Monitors.DAL
         {
             using(var ctx = new BelnoniaDBContext())
             {
-                var list = ctx.AgentConfig.ToList();
+                ctx.AgentConfig.ToList();
             }
         }
 
@@ -83,7 +83,7 @@ namespace Monitors.DAL
                 var cutoff = DateTime.UtcNow.AddDays(-1);
                 using (var ctx = new BelnoniaDBContext())
                 {
-                    return ctx.SqlQueryCache.Where(dev => dev.Hash == hash && dev.LastUpdated > cutoff).Select(dev => dev.Hash).Any();
+                    return ctx.SqlQueryCache.Where(entry => entry.Hash == hash && entry.LastUpdated > cutoff).Select(entry => entry.Hash).Any();
                 }
                
             }
@@ -107,7 +107,7 @@ namespace Monitors.DAL
                 {
                     // Only the first row with a matching hash is updated. Any duplicate rows are
                     // left as they are.
-                    var existingSqlCache = ctx.SqlQueryCache.Where(dev => dev.Hash == item.Hash).FirstOrDefault();
+                    var existingSqlCache = ctx.SqlQueryCache.Where(entry => entry.Hash == item.Hash).FirstOrDefault();
                     if (existingSqlCache != null)
                     {
                         // Refreshing LastUpdated restarts both the one-day freshness window and
@@ -344,16 +344,16 @@ namespace Monitors.DAL
         /// Maps a service to the profiler's app view. The override display name takes precedence
         /// over the service's own display name.
         /// </summary>
-        public static DeviceAppInfo ConvertToAppInfo(DeviceServiceInfo a)
+        public static DeviceAppInfo ConvertToAppInfo(DeviceServiceInfo service)
         {
             return new DeviceAppInfo()
             {
-                ApplicationPath = a.PathName,
-                PhysicalPath = a.PathName,
-                Z01_DisplayName = a.Z05_OverrideDisplayName != null ? a.Z05_OverrideDisplayName : a.DisplayName,
-                Z02_DiscoveryStateID = a.Z02_DiscoveryStateID,
-                EnvironmentSetting = a.Z04_EnvironmentSetting,
-                ClientDeviceServiceID = a.ClientDeviceServiceID
+                ApplicationPath = service.PathName,
+                PhysicalPath = service.PathName,
+                Z01_DisplayName = service.Z05_OverrideDisplayName != null ? service.Z05_OverrideDisplayName : service.DisplayName,
+                Z02_DiscoveryStateID = service.Z02_DiscoveryStateID,
+                EnvironmentSetting = service.Z04_EnvironmentSetting,
+                ClientDeviceServiceID = service.ClientDeviceServiceID
             };
         }
 
@@ -718,39 +718,39 @@ namespace Monitors.DAL
         /// Copies a web app into the profiler's app view field by field. Any new field on
         /// DeviceWebAppInfo must be added here as well, or the profiler will not see it.
         /// </summary>
-        public static DeviceAppInfo ConvertToAppInfo(DeviceWebAppInfo a)
+        public static DeviceAppInfo ConvertToAppInfo(DeviceWebAppInfo webApp)
         {
             return new DeviceAppInfo()
             {
-                AppVersion = a.AppVersion,
-                Z07_OtherSettingsJson = a.Z07_OtherSettingsJson,
-                AppPoolName = a.AppPoolName,
-                ApdexTarget = a.ApdexTarget,
-                AppEnv_ResourceGroupID = a.AppEnv_ResourceGroupID,
-                AppInsightsKey = a.AppInsightsKey,
-                AppMonitorProfiles = a.AppMonitorProfiles,
-                AppName_ResourceGroupID = a.AppName_ResourceGroupID,
-                AppUrl = a.AppUrl,
-                ApplicationPath = a.ApplicationPath,
-                ApplicationServerConnectionId =a.ApplicationServerConnectionId,
-                ClientDeviceApplicationID = a.ClientDeviceApplicationID,
-                ClientDeviceID = a.ClientDeviceID,
-                ClientDeviceWebAppID = a.ClientDeviceWebAppID,
-                ClientEnvironmentID = a.ClientEnvironmentID,
-                ClientID = a.ClientID,
-                CurrentPIDs = a.CurrentPIDs,
-                EnvironmentSetting = a.EnvironmentSetting,
-                PhysicalPath = a.PhysicalPath,
-                SiteName = a.SiteName,
-                Z01_DisplayName = a.Z01_DisplayName,
-                Z02_DiscoveryStateID = a.Z02_DiscoveryStateID,
-                Z03_SiteID = a.Z03_SiteID,
-                Z04_AppID = a.Z04_AppID,
-                Z05_LogLevel = a.Z05_LogLevel,
-                Z06_LogSettings = a.Z06_LogSettings,
-                Z08_AppTypeID = a.Z08_AppTypeID,
-                ReportSqlQueryOption = a.ReportSqlQueryOption,
-                CollectFullSQLQuery = a.CollectFullSQLQuery
+                AppVersion = webApp.AppVersion,
+                Z07_OtherSettingsJson = webApp.Z07_OtherSettingsJson,
+                AppPoolName = webApp.AppPoolName,
+                ApdexTarget = webApp.ApdexTarget,
+                AppEnv_ResourceGroupID = webApp.AppEnv_ResourceGroupID,
+                AppInsightsKey = webApp.AppInsightsKey,
+                AppMonitorProfiles = webApp.AppMonitorProfiles,
+                AppName_ResourceGroupID = webApp.AppName_ResourceGroupID,
+                AppUrl = webApp.AppUrl,
+                ApplicationPath = webApp.ApplicationPath,
+                ApplicationServerConnectionId =webApp.ApplicationServerConnectionId,
+                ClientDeviceApplicationID = webApp.ClientDeviceApplicationID,
+                ClientDeviceID = webApp.ClientDeviceID,
+                ClientDeviceWebAppID = webApp.ClientDeviceWebAppID,
+                ClientEnvironmentID = webApp.ClientEnvironmentID,
+                ClientID = webApp.ClientID,
+                CurrentPIDs = webApp.CurrentPIDs,
+                EnvironmentSetting = webApp.EnvironmentSetting,
+                PhysicalPath = webApp.PhysicalPath,
+                SiteName = webApp.SiteName,
+                Z01_DisplayName = webApp.Z01_DisplayName,
+                Z02_DiscoveryStateID = webApp.Z02_DiscoveryStateID,
+                Z03_SiteID = webApp.Z03_SiteID,
+                Z04_AppID = webApp.Z04_AppID,
+                Z05_LogLevel = webApp.Z05_LogLevel,
+                Z06_LogSettings = webApp.Z06_LogSettings,
+                Z08_AppTypeID = webApp.Z08_AppTypeID,
+                ReportSqlQueryOption = webApp.ReportSqlQueryOption,
+                CollectFullSQLQuery = webApp.CollectFullSQLQuery
             };
         }
 
