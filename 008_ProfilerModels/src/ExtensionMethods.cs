@@ -28,10 +28,10 @@ namespace Profiler.Models
             }
 
             // A trace that is already a SavedProfileTrace is returned as is, not copied.
-            var r = value as SavedProfileTrace;
-            if (r != null)
+            var savedTrace = value as SavedProfileTrace;
+            if (savedTrace != null)
             {
-                return r;
+                return savedTrace;
             }
 
             // Shallow copy: lists and the props dictionary are shared with the source.

@@ -170,13 +170,13 @@ namespace Profiler.Models
         public int? GetPropInt(string key)
         {
             string val;
-            int num;
+            int parsed;
             // Non-numeric values return null, the same as a missing key.
             if (this.props != null && 
                 this.props.TryGetValue(key, out val) && 
-                int.TryParse(val, out num))
+                int.TryParse(val, out parsed))
             {
-                return num;
+                return parsed;
             }
             return null;
         }

@@ -34,7 +34,7 @@ namespace Profiler.Models
 		public static bool HasFrameCountGreaterThan(this IList<Profiler.Models.Frame> input, int count, int recursions)
 		{
 			if (count < 0) { throw new ArgumentOutOfRangeException("count", "Count must be greater than or equal to zero"); }
-			// Each level uses one recursion, and at zero nothing is inspected. Line 42 still
+			// Each level uses one recursion, and at zero nothing is inspected. The loop still
 			// checks a child list's count before recursing, so with depth 1 the top list and each
 			// frame's direct children are tested.
 			if (recursions <= 0) { return false; }
@@ -90,15 +90,15 @@ namespace Profiler.Models
 		public static long? GetPropLong(this IProfileRequest request, string key)
 		{
 			string val;
-			long num;
-			if (request.props != null && request.props.TryGetValue(key, out val) && long.TryParse(val, out num)) { return num; }
+			long parsed;
+			if (request.props != null && request.props.TryGetValue(key, out val) && long.TryParse(val, out parsed)) { return parsed; }
 			return null;
 		}
 		public static short? GetPropShort(this IProfileRequest request, string key)
 		{
 			string val;
-			short num;
-			if (request.props != null && request.props.TryGetValue(key, out val) && short.TryParse(val, out num)) { return num; }
+			short parsed;
+			if (request.props != null && request.props.TryGetValue(key, out val) && short.TryParse(val, out parsed)) { return parsed; }
 			return null;
 		}
 
