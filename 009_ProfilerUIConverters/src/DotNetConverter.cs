@@ -44,10 +44,10 @@ namespace Profiler.UIConverters
 
             if (frame.call.Contains("."))
             {
-                string[] split2 = frame.call.Split('.');
+                string[] callParts = frame.call.Split('.');
                 // The short call keeps only the last two dot-separated segments. For example,
                 // "System.Web.Mvc.Controller.ExecuteCore" becomes "Controller.ExecuteCore".
-                frame.shortcall = split2[split2.Length - 2] + "." + split2[split2.Length - 1];
+                frame.shortcall = callParts[callParts.Length - 2] + "." + callParts[callParts.Length - 1];
             }
             else
             {
@@ -56,7 +56,7 @@ namespace Profiler.UIConverters
 
             frame.displayHtml = WebUtility.HtmlEncode(frame.shortcall);
 
-            string obj;
+            string stackifyId;
             switch (frame.GetProp("tt") ?? "")
             {
                 case "web":
@@ -86,9 +86,9 @@ namespace Profiler.UIConverters
                     break;
             }
 
-            if ((obj = frame.GetProp("X-StackifyID")) != null)
+            if ((stackifyId = frame.GetProp("X-StackifyID")) != null)
             {
-                newprops["X-StackifyID"] = obj;
+                newprops["X-StackifyID"] = stackifyId;
             }
             if (frame.GetProp("displayType") != null)
             {
@@ -626,15 +626,15 @@ namespace Profiler.UIConverters
                         catch { }
 
                     }
-                    string urlKey2 = frame.GetProp("key");
-                    if (!string.IsNullOrEmpty(urlKey2))
+                    string requestUrlKey = frame.GetProp("key");
+                    if (!string.IsNullOrEmpty(requestUrlKey))
                     {
                         if (!string.IsNullOrEmpty(statusCode))
                         {
                             statusCode += ", ";
                         }
 
-                        statusCode += urlKey2;
+                        statusCode += requestUrlKey;
                     }
                     frame.displayHtml = "Send Request & Receive Response";
                     frame.displayHtml += " <span class=\"fa fa-question-circle\" title=\"Time taken to send the request and receive the first part of the HTTP response, including headers\"></span>";
@@ -716,14 +716,14 @@ namespace Profiler.UIConverters
                     }
                     else
                     {
-                        string tmpMsg2;
-                        string tmpData2;
-                        if (TryExtractLogData(frame.GetProp("logMsg"), out tmpMsg2, out tmpData2))
+                        string tmpMsg;
+                        string tmpData;
+                        if (TryExtractLogData(frame.GetProp("logMsg"), out tmpMsg, out tmpData))
                         {
-                            newprops["logData"] = tmpData2;
-                            frame.props["logData"] = tmpData2;
-                            newprops["logMsg"] = tmpMsg2;
-                            frame.props["logMsg"] = tmpMsg2;
+                            newprops["logData"] = tmpData;
+                            frame.props["logData"] = tmpData;
+                            newprops["logMsg"] = tmpMsg;
+                            frame.props["logMsg"] = tmpMsg;
                         }
                     }
                     break;
@@ -831,20 +831,20 @@ namespace Profiler.UIConverters
                 }
             }
 
-            string urlKey3 = frame.GetProp("key");
+            string frameKey = frame.GetProp("key");
             string urlHost = frame.GetProp("host");
             // The key is added only when no branch gave the frame a custom label, meaning the
             // display is still the encoded short call, or when the frame asked for it with
             // filterOutChildren. The non-short-circuit '|' evaluates both operands, which is
             // harmless here.
-            if (!string.IsNullOrWhiteSpace(urlKey3) && ((frame.displayHtml == WebUtility.HtmlEncode(frame.shortcall)) | filterOutChildren))
+            if (!string.IsNullOrWhiteSpace(frameKey) && ((frame.displayHtml == WebUtility.HtmlEncode(frame.shortcall)) | filterOutChildren))
             {
-                string keyText = urlKey3;
+                string keyText = frameKey;
                 // The host is prefixed only when the key doesn't already contain it, which avoids
                 // showing the host twice.
-                if (!string.IsNullOrEmpty(urlHost) && !urlKey3.Contains(urlHost))
+                if (!string.IsNullOrEmpty(urlHost) && !frameKey.Contains(urlHost))
                 {
-                    keyText = urlHost + " | " + urlKey3;
+                    keyText = urlHost + " | " + frameKey;
                 }
                 frame.displayHtml += $" <span class=\"{PathClass}\">{ WebUtility.HtmlEncode(keyText) }</span>";
             }
