@@ -423,20 +423,20 @@ namespace Profiler.UIConverters
 			// Trailing gap: time between the last child end and the parent end. For a parent
 			// ending at 500 with children ending at most at 450, a filler from 450 to 500 is
 			// proposed.
-			decimal maxFrame = frames.Max(x => x.reqEnd) ?? 0;
-			if (maxFrame > 0 && prevFrame != null)
+			decimal maxChildEnd = frames.Max(x => x.reqEnd) ?? 0;
+			if (maxChildEnd > 0 && prevFrame != null)
 			{
 				// Trailing fillers are never added under "ServiceStack.Redis" frames or frames
 				// carrying a "nounknown" prop.
-				if (parentFrame.reqEnd > maxFrame && !parentFrame.call.StartsWith("ServiceStack.Redis") && parentFrame.GetProp("nounknown") == null)
+				if (parentFrame.reqEnd > maxChildEnd && !parentFrame.call.StartsWith("ServiceStack.Redis") && parentFrame.GetProp("nounknown") == null)
 				{
-					var diff = parentFrame.reqEnd - maxFrame;
+					var diff = parentFrame.reqEnd - maxChildEnd;
 					if (diff > min)
 					{
 						var fillerFrame = new UIProfileTrace.UIFrame(UntrackedApplicationCode)
 						{
 							displayHtml = UntrackedApplicationCode,
-							reqBegin = maxFrame,
+							reqBegin = maxChildEnd,
 							reqEnd = parentFrame.reqEnd,
 							stacks = new List<Frame>(),
 							props = new Dictionary<string, string>
