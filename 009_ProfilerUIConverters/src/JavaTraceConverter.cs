@@ -96,24 +96,22 @@ namespace Profiler.UIConverters
                 var readRequestMilliseconds = frame.GetProp("REQUEST_READ_MILLIS");
                 if (!String.IsNullOrEmpty(readRequestMilliseconds))
                 {
-                    long readMs = long.Parse(readRequestMilliseconds);
-                    decimal readMsDecimal = readMs;
+                    decimal readMs = long.Parse(readRequestMilliseconds);
                     frame.stacks.Insert(0, new UIProfileTrace.UIFrame("Read Request")
                     {
                         reqBegin = uiTrace.reqBegin,
-                        reqEnd = uiTrace.reqBegin + readMsDecimal,
+                        reqEnd = uiTrace.reqBegin + readMs,
                     });
                 }
 
                 var writeResponseMilliseconds = frame.GetProp("RESPONSE_WRITE_MILLIS");
                 if (!String.IsNullOrEmpty(writeResponseMilliseconds))
                 {
-                    long writeMs = long.Parse(writeResponseMilliseconds);
-                    decimal writeMsDecimal = writeMs;
+                    decimal writeMs = long.Parse(writeResponseMilliseconds);
 
                     frame.stacks.Add(new UIProfileTrace.UIFrame("Write Response")
                     {
-                        reqBegin = uiTrace.reqEnd - writeMsDecimal,
+                        reqBegin = uiTrace.reqEnd - writeMs,
                         reqEnd = uiTrace.reqEnd
                     });
                 }
@@ -781,14 +779,14 @@ namespace Profiler.UIConverters
         {
             if (!string.IsNullOrEmpty(value))
             {
-                string str = info;
-                if (!string.IsNullOrEmpty(str))
+                string result = info;
+                if (!string.IsNullOrEmpty(result))
                 {
-                    str += ", ";
+                    result += ", ";
                 }
-                str = str + name + ": " + WebUtility.HtmlEncode(value);
+                result = result + name + ": " + WebUtility.HtmlEncode(value);
 
-                return str;
+                return result;
             }
 
             return info;
@@ -798,14 +796,14 @@ namespace Profiler.UIConverters
         {
             if (!string.IsNullOrEmpty(group) || !string.IsNullOrEmpty(name))
             {
-                string str = info;
-                if (!string.IsNullOrEmpty(str))
+                string result = info;
+                if (!string.IsNullOrEmpty(result))
                 {
-                    str += ", ";
+                    result += ", ";
                 }
-                str = str + keyName + ": " + WebUtility.HtmlEncode(group + "." + name);
+                result = result + keyName + ": " + WebUtility.HtmlEncode(group + "." + name);
 
-                return str;
+                return result;
             }
 
             return info;
