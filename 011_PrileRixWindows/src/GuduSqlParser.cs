@@ -749,15 +749,15 @@ namespace PrileRix.Windows
                     //getting rid of any pretty printer logic that falls over -- it might have thrown an exception before and thus would have scanned one by one
                     //but its cool cause tokens aren't objects, theyre primitive
 
-                    string paramNameLower = token?.AsText.TrimStart('@');
-                    string paramName = paramNameLower.ToLower();
-                    if (workItem.IncomingParams?.ContainsKey(paramName) ?? false)
+                    string paramName = token?.AsText.TrimStart('@');
+                    string paramKey = paramName.ToLower();
+                    if (workItem.IncomingParams?.ContainsKey(paramKey) ?? false)
                     {
-                        token.AsText = GetParameterDisplayText(paramNameLower, workItem.IncomingParams[paramName].Value, true);
+                        token.AsText = GetParameterDisplayText(paramName, workItem.IncomingParams[paramKey].Value, true);
                     }
-                    else if (workItem.ParsedOutParams?.ContainsKey(paramName) ?? false)
+                    else if (workItem.ParsedOutParams?.ContainsKey(paramKey) ?? false)
                     {
-                        token.AsText = GetParameterDisplayText(paramNameLower, workItem.ParsedOutParams[paramName].Value, false);
+                        token.AsText = GetParameterDisplayText(paramName, workItem.ParsedOutParams[paramKey].Value, false);
                     }
                 }
 
