@@ -1024,15 +1024,15 @@ namespace PrileRix.Windows
             // ", ..." marking the rest. For example: "SELECT Orders, Customers".
             statement.display = statement.type;
 
-            foreach (TLzTable param in tables)
+            foreach (TLzTable table in tables)
             {
-                string paramName = null;
+                string tableName = null;
 
                 // When the table is a subquery over a plain table, that inner table's name is used
                 // instead of the alias.
-                if (param.SubQuery != null && param.SubQuery is TSelectSqlStatement)
+                if (table.SubQuery != null && table.SubQuery is TSelectSqlStatement)
                 {
-                    TSelectSqlStatement selectSubQuery = param.SubQuery as TSelectSqlStatement;
+                    TSelectSqlStatement selectSubQuery = table.SubQuery as TSelectSqlStatement;
 
                     if (selectSubQuery.Tables.Count() > 0)
                     {
@@ -1042,32 +1042,32 @@ namespace PrileRix.Windows
                         //vs select x.x from (select foo from bar) x
                         if (subQueryTable.SubQuery == null)
                         {
-                            paramName = subQueryTable.TableName;
+                            tableName = subQueryTable.TableName;
                         }
                     }
                 }
 
-                if (paramName == null)
+                if (tableName == null)
                 {
-                    paramName = param.TableName;
+                    tableName = table.TableName;
                 }
 
                 //we have join tables that we do not need, they usually include subqueries
                 //and they spit out a lot of sql
-                if (param.OwnerJoin?.StartToken != null)
+                if (table.OwnerJoin?.StartToken != null)
                 {
                     //we will remove everything after the where clause for each
-                    TSourceToken startToken = param.OwnerJoin.StartToken;
+                    TSourceToken startToken = table.OwnerJoin.StartToken;
                     TSourceTokenList tList = startToken.Container;
                     // Every token from the join's start to the end of the whole list is turned
                     // into a parameter, which goes past the join itself.
                     CleanTokens(TDbVendor.DbVendorMssql, workStatement, tList, startToken.posinlist, startToken.Container.Count() - 1);
                 }
 
-                paramName = paramName.Replace("[", "").Replace("]", "");
+                tableName = tableName.Replace("[", "").Replace("]", "");
 
                 //clean the tokens start with the first 3 tables (there's no point really to sending all of em in an update etc)
-                if (tableMaxCounter >= 3 || statement.display.Length + paramName.Length + 7 > 100)
+                if (tableMaxCounter >= 3 || statement.display.Length + tableName.Length + 7 > 100)
                 {
                     statement.display += ", ...";
                     break;
@@ -1081,7 +1081,7 @@ namespace PrileRix.Windows
                     statement.display += " ";
                 }
 
-                statement.display += paramName.Left(50);
+                statement.display += tableName.Left(50);
                 tableMaxCounter++;
             }
         }
