@@ -823,8 +823,8 @@ namespace PrileRix.Windows
             }
             else
             {
-                double magic;
-                if (Double.TryParse(value, out magic))
+                double number;
+                if (Double.TryParse(value, out number))
                 {
                     addQuotes = false;
                 }
@@ -892,10 +892,10 @@ namespace PrileRix.Windows
             }
             else
             {
-                double magic;
+                double number;
                 // Double.TryParse uses the current culture, so which strings count as numbers, and
                 // go unquoted, depends on the machine's locale.
-                if (Double.TryParse(value, out magic))
+                if (Double.TryParse(value, out number))
                 {
                     addQuotes = false;
                 }
