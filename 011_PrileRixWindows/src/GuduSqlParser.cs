@@ -771,8 +771,7 @@ namespace PrileRix.Windows
 
                     if (workItem.IncomingParams?.ContainsKey(indexText) ?? false)
                     {
-                        var value = workItem.IncomingParams[indexText].Value;
-                        token.AsText = GetParameterDisplayText(indexText, value, false);
+                        token.AsText = GetParameterDisplayText(indexText, workItem.IncomingParams[indexText].Value, false);
                     }
                 }
             }
