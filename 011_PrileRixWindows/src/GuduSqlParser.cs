@@ -749,15 +749,15 @@ namespace PrileRix.Windows
                     //getting rid of any pretty printer logic that falls over -- it might have thrown an exception before and thus would have scanned one by one
                     //but its cool cause tokens aren't objects, theyre primitive
 
-                    string paramNameLower = token?.AsText.TrimStart('@');
-                    string paramName = paramNameLower.ToLower();
-                    if (workItem.IncomingParams?.ContainsKey(paramName) ?? false)
+                    string paramName = token?.AsText.TrimStart('@');
+                    string paramKey = paramName.ToLower();
+                    if (workItem.IncomingParams?.ContainsKey(paramKey) ?? false)
                     {
-                        token.AsText = GetParameterDisplayText(paramNameLower, workItem.IncomingParams[paramName].Value, true);
+                        token.AsText = GetParameterDisplayText(paramName, workItem.IncomingParams[paramKey].Value, true);
                     }
-                    else if (workItem.ParsedOutParams?.ContainsKey(paramName) ?? false)
+                    else if (workItem.ParsedOutParams?.ContainsKey(paramKey) ?? false)
                     {
-                        token.AsText = GetParameterDisplayText(paramNameLower, workItem.ParsedOutParams[paramName].Value, false);
+                        token.AsText = GetParameterDisplayText(paramName, workItem.ParsedOutParams[paramKey].Value, false);
                     }
                 }
 
@@ -771,8 +771,7 @@ namespace PrileRix.Windows
 
                     if (workItem.IncomingParams?.ContainsKey(indexText) ?? false)
                     {
-                        var value = workItem.IncomingParams[indexText].Value;
-                        token.AsText = GetParameterDisplayText(indexText, value, false);
+                        token.AsText = GetParameterDisplayText(indexText, workItem.IncomingParams[indexText].Value, false);
                     }
                 }
             }
@@ -823,8 +822,8 @@ namespace PrileRix.Windows
             }
             else
             {
-                double magic;
-                if (Double.TryParse(value, out magic))
+                double number;
+                if (Double.TryParse(value, out number))
                 {
                     addQuotes = false;
                 }
@@ -892,10 +891,10 @@ namespace PrileRix.Windows
             }
             else
             {
-                double magic;
+                double number;
                 // Double.TryParse uses the current culture, so which strings count as numbers, and
                 // go unquoted, depends on the machine's locale.
-                if (Double.TryParse(value, out magic))
+                if (Double.TryParse(value, out number))
                 {
                     addQuotes = false;
                 }
@@ -1024,15 +1023,15 @@ namespace PrileRix.Windows
             // ", ..." marking the rest. For example: "SELECT Orders, Customers".
             statement.display = statement.type;
 
-            foreach (TLzTable param in tables)
+            foreach (TLzTable table in tables)
             {
-                string paramName = null;
+                string tableName = null;
 
                 // When the table is a subquery over a plain table, that inner table's name is used
                 // instead of the alias.
-                if (param.SubQuery != null && param.SubQuery is TSelectSqlStatement)
+                if (table.SubQuery != null && table.SubQuery is TSelectSqlStatement)
                 {
-                    TSelectSqlStatement selectSubQuery = param.SubQuery as TSelectSqlStatement;
+                    TSelectSqlStatement selectSubQuery = table.SubQuery as TSelectSqlStatement;
 
                     if (selectSubQuery.Tables.Count() > 0)
                     {
@@ -1042,32 +1041,32 @@ namespace PrileRix.Windows
                         //vs select x.x from (select foo from bar) x
                         if (subQueryTable.SubQuery == null)
                         {
-                            paramName = subQueryTable.TableName;
+                            tableName = subQueryTable.TableName;
                         }
                     }
                 }
 
-                if (paramName == null)
+                if (tableName == null)
                 {
-                    paramName = param.TableName;
+                    tableName = table.TableName;
                 }
 
                 //we have join tables that we do not need, they usually include subqueries
                 //and they spit out a lot of sql
-                if (param.OwnerJoin?.StartToken != null)
+                if (table.OwnerJoin?.StartToken != null)
                 {
                     //we will remove everything after the where clause for each
-                    TSourceToken startToken = param.OwnerJoin.StartToken;
+                    TSourceToken startToken = table.OwnerJoin.StartToken;
                     TSourceTokenList tList = startToken.Container;
                     // Every token from the join's start to the end of the whole list is turned
                     // into a parameter, which goes past the join itself.
                     CleanTokens(TDbVendor.DbVendorMssql, workStatement, tList, startToken.posinlist, startToken.Container.Count() - 1);
                 }
 
-                paramName = paramName.Replace("[", "").Replace("]", "");
+                tableName = tableName.Replace("[", "").Replace("]", "");
 
                 //clean the tokens start with the first 3 tables (there's no point really to sending all of em in an update etc)
-                if (tableMaxCounter >= 3 || statement.display.Length + paramName.Length + 7 > 100)
+                if (tableMaxCounter >= 3 || statement.display.Length + tableName.Length + 7 > 100)
                 {
                     statement.display += ", ...";
                     break;
@@ -1081,7 +1080,7 @@ namespace PrileRix.Windows
                     statement.display += " ";
                 }
 
-                statement.display += paramName.Left(50);
+                statement.display += tableName.Left(50);
                 tableMaxCounter++;
             }
         }
