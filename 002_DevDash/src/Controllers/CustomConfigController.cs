@@ -36,14 +36,14 @@ namespace DevDash.Controllers
         /// "&lt;name&gt;.&lt;hash&gt;\contents.json" folder per assembly here, and
         /// GetApplicationCache reads them back.
         /// </summary>
-        private static readonly string AnalizePath = $"{Directory.GetCurrentDirectory()}\\Data\\Assemblies";
+        private static readonly string MapperOutputPath = $"{Directory.GetCurrentDirectory()}\\Data\\Assemblies";
 
         [HttpGet, Route("config", Order = 999), NotDemoAuthorize, PremiumAuthorize]
         public HttpResponseMessage Config()
         {
-            CustomConfigTokens c = new CustomConfigTokens();
+            CustomConfigTokens tokens = new CustomConfigTokens();
             EventTracker.TrackPageView("Custom Config Editor");
-            return StaticController.GetFile("pages\\customconfig.html", c);
+            return StaticController.GetFile("pages\\customconfig.html", tokens);
         }
 
         [HttpPost, Route("config/applications"), NotDemoAuthorize, PremiumAuthorize]
@@ -183,13 +183,13 @@ namespace DevDash.Controllers
 
             // The pattern and connection id are passed as task state. Every path through the task
             // ends with a done=true message, so the browser can stop waiting.
-            Task.Factory.StartNew(data2 =>
+            Task.Factory.StartNew(state =>
             {
-                string[] args = data2 as string[] ?? new[] { String.Empty, String.Empty };
+                string[] args = state as string[] ?? new[] { String.Empty, String.Empty };
                 string path = (args[0] ?? "").Replace("/", "\\").Replace("\\\\", "\\");
-                string connId2 = args[1];
+                string targetConnId = args[1];
                 dynamic hub = GlobalHost.ConnectionManager.GetHubContext<SignalHub>();
-                dynamic connection = hub.Clients.Client(connId2);
+                dynamic connection = hub.Clients.Client(targetConnId);
                 if (path.EndsWith("\\"))
                 {
                     path = path.Substring(0, path.Length - 1);
@@ -206,7 +206,7 @@ namespace DevDash.Controllers
 
                 if (!Directory.Exists(path))
                 {
-                    DataManager.SendToastMessage($"Directory {path} not found", ToastLevel.Error, connId2);
+                    DataManager.SendToastMessage($"Directory {path} not found", ToastLevel.Error, targetConnId);
                     connection.directoryFound(new { pattern = args[0], done = true });
                     return;
                 }
@@ -218,7 +218,7 @@ namespace DevDash.Controllers
                 }
                 catch
                 {
-                    DataManager.SendToastMessage($"Path {path} is invalid", ToastLevel.Error, connId2);
+                    DataManager.SendToastMessage($"Path {path} is invalid", ToastLevel.Error, targetConnId);
                     connection.directoryFound(new { pattern = args[0], done = true });
                 }
 
@@ -387,14 +387,14 @@ namespace DevDash.Controllers
                 catch { yield break; }
                 if (isWeb)
                 {
-                    string path2 = path;
-                    if (path2.EndsWith("\\"))
+                    string appPath = path;
+                    if (appPath.EndsWith("\\"))
                     {
-                        path2 = path2.Substring(0, path2.Length - 1);
+                        appPath = appPath.Substring(0, appPath.Length - 1);
                     }
                     yield return new SearchResult
                     {
-                        path = path2,
+                        path = appPath,
                         webApp = true
                     };
                 }
@@ -422,14 +422,14 @@ namespace DevDash.Controllers
                         catch { continue; }
                         if (hasConfigFile)
                         {
-                            string path2 = path;
-                            if (path2.EndsWith("\\"))
+                            string appPath = path;
+                            if (appPath.EndsWith("\\"))
                             {
-                                path2 = path2.Substring(0, path2.Length - 1);
+                                appPath = appPath.Substring(0, appPath.Length - 1);
                             }
                             yield return new SearchResult
                             {
-                                path = path2,
+                                path = appPath,
                                 executable = true
                             };
                         }
@@ -586,7 +586,7 @@ namespace DevDash.Controllers
                 };
                 pipe.Start();
 
-                string args = String.Format(mapperArgs, EscapeArgument(AnalizePath), EscapeArgument(path));
+                string args = String.Format(mapperArgs, EscapeArgument(MapperOutputPath), EscapeArgument(path));
                 PrileRix.Core.Log.Info($"Mapping Assemblies => {mapper} {args}");
 
                 ProcessStartInfo psi = new ProcessStartInfo
@@ -707,8 +707,7 @@ namespace DevDash.Controllers
                 using (StreamReader reader = File.OpenText(contents))
                 {
                     JsonSerializer serializer = new JsonSerializer();
-                    object mapObj = serializer.Deserialize(reader, typeof(AssemblyMap));
-                    map = (AssemblyMap)mapObj;
+                    map = (AssemblyMap)serializer.Deserialize(reader, typeof(AssemblyMap));
                 }
             }
             catch
@@ -736,17 +735,17 @@ namespace DevDash.Controllers
         /// path, with its UTC write time. A folder that does not exist yields an empty result,
         /// which forces a fresh mapping.
         /// </summary>
-        private static Dictionary<string, DateTime> GetApplicationCache(string s)
+        private static Dictionary<string, DateTime> GetApplicationCache(string appFolder)
         {
             Dictionary<string, DateTime> files = new Dictionary<string, DateTime>();
-            if (!Directory.Exists(s)) return files;
-            Directory.CreateDirectory(AnalizePath);
+            if (!Directory.Exists(appFolder)) return files;
+            Directory.CreateDirectory(MapperOutputPath);
             List<string> dirs;
             // A subfolder that cannot be read yields an empty result too, so the mapper runs
             // inside AnalyzePath's try and any error reaches the user.
-            try { dirs = Directory.EnumerateDirectories(s, "*", SearchOption.AllDirectories).ToList(); }
+            try { dirs = Directory.EnumerateDirectories(appFolder, "*", SearchOption.AllDirectories).ToList(); }
             catch (UnauthorizedAccessException) { return files; }
-            dirs.Add(s);
+            dirs.Add(appFolder);
 
             string hashName;
             foreach (string path in dirs)
@@ -756,7 +755,7 @@ namespace DevDash.Controllers
                 // "c:\app" share entries.
                 hashName = $".{path.ToLower().GetHashCode()}".Replace("-", "_");
 
-                List<string> folderFiles = Directory.EnumerateFiles(AnalizePath, $"*{hashName}.json").ToList();
+                List<string> folderFiles = Directory.EnumerateFiles(MapperOutputPath, $"*{hashName}.json").ToList();
                 foreach (string folderFile in folderFiles)
                 {
                     // "x.<hash>.json" maps to "x.<hash>\contents.json" beside it. Only entries
