@@ -56,18 +56,18 @@ namespace DevDash
 
             // Later duplicate keys overwrite earlier ones, and values are not URL-decoded.
             // "a=1&a=2" gives a=2, and "flag" gives flag=null.
-            foreach (string text in query.Split("&".ToCharArray()))
+            foreach (string pair in query.Split("&".ToCharArray()))
             {
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(pair))
                 {
                     // Only the first "=" splits, so "k=a=b" gives k with the value "a=b".
-                    int num = text.IndexOf("=", StringComparison.OrdinalIgnoreCase);
-                    if (num > -1)
+                    int equalsIndex = pair.IndexOf("=", StringComparison.OrdinalIgnoreCase);
+                    if (equalsIndex > -1)
                     {
-                        nameValueCollection[text.Substring(0, num)] = text.Substring(num + 1);
+                        nameValueCollection[pair.Substring(0, equalsIndex)] = pair.Substring(equalsIndex + 1);
                         continue;
                     }
-                    nameValueCollection[text] = null;
+                    nameValueCollection[pair] = null;
                 }
             }
 
@@ -88,10 +88,10 @@ namespace DevDash
                 // Blocks the calling thread until the form body has been read.
                 formDataAsync.Wait();
                 NameValueCollection result = formDataAsync.Result;
-                foreach (string text in result.Keys)
+                foreach (string key in result.Keys)
                 {
                     // For repeated form keys the indexer returns their values joined with commas.
-                    dictionary[text] = result[text];
+                    dictionary[key] = result[key];
                 }
             }
             return dictionary;

@@ -93,9 +93,8 @@ namespace DevDash.PelleVik
             if (mapping == null)
             {
                 var file = Path.Combine(this.GetFolder(), "mapping.json");
-                var t = this.GetFromCache<Dictionary<string, string>>(file, false) ?? new Dictionary<string, string>();
-                this.mapping = t;
-                return t;
+                this.mapping = this.GetFromCache<Dictionary<string, string>>(file, false) ?? new Dictionary<string, string>();
+                return this.mapping;
             }
             return mapping;
         }

@@ -24,26 +24,24 @@ namespace DevDash.PelleVik
                     stringBuilder.Append(letter);
                 }                 
             }
-            var cleaned = stringBuilder.ToString();
-            return cleaned;
+            return stringBuilder.ToString();
         }
 
         public static SavedTrace CreateSavedTrace(this IProfileRequest trace, JSPerformanceTrace jTrace)
         {
-            var t = trace.ToSavedProfileTrace();
-            var summary = DataManager.GetSummary(t);
+            var profileTrace = trace.ToSavedProfileTrace();
+            var summary = DataManager.GetSummary(profileTrace);
             // Throws when no account is signed in.
             var author = AccountManager.GetAccountInfo().Email;
             var machine = System.Environment.MachineName;
-            var sep = new SavedTrace
+            return new SavedTrace
             {
-                Trace = t,
+                Trace = profileTrace,
                 JS = jTrace,
                 Summary = summary,
                 Author = author,
                 Machine = machine
             };
-            return sep;
         }
 
 

@@ -83,9 +83,9 @@ namespace DevDash.PelleVik
             name = name.CleanNameForFileSystem();
             if (string.IsNullOrWhiteSpace(name))
                 throw new ArgumentNullException(nameof(name));
-            var t = trace.CreateSavedTrace(jtrace);
-            cache.SaveToDisk(t, true);
-            return cache.GetPath(t);
+            var savedTrace = trace.CreateSavedTrace(jtrace);
+            cache.SaveToDisk(savedTrace, true);
+            return cache.GetPath(savedTrace);
         }
 
         /// <summary>
@@ -127,8 +127,7 @@ namespace DevDash.PelleVik
         readonly SavedTraceCache cache;
         public static string GetCacheDirectory()
         {
-            var cleanedEmail = string.Format("{0}", DevDash.Models.DataManager.GetLocalDataFolder());
-            return cleanedEmail;
+            return DevDash.Models.DataManager.GetLocalDataFolder();
         }
 
         public OnlineShare(Dictionary<string, string> settings) : base(settings) {
@@ -138,11 +137,11 @@ namespace DevDash.PelleVik
         public override string Save(IProfileRequest trace, JSPerformanceTrace jtrace, string name, IDictionary<string, string> form)
         {
             if (trace == null) throw new ArgumentNullException(nameof(trace));
-            var t = trace.CreateSavedTrace(jtrace);
+            var savedTrace = trace.CreateSavedTrace(jtrace);
             // A form without a "screenshot" key sends a null screenshot.
             var screenshot = form != null && form.ContainsKey("screenshot") ? form["screenshot"] : null;
             var url = Settings["uploadEndpoint"];
-            using var content = new StringContent(JsonConvert.SerializeObject(new { name, trace = t, screenshot }), Encoding.UTF8, "application/json");
+            using var content = new StringContent(JsonConvert.SerializeObject(new { name, trace = savedTrace, screenshot }), Encoding.UTF8, "application/json");
             using var client = new HttpClient();
             var post = client.PostAsync(url, content);
             // Blocks the calling thread until the upload finishes; a non-success status throws.
