@@ -113,8 +113,8 @@ namespace DevDash
                 // before removal.
                 foreach (var key in DataManager.Summaries.Where(x => x.Key < cutoff).Select(x => x.Key).ToList())
                 {
-                    AppSummary s;
-                    DataManager.Summaries.TryRemove(key, out s);
+                    AppSummary removed;
+                    DataManager.Summaries.TryRemove(key, out removed);
                 }
                 ProfileCache.CleanupCache();
             }
@@ -182,21 +182,21 @@ namespace DevDash
 
                 if (PrefixEventManager.IsSignalRConnected())
                 {
-                    AppSummary s2;
+                    AppSummary summary;
                     // An empty summary is created and marked Changed, so the live view receives a
                     // slice even when no requests arrived.
-                    if (!DataManager.Summaries.TryGetValue(sendTimePeriod, out s2))
+                    if (!DataManager.Summaries.TryGetValue(sendTimePeriod, out summary))
                     {
-                        s2 = new AppSummary {Items = new List<AppSummary.Item>(), RequestCount = 0, TimePeriod = sendTimePeriod, EpochMs = (long)sendTimePeriod.Subtract(DataManager.EPOCH_START).TotalMilliseconds, TotalTime = 0, Changed = true};
-                        DataManager.Summaries[sendTimePeriod] = s2;
+                        summary = new AppSummary {Items = new List<AppSummary.Item>(), RequestCount = 0, TimePeriod = sendTimePeriod, EpochMs = (long)sendTimePeriod.Subtract(DataManager.EPOCH_START).TotalMilliseconds, TotalTime = 0, Changed = true};
+                        DataManager.Summaries[sendTimePeriod] = summary;
                     }
 
-                    if (s2.Changed)
+                    if (summary.Changed)
                     {
                         // Cleared before sending, so changes made during the send flag it again
                         // for the next run.
-                        s2.Changed = false;
-                        PrefixEventManager.SignalR_SendPerformanceBreakdown(s2);
+                        summary.Changed = false;
+                        PrefixEventManager.SignalR_SendPerformanceBreakdown(summary);
                         _LastSummaryPushed = DateTime.UtcNow;
 
                     }
@@ -266,13 +266,13 @@ namespace DevDash
                 return;
             }
             
-            Timer t = new Timer(new TimerCallback(obj =>
+            Timer timer = new Timer(new TimerCallback(obj =>
             {
-                var ctask = DevDash.PelleVik.AccountApi.Ping(_LastSummaryPushed);
-                ctask.ConfigureAwait(false);
-                ctask.Wait();
+                var pingTask = DevDash.PelleVik.AccountApi.Ping(_LastSummaryPushed);
+                pingTask.ConfigureAwait(false);
+                pingTask.Wait();
             }), null, timeTillTrigger, TimeSpan.FromMilliseconds(-1));
-            _jobs.Add(eventName, t);
+            _jobs.Add(eventName, timer);
 
         }
 

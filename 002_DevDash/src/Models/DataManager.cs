@@ -117,24 +117,24 @@ namespace DevDash.Models
         private static void AddToSummary(IProfileRequest request, RequestSummary summary)
         {
             var period = DateTime.UtcNow.Truncate(TimeSpan.FromSeconds(10));
-            var s = Summaries.GetOrAdd(period, p => new AppSummary { Items = new List<AppSummary.Item>(), TimePeriod = p, EpochMs = (long)p.Subtract(EPOCH_START).TotalMilliseconds });
-            lock (s)
+            var periodSummary = Summaries.GetOrAdd(period, p => new AppSummary { Items = new List<AppSummary.Item>(), TimePeriod = p, EpochMs = (long)p.Subtract(EPOCH_START).TotalMilliseconds });
+            lock (periodSummary)
             {
-                s.RequestCount++;
-                s.TotalTime += summary.TookMs;
+                periodSummary.RequestCount++;
+                periodSummary.TotalTime += summary.TookMs;
                 foreach (var calls in (request.DetailItems ?? new List<Item>()).GroupBy(x => x.type))
                 {
-                    var item = s.Items.FirstOrDefault(x => x.ItemType == calls.Key);
+                    var item = periodSummary.Items.FirstOrDefault(x => x.ItemType == calls.Key);
                     if (item == null)
                     {
-                        s.Items.Add(item = new AppSummary.Item { ItemType = calls.Key });
+                        periodSummary.Items.Add(item = new AppSummary.Item { ItemType = calls.Key });
                     }
                     item.Count += calls.Sum(x => x.cnt);
                     item.TotalTime += calls.Sum(x => x.time) * 1000;
                     item.AvgItemTime = item.TotalTime / item.Count;
                 }
-                s.Items.ForEach(x => x.AvgOverallTime = x.TotalTime / s.RequestCount);
-                s.Changed = true;
+                periodSummary.Items.ForEach(x => x.AvgOverallTime = x.TotalTime / periodSummary.RequestCount);
+                periodSummary.Changed = true;
             }
         }
 
