@@ -79,9 +79,9 @@ namespace CLRProfiler
 			{
 				var source = new ProfileDataSource { SourceName = dir.Name };
 				sources.Add(source);
-				if (!_processors.TryGetValue(dir.FullName, out var plp))
+				if (!_processors.TryGetValue(dir.FullName, out var processor))
 				{
-					_processors[dir.FullName] = plp = new ProfileLogProcessor(50, true) { UploadRequestQueue = DataManager.UploadProfileRequests };
+					_processors[dir.FullName] = processor = new ProfileLogProcessor(50, true) { UploadRequestQueue = DataManager.UploadProfileRequests };
 				}
 				foreach (var file in dir.GetFiles("*.log").Where(x => x.LastWriteTimeUtc >= from).OrderBy(x => x.CreationTimeUtc).ThenBy(x => x.Name))
 				{
@@ -104,10 +104,10 @@ namespace CLRProfiler
 						FileName = file.Name,
 						Source = source
 					};
-					var result = plp.ProcessFile(profileFile, seen?.Lines ?? 0, from, DateTime.UtcNow.AddDays(1), final);
+					var result = processor.ProcessFile(profileFile, seen?.Lines ?? 0, from, DateTime.UtcNow.AddDays(1), final);
 					_files[file.FullName] = new FileState { Lines = result.Lines, Length = file.Length, Final = final };
 				}
-				FinishPartialRequests(plp, DateTime.UtcNow - PartialAfter);
+				FinishPartialRequests(processor, DateTime.UtcNow - PartialAfter);
 			}
 			DataSourceManager.Sources = sources;
 			if (ProfileLogProcessor.RequestQueue.Count > 0)

@@ -108,23 +108,23 @@ namespace CLRProfiler
 			}
 			if (kind == 'M')
 			{
-				var m = line.Split(new[] { ' ' }, 3);
-				_methods[short.Parse(m[1])] = m[2];
+				var parts = line.Split(new[] { ' ' }, 3);
+				_methods[short.Parse(parts[1])] = parts[2];
 				return;
 			}
 
-			var f = line.Split(new[] { ' ' }, kind == 'E' ? 4 : 5);
-			var thread = int.Parse(f[1]);
-			var counter = long.Parse(f[2]);
+			var fields = line.Split(new[] { ' ' }, kind == 'E' ? 4 : 5);
+			var thread = int.Parse(fields[1]);
+			var counter = long.Parse(fields[2]);
 			var ms = _header.ms + (counter - _header.ticks) * 1000m / _header.freq;
 			if (kind == 'B')
 			{
-				Begin(thread, counter, ms, f[3], f.Length > 4 ? f[4] : null);
+				Begin(thread, counter, ms, fields[3], fields.Length > 4 ? fields[4] : null);
 				return;
 			}
 			if (kind == 'C')
 			{
-				Continue(thread, f[3], f[4]);
+				Continue(thread, fields[3], fields[4]);
 				return;
 			}
 
@@ -142,10 +142,10 @@ namespace CLRProfiler
 			switch (kind)
 			{
 				case '>':
-					var id = short.Parse(f[3]);
-					var frame = new Frame(_methods.TryGetValue(id, out var call) ? call : f[3], id)
+					var id = short.Parse(fields[3]);
+					var frame = new Frame(_methods.TryGetValue(id, out var call) ? call : fields[3], id)
 					{
-						props = Props(f.Length > 4 ? f[4] : null),
+						props = Props(fields.Length > 4 ? fields[4] : null),
 						parent = current
 					};
 					frame.ChangeBegin(ms, counter);
@@ -153,7 +153,7 @@ namespace CLRProfiler
 					open.Push(frame);
 					break;
 				case '<':
-					var leaving = short.Parse(f[3]);
+					var leaving = short.Parse(fields[3]);
 					if (open.Any(x => x.id == leaving))
 					{
 						Frame left;
@@ -163,13 +163,13 @@ namespace CLRProfiler
 							left.ChangeEnd(ms, counter);
 						}
 						while (left.id != leaving);
-						Merge(left.props, f.Length > 4 ? f[4] : null);
+						Merge(left.props, fields.Length > 4 ? fields[4] : null);
 					}
 					break;
 				case 'A':
 					lock (AsyncLinks.Sync)
 					{
-						var started = AsyncLinks.Get(f[3], f[4]);
+						var started = AsyncLinks.Get(fields[3], fields[4]);
 						started.Pointer.Started = current;
 						started.RequestId = ctx.Request.requestUniqueId;
 					}
@@ -177,12 +177,12 @@ namespace CLRProfiler
 				case 'L':
 					lock (AsyncLinks.Sync)
 					{
-						AsyncLinks.Get(f[3], f[4]).Targets.Add(ctx.Request.requestUniqueId);
+						AsyncLinks.Get(fields[3], fields[4]).Targets.Add(ctx.Request.requestUniqueId);
 					}
 					break;
 				case 'E':
 					ctx.Request.reqEnd = ms;
-					Merge(ctx.Request.props, f.Length > 3 ? f[3] : null);
+					Merge(ctx.Request.props, fields.Length > 3 ? fields[3] : null);
 					Finish(ctx);
 					break;
 				default:

@@ -90,9 +90,7 @@ namespace DevDash.Controllers
 		[Route("trace/list")]
 		public List<RequestSummary> Traces()
 		{
-			var list = DataManager.List();
-
-			return list;
+			return DataManager.List();
 		}
 
 		[HttpGet]
@@ -298,9 +296,9 @@ namespace DevDash.Controllers
 			ScanFileResult results;
 			try
 			{
-				ProfileLogProcessor plp = new ProfileLogProcessor(0, true);
+				ProfileLogProcessor processor = new ProfileLogProcessor(0, true);
 
-				plp.UploadRequestQueue = (queue) =>
+				processor.UploadRequestQueue = (queue) =>
 				{
 					return DataManager.UploadProfileRequests(queue);
 				};
@@ -317,9 +315,9 @@ namespace DevDash.Controllers
 					SourceName = fileInfo.Name
 				};
 
-				results = plp.ProcessFile(profileFile, 0, DateTime.UtcNow.AddYears(-10), DateTime.UtcNow.AddDays(2), true);
+				results = processor.ProcessFile(profileFile, 0, DateTime.UtcNow.AddYears(-10), DateTime.UtcNow.AddDays(2), true);
 
-				ProfileLogManager.FinishPartialRequests(plp, DateTime.UtcNow.AddDays(2));
+				ProfileLogManager.FinishPartialRequests(processor, DateTime.UtcNow.AddDays(2));
 				//clear the request  queue to send
 				if (ProfileLogProcessor.RequestQueue.Count > 0)
 				{

@@ -303,8 +303,8 @@ namespace DevDash.Controllers
             }
 
             var author = string.IsNullOrWhiteSpace(remoteTrace.Author) ? "anonymous" : remoteTrace.Author;
-            var nid = ExtensionMethod.CleanNameForFileSystem($"{author}-{remoteTrace.Trace.GenerateName()}");
-            var fileInfo = new FileInfo(Path.Combine(OnlineShare.GetCacheDirectory(), $"{nid}.trace"));
+            var traceId = ExtensionMethod.CleanNameForFileSystem($"{author}-{remoteTrace.Trace.GenerateName()}");
+            var fileInfo = new FileInfo(Path.Combine(OnlineShare.GetCacheDirectory(), $"{traceId}.trace"));
             if (fileInfo.Exists)
             {
                 fileInfo.Delete();
@@ -318,7 +318,7 @@ namespace DevDash.Controllers
 
             return new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new StringContent("{\"success\":true,\"url\":\"/share/Online/[ID]\"}".Replace("[ID]", nid),
+                Content = new StringContent("{\"success\":true,\"url\":\"/share/Online/[ID]\"}".Replace("[ID]", traceId),
                     Encoding.UTF8, "application/json")
             };
         }
