@@ -86,12 +86,12 @@ namespace Profiler.Models
             {
                 // The float to double conversion can show extra digits, e.g. 0.1f becomes
                 // 0.100000001.
-                min = (double?)time;
+                min = time;
             }
 
             if (max == null || time > max)
             {
-                max = (double?)time;
+                max = time;
             }
 
             this.time = this.time + time.Value;
