@@ -192,25 +192,25 @@ namespace Profiler.UIConverters
 			UIProfileTrace.UIFrame timeBrowserRenderingSegment = new UIProfileTrace.UIFrame("Browser Rendering");
 			timeBrowserRenderingSegment.stacks = new List<Frame>();
 			timeBrowserRenderingSegment.reqBegin = 0;
-			timeBrowserRenderingSegment.reqEnd = (decimal)jsperf.loadend;
+			timeBrowserRenderingSegment.reqEnd = jsperf.loadend;
 			timeBrowserRenderingSegment.displayHtml = timeBrowserRenderingSegment.call;
-			timeBrowserRenderingSegment.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+			timeBrowserRenderingSegment.SetUIFieldsForBrowser(jsperf.loadend);
 			uiTrace.stacks.Add(timeBrowserRenderingSegment);
 
 			UIProfileTrace.UIFrame timeFromRootToTTFB = new UIProfileTrace.UIFrame("Server response");
 			timeFromRootToTTFB.stacks = new List<Frame>();
 			timeFromRootToTTFB.reqBegin = 0;
-			timeFromRootToTTFB.reqEnd = (decimal)jsperf.ttfb;
+			timeFromRootToTTFB.reqEnd = jsperf.ttfb;
 			timeFromRootToTTFB.displayHtml = timeFromRootToTTFB.call;
-			timeFromRootToTTFB.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+			timeFromRootToTTFB.SetUIFieldsForBrowser(jsperf.loadend);
 			timeBrowserRenderingSegment.stacks.Add(timeFromRootToTTFB);
 
 			UIProfileTrace.UIFrame timeFromTTFBtoTTLB = new UIProfileTrace.UIFrame("Download full server response");
 			timeFromTTFBtoTTLB.stacks = new List<Frame>();
-			timeFromTTFBtoTTLB.reqBegin = (decimal)jsperf.ttfb;
-			timeFromTTFBtoTTLB.reqEnd = (decimal)jsperf.ttlb;
+			timeFromTTFBtoTTLB.reqBegin = jsperf.ttfb;
+			timeFromTTFBtoTTLB.reqEnd = jsperf.ttlb;
 			timeFromTTFBtoTTLB.displayHtml = timeFromTTFBtoTTLB.call;
-			timeFromTTFBtoTTLB.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+			timeFromTTFBtoTTLB.SetUIFieldsForBrowser(jsperf.loadend);
 			timeBrowserRenderingSegment.stacks.Add(timeFromTTFBtoTTLB);
 
 
@@ -230,7 +230,7 @@ namespace Profiler.UIConverters
 					// and ttlb 30 give 120 to 150.
 					timeFromTTFBtoResourceLoadComplete.reqEnd = res.start + res.ttlb;
 					timeFromTTFBtoResourceLoadComplete.displayHtml = timeFromTTFBtoResourceLoadComplete.call;
-					timeFromTTFBtoResourceLoadComplete.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+					timeFromTTFBtoResourceLoadComplete.SetUIFieldsForBrowser(jsperf.loadend);
 					timeBrowserRenderingSegment.stacks.Add(timeFromTTFBtoResourceLoadComplete);
 				}
 			}
@@ -238,18 +238,18 @@ namespace Profiler.UIConverters
 			// DOM Ready and load end are zero-length markers at a single point in time.
 			UIProfileTrace.UIFrame timeRenderingStart = new UIProfileTrace.UIFrame("DOM Ready");
 			timeRenderingStart.stacks = new List<Frame>();
-			timeRenderingStart.reqBegin = (decimal)jsperf.ttdom;
-			timeRenderingStart.reqEnd = (decimal)jsperf.ttdom;
+			timeRenderingStart.reqBegin = jsperf.ttdom;
+			timeRenderingStart.reqEnd = jsperf.ttdom;
 			timeRenderingStart.displayHtml = timeRenderingStart.call;
-			timeRenderingStart.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+			timeRenderingStart.SetUIFieldsForBrowser(jsperf.loadend);
 			timeBrowserRenderingSegment.stacks.Add(timeRenderingStart);
 
 			UIProfileTrace.UIFrame timeLoadEventEnd = new UIProfileTrace.UIFrame("Browser Load Completed");
 			timeLoadEventEnd.stacks = new List<Frame>();
-			timeLoadEventEnd.reqBegin = (decimal)jsperf.loadend;
-			timeLoadEventEnd.reqEnd = (decimal)jsperf.loadend;
+			timeLoadEventEnd.reqBegin = jsperf.loadend;
+			timeLoadEventEnd.reqEnd = jsperf.loadend;
 			timeLoadEventEnd.displayHtml = timeLoadEventEnd.call;
-			timeLoadEventEnd.SetUIFieldsForBrowser((decimal)jsperf.loadend);
+			timeLoadEventEnd.SetUIFieldsForBrowser(jsperf.loadend);
 			timeBrowserRenderingSegment.stacks.Add(timeLoadEventEnd);
 		}
 
