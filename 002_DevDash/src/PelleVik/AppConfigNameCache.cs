@@ -93,8 +93,7 @@ namespace DevDash.PelleVik
             if (mapping == null)
             {
                 var file = Path.Combine(this.GetFolder(), "mapping.json");
-                this.mapping = this.GetFromCache<Dictionary<string, string>>(file, false) ?? new Dictionary<string, string>();
-                return this.mapping;
+                return this.mapping = this.GetFromCache<Dictionary<string, string>>(file, false) ?? new Dictionary<string, string>();
             }
             return mapping;
         }
