@@ -56,7 +56,7 @@ namespace Profiler.UIConverters
 
             frame.displayHtml = WebUtility.HtmlEncode(frame.shortcall);
 
-            string stackifyId;
+            string linkedTraceId;
             switch (frame.GetProp("tt") ?? "")
             {
                 case "web":
@@ -86,9 +86,9 @@ namespace Profiler.UIConverters
                     break;
             }
 
-            if ((stackifyId = frame.GetProp("X-StackifyID")) != null)
+            if ((linkedTraceId = frame.GetProp("X-StackifyID")) != null)
             {
-                newprops["X-StackifyID"] = stackifyId;
+                newprops["X-StackifyID"] = linkedTraceId;
             }
             if (frame.GetProp("displayType") != null)
             {
